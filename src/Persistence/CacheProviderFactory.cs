@@ -1,0 +1,49 @@
+using System;
+
+namespace Zalneza.Common.Persistence
+{
+	/// <summary>
+	/// Handler for ICacheProviders.
+	/// </summary>
+	public sealed class CacheProviderFactory
+	{
+		static CacheProviderFactory Instance;
+
+		// Cannot instantiate directly.
+		CacheProviderFactory() {}
+
+		public static CacheProviderFactory DefaultInstance()
+		{
+			if (Instance == null)
+			{
+				Instance = new CacheProviderFactory();
+			}
+
+			return Instance;
+		}
+
+		public ICacheProvider AcquireCacheProvider(string Type)
+		{
+			ICacheProvider _ICacheProvider = null;
+
+			Type = ( !string.IsNullOrEmpty( Type ) ? Type : string.Empty );
+
+			switch (Type.ToLower())
+			{
+				case "file":
+				case "filebasedcacheprovider":
+				default:
+					_ICacheProvider = (ICacheProvider)(new FileCacheProvider());
+					break;
+			}
+
+			if ((_ICacheProvider == null) || (_ICacheProvider == null))
+			{
+				throw new ArgumentException(String.Format("{0} could not locate an interface based on the type ({1}) specified.", GetType().Name), Type);
+			}
+
+			else
+				return _ICacheProvider;
+		}
+	}
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Zalneza.Common.WebAppFramework.Hints
+{
+	public interface IProvideSearchHints : IDisposable
+	{
+		string AcquireHints();
+	}
+}

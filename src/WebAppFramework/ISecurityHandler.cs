@@ -1,0 +1,7 @@
+namespace Zalneza.Common.WebAppFramework
+{
+	public interface ISecurityHandler : IRenderable
+	{
+		bool IsAuthorized(string RequestedAction);
+	}
+}

@@ -1,0 +1,41 @@
+using System;
+using System.Data;
+
+namespace Zalneza.Common.WebAppFramework
+{
+    public sealed class SecurityHandlerFactory
+    {
+        private static SecurityHandlerFactory Instance;
+
+        private SecurityHandlerFactory()
+        { }
+
+        public static SecurityHandlerFactory DefaultInstance()
+        {
+            if (SecurityHandlerFactory.Instance == null)
+            {
+                SecurityHandlerFactory.Instance = new SecurityHandlerFactory();
+            }
+            return SecurityHandlerFactory.Instance;
+        }
+
+        public ISecurityHandler AcquireSecurityHandler(string Type, IDbConnection AnIDBConnection)
+        {
+            ISecurityHandler ISecurityHandler = null;
+            Type = !String.IsNullOrEmpty(Type) ? Type : string.Empty;
+            switch (Type.ToLower())
+            {
+                default:
+                    {
+                        ISecurityHandler = new DefaultSecurityHandler(AnIDBConnection);
+                        break;
+                    }
+            }
+            if (ISecurityHandler == null || ISecurityHandler == null)
+            {
+                throw new ArgumentException(string.Format(@"{0} could not locate an interface based on the type ({1}) specified.", this.GetType().Name), Type);
+            }
+            return ISecurityHandler;
+        }
+    }
+}

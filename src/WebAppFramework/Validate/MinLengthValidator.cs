@@ -1,0 +1,13 @@
+using System;
+
+namespace Zalneza.Common.WebAppFramework.Validate
+{
+    public class MinLengthValidator : IValidate
+    {
+        public bool IsValid(string Datum, object Value)
+        {
+            UInt32 MinLength;
+            return !string.IsNullOrEmpty(Datum) && Value != null && UInt32.TryParse(Datum, out MinLength) && ((UInt32)Value.ToString().Length) >= MinLength;
+        }
+    }
+}

@@ -1,0 +1,16 @@
+namespace Zalneza.Common.WebAppFramework.Validate
+{
+    public class MinValueExclusiveValidator : IValidate
+    {
+        public bool IsValid(string Datum, object Value)
+        {
+            decimal This, Other;
+            return
+                !string.IsNullOrEmpty(Datum) &&
+                Value != null &&
+                decimal.TryParse(Datum, out This) &&
+                decimal.TryParse(Value.ToString(), out Other) &&
+                Other > This;
+        }
+    }
+}
