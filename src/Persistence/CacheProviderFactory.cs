@@ -22,6 +22,11 @@ namespace Zalneza.Common.Persistence
 			return Instance;
 		}
 
+		public ICacheProvider AcquireCacheProvider()
+		{
+			return this.AcquireCacheProvider( (string) null );
+		}
+
 		public ICacheProvider AcquireCacheProvider(string Type)
 		{
 			ICacheProvider _ICacheProvider = null;

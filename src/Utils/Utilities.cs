@@ -42,10 +42,8 @@ namespace Zalneza.Common.Utils
             var provider = new TripleDESCryptoServiceProvider();
             //Initilization Vector must be 8 bytes
             provider.IV = new byte[8];
-            //PassKey based hashing of the key
-            var hash = new PasswordDeriveBytes(PassKey, new byte[0]);
-            //128 bits, RC2 uses a 16 byte key, use MD5 hashing algorithm
-            provider.Key = hash.CryptDeriveKey("RC2", "MD5", 128, new byte[8]);
+            //PassKey based hashing of the key: 128 bits, the 16 byte MD5 hash of the pass key
+            provider.Key = MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(PassKey));
             //Create Encoded memory buffer
             var MemoryBuffer = new MemoryStream(UnencodedData.Length * 2);
             //CryptoStream object the data as it relates to the provider settings
@@ -83,10 +81,8 @@ namespace Zalneza.Common.Utils
                 var provider = new TripleDESCryptoServiceProvider();
                 //Initilization Vector must be 8 bytes
                 provider.IV = new byte[8];
-                //PassKey based hashing of the key
-                var hash = new PasswordDeriveBytes(PassKey, new byte[0]);
-                //128 bits, RC2 uses a 16 byte key, use MD5 hashing algorithm
-                provider.Key = hash.CryptDeriveKey("RC2", "MD5", 128, new byte[8]);
+                //PassKey based hashing of the key: 128 bits, the 16 byte MD5 hash of the pass key
+                provider.Key = MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(PassKey));
                 //convert string data to bytes
                 var EncodedBuffer = Convert.FromBase64String(EncodedData);
                 //Buffered Data to receive decoded results
@@ -626,12 +622,12 @@ namespace Zalneza.Common.Utils
             }
         }
 
-        public static IDbDataParameter AttachParam(IDbCommand ACommand, string ParamName, object Value, DbType Type)
+        public static IDbDataParameter AttachParam(this IDbCommand ACommand, string ParamName, object Value, DbType Type)
         {
             return AttachParam(ACommand, ParamName, Value, Type, ParameterDirection.Input);
         }
 
-        public static IDbDataParameter AttachParam(IDbCommand ACommand, string ParamName, object Value, DbType Type, ParameterDirection Direction)
+        public static IDbDataParameter AttachParam(this IDbCommand ACommand, string ParamName, object Value, DbType Type, ParameterDirection Direction)
         {
             if ((ACommand != null) && !string.IsNullOrEmpty(ParamName))
             {

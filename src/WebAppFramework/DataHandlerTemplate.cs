@@ -13,7 +13,6 @@ using System.Collections.Specialized;
 using System.Web.SessionState;
 using System.Configuration;
 using Zalneza.Common.Utils;
-using Zalneza.Common.Utils.Constants;
 using Zalneza.Common.Database;
 using Zalneza.Common.WebAppFramework.Transform;
 using Zalneza.Common.WebAppFramework.Validate;

@@ -4,7 +4,6 @@ using System.Collections.Specialized;
 using System.Data;
 using System.Configuration;
 using Zalneza.Common.Utils;
-using Zalneza.Common.WebAppFramework.Templates;
 using Zalneza.Common.WebAppFramework.Transform;
 using Zalneza.Common.WebAppFramework.Collection;
 using System.Web;

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Collections.Specialized;
 using Zalneza.Common.Utils;
-using Zalneza.Common.WebAppFramework.Templates;
 using Zalneza.Common.WebAppFramework.Transform;
 
 namespace Zalneza.Common.WebAppFramework

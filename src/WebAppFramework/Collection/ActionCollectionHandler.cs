@@ -1,9 +1,7 @@
 using System;
 using System.Security.Authentication;
-using Zalneza.Common.Exceptions;
 using System.Web.UI;
 using System.Data;
-using Zalneza.Common.Collection;
 using Zalneza.Common.Persistence;
 using Zalneza.Common.Utils;
 

@@ -4,7 +4,6 @@ namespace Zalneza.Common.WebAppFramework.Collection {
    using System.Security.Authentication;
    using System.Web.UI;
    using System.Xml;
-   using Zalneza.Common.Collection;
    using Zalneza.Common.Persistence;
    using Zalneza.Common.Utils;
 

@@ -6,8 +6,6 @@ namespace Zalneza.Common.WebAppFramework.Mail {
    using System.Web;
    using System.Web.UI;
    using System.Web.UI.WebControls;
-   using Zalneza.Common.Attribute;
-   using Zalneza.Common.DataView;
    using Zalneza.Common.Utils;
    using Zalneza.Common.WebAppFramework;
    using Zalneza.Common.WebAppFramework.Transform;
