@@ -178,15 +178,15 @@ namespace Zalneza.Common.WebAppFramework
                 // QueryAccessAttempt swallows its own errors.
                 if (AnAccessData != null && AnAccessData.Count > 0) {
                     if ((bool) AnAccessData["deleted"] == false && (bool) AnAccessData["client_deleted"] == false) {
-                        if ((bool) AnAccessData["deactivated"] == false && (bool) AnAccessData["deactivated"] == false) {
+                        if ((bool) AnAccessData["deactivated"] == false && (bool) AnAccessData["client_deactivated"] == false) {
                             // The expiry date is checked only when the account can expire; a value
                             // that fails to parse throws out of Join.
                             if ((bool) AnAccessData["does_not_expire"] == true || DateTime.Parse(AnAccessData["expiry_date"].ToString()) > DateTime.Now) {
                                 // The stored key is compared with the encoded form of the
                                 // submitted key, never with the raw value.
                                 if (AnAccessData["gatekey"].ToString() == Utilities.Encode(AccessKey)) {
-                                    ClientId = (UInt64) AnAccessData["client_id"];
-                                    UserId = (UInt64) AnAccessData["user_id"];
+                                    ClientId = Convert.ToUInt64(AnAccessData["client_id"]);
+                                    UserId = Convert.ToUInt64(AnAccessData["user_id"]);
                                     Redirect = string.Format("{0}{1}", Redirect, ConfigurationManager.AppSettings["page.user.index"]);
 
                                     // The values should only be initialized when the

@@ -117,6 +117,7 @@ namespace Zalneza.Common.WebAppFramework
 
             //Get the current sort object out of session.
             CurrentSort = ((Hashtable)Session[System.Configuration.ConfigurationManager.AppSettings["session.sort.store"]])[CacheKey] != null ? (NameValueCollection)((Hashtable)Session[System.Configuration.ConfigurationManager.AppSettings["session.sort.store"]])[CacheKey] : new NameValueCollection();
+            ((Hashtable)Session[System.Configuration.ConfigurationManager.AppSettings["session.sort.store"]])[CacheKey] = CurrentSort;
 
             //Get the sort param value (consumer gets only one sort param per request).
             RequestedSort = Request.QueryString[System.Configuration.ConfigurationManager.AppSettings["request.params.sort"]] != null ? Request.QueryString[System.Configuration.ConfigurationManager.AppSettings["request.params.sort"]] : string.Empty;
