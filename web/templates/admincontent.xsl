@@ -5,7 +5,7 @@
   <permissions><module namespace="" page=""><title/><options><option page="" encoded-type="" visible="True"><title/></option></options>
   <recents><recent url=""><title/></recent></recents></module></permissions>
   option/@visible comes from bool.ToString(), so it is "True"/"False"; compared case-blind.
-  Undoables are the options of module[@namespace='UNDO'] (all of them are links).
+  Undoables are the visible options of module[@namespace='UNDO'].
   A document without modules (signed out, or no root at all) gives no output.
 -->
 <xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform">
@@ -30,26 +30,19 @@
   <xsl:template match="module">
     <div class="module" id="module-{@namespace}">
       <h3 class="module-title"><xsl:value-of select="title"/></h3>
-      <xsl:choose>
-        <xsl:when test="@namespace = 'UNDO'">
-          <xsl:if test="options/option">
-            <ul class="undoables">
-              <xsl:for-each select="options/option">
-                <li><xsl:apply-templates select="." mode="link"><xsl:with-param name="class" select="'undoable'"/></xsl:apply-templates></li>
-              </xsl:for-each>
-            </ul>
-          </xsl:if>
-        </xsl:when>
-        <xsl:otherwise>
-          <xsl:if test="options/option[translate(@visible, 'TRUE', 'true') = 'true']">
-            <ul class="options">
-              <xsl:for-each select="options/option[translate(@visible, 'TRUE', 'true') = 'true']">
-                <li><xsl:apply-templates select="." mode="link"><xsl:with-param name="class" select="'option'"/></xsl:apply-templates></li>
-              </xsl:for-each>
-            </ul>
-          </xsl:if>
-        </xsl:otherwise>
-      </xsl:choose>
+      <xsl:variable name="class">
+        <xsl:choose>
+          <xsl:when test="@namespace = 'UNDO'">undoable</xsl:when>
+          <xsl:otherwise>option</xsl:otherwise>
+        </xsl:choose>
+      </xsl:variable>
+      <xsl:if test="options/option[translate(@visible, 'TRUE', 'true') = 'true']">
+        <ul class="{$class}s">
+          <xsl:for-each select="options/option[translate(@visible, 'TRUE', 'true') = 'true']">
+            <li><xsl:apply-templates select="." mode="link"><xsl:with-param name="class" select="$class"/></xsl:apply-templates></li>
+          </xsl:for-each>
+        </ul>
+      </xsl:if>
       <xsl:if test="recents/recent">
         <ul class="recents">
           <xsl:for-each select="recents/recent">
