@@ -50,16 +50,18 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("", "NEW", "error-title")]
-        [InlineData("Taken", "CONFIG", "error-namespace")]
-        public void AModuleWithAnEmptyTitleOrATakenNamespaceIsRefused(string Title, string Namespace, string Error)
+        [InlineData(false, "error-title")]
+        [InlineData(true, "error-namespace")]
+        public void AModuleWithAnEmptyTitleOrATakenNamespaceIsRefused(bool TakenNamespace, string Error)
         {
-            long Before = Count("namespace", Namespace == "NEW" ? Prefix : Namespace);
-            var Page = Add(Title == "" ? "" : Prefix + Title, Namespace == "NEW" ? Prefix : Namespace);
+            string Title = TakenNamespace ? Prefix + " Taken" : "";
+            string Namespace = TakenNamespace ? "CONFIG" : Prefix;
+            long Before = Count("namespace", Namespace);
+            var Page = Add(Title, Namespace);
             Assert.Contains("id=\"" + Error + "\"", Page);
             Assert.Contains("<form", Page);
-            Assert.Equal(Before, Count("namespace", Namespace == "NEW" ? Prefix : Namespace));
-            Assert.Equal(0, Count("title", Prefix + Title));
+            Assert.Equal(Before, Count("namespace", Namespace));
+            Assert.Equal(0, Count("title", Title));
         }
 
         [Fact]

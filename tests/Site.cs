@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -63,13 +61,8 @@ namespace Tests
         public static string Link(string Html, string Text)
         {
             var AMatch = Regex.Match(Html, "<a [^>]*href=\"([^\"]*)\"[^>]*>\\s*" + Regex.Escape(Text) + "\\s*</a>");
-            Assert(AMatch.Success, "no link " + Text);
+            Xunit.Assert.True(AMatch.Success, "no link " + Text);
             return WebUtility.HtmlDecode(AMatch.Groups[1].Value);
-        }
-
-        private static void Assert(bool Condition, string Message)
-        {
-            if (!Condition) throw new Exception(Message);
         }
 
         public static object Scalar(string Sql, params object[] Values)
