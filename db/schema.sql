@@ -351,7 +351,7 @@ END//
 -- The user's ten latest journal entries that carry undo instructions and are not undone yet,
 -- shaped as options of the UNDO module: option_id = user_action_id, name = UNDO_{id},
 -- data_type = the id as text (the permissions document holds Encode(data_type) as
--- @encoded-type, the value the undo page expects in its request.params.indentity parameter),
+-- @encoded-type, the value the undo page expects in its request.params.identity parameter),
 -- page = the UNDO module's page.
 CREATE PROCEDURE SP_Acquire_User_Undoables(UserId BIGINT)
 BEGIN

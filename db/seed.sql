@@ -3,7 +3,7 @@
 
 SET NAMES utf8mb4;
 
-INSERT INTO client (client_id, name) VALUES (1, 'Zalneza');
+INSERT INTO client (client_id, name) VALUES (1, 'Example');
 
 -- login admin, password changeme. gatekey = Utilities.Encode("changeme") under the pass.key of
 -- web.config (TripleDES, Base64, URL-encoded); compared in C#, never decoded here.
@@ -21,6 +21,8 @@ INSERT INTO module (module_id, title, namespace, description, page, priority) VA
 
 -- Options = permissions "NAMESPACE:NAME". The visible ones are the CONFIG menu links
 -- (page list.aspx, data_type = the template/type the page hands to the list handler).
+-- Notifications and categories have no list handler: their links open the add screen
+-- (edit.aspx); existing ones are reopened from the menu's recent items.
 INSERT INTO `option` (module_id, name, title, description, page, data_type, locator_field, priority, visible) VALUES
 	(1, 'MODULE_VIEW',        'Modules',                 'List modules.',                  'list.aspx',    'module',               'module_id',                10, 'True'),
 	(1, 'MODULE_INSERT',      'Insert module',           'Create a module.',               'edit.aspx',    'module',               'module_id',                11, 'False'),
@@ -42,12 +44,12 @@ INSERT INTO `option` (module_id, name, title, description, page, data_type, loca
 	(1, 'ACTION_MODIFY',      'Modify action',           'Edit a journal action.',         'edit.aspx',    'action',               'action_id',                42, 'False'),
 	(1, 'DISCARD_ACTION',     'Discard action',          'Discard a journal action.',      'discard.aspx', 'action',               'action_id',                43, 'False'),
 
-	(1, 'NOTIFICATION_VIEW',  'Notifications',           'List notifications.',            'list.aspx',    'notification',         'notification_id',          50, 'True'),
+	(1, 'NOTIFICATION_VIEW',  'Notifications',           'List notifications.',            'edit.aspx',    'notification',         'notification_id',          50, 'True'),
 	(1, 'NOTIFICATION_INSERT','Insert notification',     'Create a notification.',         'edit.aspx',    'notification',         'notification_id',          51, 'False'),
 	(1, 'NOTIFICATION_MODIFY','Modify notification',     'Edit a notification.',           'edit.aspx',    'notification',         'notification_id',          52, 'False'),
 	(1, 'DISCARD_NOTIFICATION','Discard notification',   'Discard a notification.',        'discard.aspx', 'notification',         'notification_id',          53, 'False'),
 
-	(1, 'NOTIFICATION_CATEGORY_VIEW',    'Notification categories',        'List notification categories.', 'list.aspx',    'notificationcategory', 'notification_category_id', 60, 'True'),
+	(1, 'NOTIFICATION_CATEGORY_VIEW',    'Notification categories',        'List notification categories.', 'edit.aspx',    'notificationcategory', 'notification_category_id', 60, 'True'),
 	(1, 'NOTIFICATION_CATEGORY_INSERT',  'Insert notification category',   'Create a notification category.', 'edit.aspx',  'notificationcategory', 'notification_category_id', 61, 'False'),
 	(1, 'NOTIFICATION_CATEGORY_MODIFY',  'Modify notification category',   'Edit a notification category.', 'edit.aspx',    'notificationcategory', 'notification_category_id', 62, 'False'),
 	(1, 'DISCARD_NOTIFICATION_CATEGORY', 'Discard notification category',  'Discard a notification category.', 'discard.aspx', 'notificationcategory', 'notification_category_id', 63, 'False'),

@@ -1,10 +1,12 @@
 <%@ Page Language="C#" %>
 <%@ Import Namespace="Zalneza.Common.Utils" %>
 <%@ Import Namespace="Zalneza.Common.WebAppFramework" %>
+<%@ Import Namespace="Zalneza.Common.WebAppFramework.Transform" %>
 <%-- Add and edit: GET with an identity unpacks the record, POST packs the form; the form shows
-     again with its errors when Pack refuses it. --%>
+     again with its errors when Pack refuses it; the activity panel beside it links to the record's
+     other activities. --%>
 <script runat="server">
-string Head, Crumbs, Body;
+string Head, Crumbs, Panel, Body;
 
 void Page_Load(object sender, EventArgs e)
 {
@@ -30,6 +32,7 @@ void Page_Load(object sender, EventArgs e)
 				Crumbs = ACrumbAdapter.Render();
 			}
 			Head = AHandler.AcquireHTMLHead();
+			Panel = AHandler.Render(new ActivityPanelTransformer());
 			Body = AHandler.Render();
 		}
 	}
@@ -45,6 +48,7 @@ void Page_Load(object sender, EventArgs e)
 <body>
 <p><a href="index.aspx">Index</a> | <a href="logout.aspx">Sign out</a></p>
 <%= Crumbs %>
+<%= Panel %>
 <%= Body %>
 </body>
 </html>

@@ -1,8 +1,9 @@
 <%@ Page Language="C#" %>
 <%@ Import Namespace="Zalneza.Common.WebAppFramework" %>
-<%-- A list screen: the list handler for the type parameter, rendered as a columnar list. --%>
+<%@ Import Namespace="Zalneza.Common.WebAppFramework.Transform" %>
+<%-- A list screen: the list handler for the type parameter, rendered as its search box above a columnar list. --%>
 <script runat="server">
-string Head, Crumbs, Body;
+string Head, Crumbs, Search, Body;
 
 void Page_Load(object sender, EventArgs e)
 {
@@ -16,6 +17,7 @@ void Page_Load(object sender, EventArgs e)
 			Crumbs = ACrumbAdapter.Render();
 		}
 		Head = AHandler.AcquireHTMLHead();
+		Search = AHandler.Render(new HTMLSearchBoxTransformer());
 		Body = AHandler.Render();
 	}
 	finally
@@ -29,6 +31,7 @@ void Page_Load(object sender, EventArgs e)
 <body>
 <p><a href="index.aspx">Index</a> | <a href="logout.aspx">Sign out</a></p>
 <%= Crumbs %>
+<%= Search %>
 <%= Body %>
 </body>
 </html>

@@ -380,7 +380,8 @@ namespace Zalneza.Common.WebAppFramework
 		
 		private void DiscardCollection()
 		{
-			Zalneza.Common.WebAppFramework.Collection.OptionCollectionHandler		iterator0 = new Zalneza.Common.WebAppFramework.Collection.OptionCollectionHandler(this.ADataView);
+			// "options" is the id (and cache name) under which Role keeps the option list.
+			Zalneza.Common.WebAppFramework.Collection.OptionCollectionHandler		iterator0 = new Zalneza.Common.WebAppFramework.Collection.OptionCollectionHandler(this.ADataView, true, "options");
 				iterator0.Discard();
 				iterator0.Dispose();
 			Zalneza.Common.WebAppFramework.Collection.RoleOptionsCollectionHandler		iterator2 = new Zalneza.Common.WebAppFramework.Collection.RoleOptionsCollectionHandler(this.ADataView);

@@ -31,8 +31,9 @@ namespace Zalneza.Common.WebAppFramework
 				// The list is filtered by the module title, so QueryModuleMetaData must run first
 				// to set ModuleName.
 				ApplyFilteredBy(ModuleName);
-				// The module filter is hidden because the module is already fixed by Identity.
-				ModifyFilterDisplayType("module", "none");
+				// The module filter is hidden because the module is already fixed by Identity (and
+				// attached below as @ModuleId; a second @ModuleId from the filter fails the call).
+				ModifyFilterDisplayType("module_id", "none");
 			}
 			// The collection key takes the filter namespace prefix from configuration so it
 			// matches request filter names.

@@ -416,6 +416,10 @@ namespace Zalneza.Common.WebAppFramework
             Collection.UserRoleCollectionHandler UserRoleCollectionHandler = new Zalneza.Common.WebAppFramework.Collection.UserRoleCollectionHandler(this.ADataView, 0);
             ((Collection.ICollectionHandler)UserRoleCollectionHandler).Discard();
             ((IDisposable)UserRoleCollectionHandler).Dispose();
+
+            // The users' permission documents (DefaultSecurityHandler, options-{UserId}.xml.cache)
+            // hold the roles' options, so they are built afresh at the next request.
+            if (ACacheProvider != null) ACacheProvider.Discard("options-*.xml.cache");
         }
 
         public override string ToString()

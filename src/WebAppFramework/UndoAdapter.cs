@@ -48,7 +48,7 @@ namespace Zalneza.Common.WebAppFramework
             AnActionJournal = ActionJournalFactory.DefaultInstance().AcquireActionJournal(null, (IDbConnection)this.ADataView);
 
             UserId = (ulong)(Session[System.Configuration.ConfigurationManager.AppSettings["session.userid.store"]] != null ? ((ulong)Session[System.Configuration.ConfigurationManager.AppSettings["session.userid.store"]]) : default(long));
-            UserActionId = (ulong)(Request[System.Configuration.ConfigurationManager.AppSettings["request.params.indentity"]] != null ? ulong.Parse(Utilities.Decode(Request[System.Configuration.ConfigurationManager.AppSettings["request.params.indentity"]])) : default(ulong));
+            UserActionId = (ulong)(Request[System.Configuration.ConfigurationManager.AppSettings["request.params.identity"]] != null ? ulong.Parse(Utilities.Decode(Request[System.Configuration.ConfigurationManager.AppSettings["request.params.identity"]])) : default(ulong));
         }
 
         private void OpenDataView()

@@ -12,6 +12,11 @@ public static class Handlers
 		switch (Utilities.Decode(EncodedType ?? string.Empty))
 		{
 			case "module": return new Module();
+			case "option": return new Option();
+			case "role": return new Role();
+			case "action": return new Action();
+			case "notification": return new Zalneza.Common.WebAppFramework.Mail.Notification();
+			case "notificationcategory": return new Zalneza.Common.WebAppFramework.Mail.NotificationCategory();
 		}
 		return null;
 	}
@@ -21,6 +26,9 @@ public static class Handlers
 		switch (Utilities.Decode(EncodedType ?? string.Empty))
 		{
 			case "module": return new ModuleList();
+			case "option": return new OptionList();
+			case "role": return new RoleList();
+			case "action": return new ActionList();
 		}
 		return null;
 	}

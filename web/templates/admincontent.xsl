@@ -55,6 +55,13 @@
 
   <xsl:template match="option" mode="link">
     <xsl:param name="class"/>
-    <a class="{$class}" id="option-{@name}" href="{$secure-doc-url}{@page}?{$request-params-type}={@encoded-type}"><xsl:value-of select="title"/></a>
+    <!-- an undoable carries Encode(user_action_id), which the undo page reads under the identity parameter -->
+    <xsl:variable name="param">
+      <xsl:choose>
+        <xsl:when test="$class = 'undoable'"><xsl:value-of select="$request-params-identity"/></xsl:when>
+        <xsl:otherwise><xsl:value-of select="$request-params-type"/></xsl:otherwise>
+      </xsl:choose>
+    </xsl:variable>
+    <a class="{$class}" id="option-{@name}" href="{$secure-doc-url}{@page}?{$param}={@encoded-type}"><xsl:value-of select="title"/></a>
   </xsl:template>
 </xsl:stylesheet>

@@ -5,6 +5,8 @@
   display/input/@type: hidden, text, textarea, select, checkbox, none (not shown).
   Boolean datums (meta-info/type bool/boolean) get a True/False select, so "False" can be posted.
   A datum with a collection of the same @id gets a select of that collection's items.
+  A checklist datum gets a checkbox per item of that collection, named {@name}-values:{item value},
+  checked when the collection {@name}-values holds the value; an item of value '_' is a group heading.
 -->
 <xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform">
   <xsl:output method="html" indent="no" encoding="utf-8"/>
@@ -68,6 +70,18 @@
                 <xsl:text>False</xsl:text>
               </option>
             </select>
+          </xsl:when>
+          <xsl:when test="display/input/@type = 'checklist'">
+            <xsl:for-each select="$collection/item">
+              <xsl:choose>
+                <xsl:when test="@value = '_'"><strong class="group"><xsl:value-of select="memo"/></strong><br/></xsl:when>
+                <xsl:otherwise>
+                  <label><input type="checkbox" name="{$name}-values:{@value}" value="{@value}">
+                    <xsl:if test="/template/data/collections/collection[@id = concat($name, '-values')]/item[@value = current()/@value]"><xsl:attribute name="checked">checked</xsl:attribute></xsl:if>
+                  </input><xsl:value-of select="memo"/></label><br/>
+                </xsl:otherwise>
+              </xsl:choose>
+            </xsl:for-each>
           </xsl:when>
           <xsl:when test="$collection">
             <select name="{@name}" id="field-{@name}">

@@ -2,7 +2,8 @@
 <!--
   htmlsearchbox.xsl: the filter form of a list template (HTMLSearchBoxTransformer).
   One text input per filter datum (@filterable='true', display/filter/@type not '' or 'none'),
-  named {request-filter-namespace}{@name}, holding the stored filter (meta-info/value).
+  named {request-filter-namespace}{@name}, holding the stored filter (meta-info/value); a select
+  (empty choice first) where the list supplies the collection of that name (OptionList's filter-module_id).
   Date/datetime filters get two inputs, {ns}{name}_begin and {ns}{name}_end.
   Posting it to the list page replaces the stored filters and goes back to page 1.
 -->
@@ -18,6 +19,7 @@
       <form method="post" action="" class="search">
         <xsl:for-each select="$filters">
           <xsl:variable name="field" select="concat($request-filter-namespace, @name)"/>
+          <xsl:variable name="value" select="string(meta-info/value)"/>
           <label for="{$field}"><xsl:value-of select="display/label/memo"/></label>
           <xsl:text> </xsl:text>
           <xsl:choose>
@@ -25,6 +27,14 @@
               <input type="text" name="{$field}_begin" id="{$field}"/>
               <xsl:text> - </xsl:text>
               <input type="text" name="{$field}_end"/>
+            </xsl:when>
+            <xsl:when test="/template/data/collections/collection[@id = $field]">
+              <select name="{$field}" id="{$field}">
+                <option value=""></option>
+                <xsl:for-each select="/template/data/collections/collection[@id = $field]/item">
+                  <option value="{@value}"><xsl:if test="@value = $value"><xsl:attribute name="selected">selected</xsl:attribute></xsl:if><xsl:value-of select="memo"/></option>
+                </xsl:for-each>
+              </select>
             </xsl:when>
             <xsl:otherwise>
               <input type="text" name="{$field}" id="{$field}" value="{meta-info/value}"/>

@@ -54,6 +54,15 @@ namespace Zalneza.Common.WebAppFramework.Collection
             }
 
         }
+
+        /// <summary>
+        /// OptionList keeps the same list under the filter namespace ("filter-moduleid.collect.cache"),
+        /// so every copy is discarded.
+        /// </summary>
+        public override void Discard()
+        {
+            if (ACacheProvider != null) ACacheProvider.Discard("*" + CacheName);
+        }
         #endregion
     }
 }
