@@ -5,6 +5,10 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 
+// Every test signs in as the one administrator, whose preferences file cache each request rewrites
+// on Dispose: test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>

@@ -44,7 +44,7 @@ namespace Zalneza.Common.Persistence
 
 			if ((_ICacheProvider == null) || (_ICacheProvider == null))
 			{
-				throw new ArgumentException(String.Format("{0} could not locate an interface based on the type ({1}) specified.", GetType().Name), Type);
+				throw new ArgumentException(String.Format("{0} could not locate an interface based on the type ({1}) specified.", GetType().Name, Type), Type);
 			}
 
 			else

@@ -128,10 +128,11 @@ namespace Zalneza.Common.Utils
                     //******************************************
                     //STEP 2:  Transfer the data to the server
                     //******************************************
-                    Stream RequestStream = ARequest.GetRequestStream();
+                    Stream RequestStream = null;
 
                     try
                     {
+                        RequestStream = ARequest.GetRequestStream();
                         RequestStream.Write(bytes, 0, bytes.Length);
                     }
                     catch (Exception exc)

@@ -328,11 +328,11 @@ namespace Zalneza.Common.Utils
                     }
                     else if ((Length == 16) && Regex.IsMatch(CardNumber, @"^(637|638|639)\d*$"))
                     {
-                        Output = "InstaPayment)";
+                        Output = "InstaPayment";
                     }
                     else if ((Length == 16) && Regex.IsMatch(CardNumber, @"^(352[8-9]|353|354|355|356|357|358)\d*$"))
                     {
-                        Output = "JCB)";
+                        Output = "JCB";
                     }
                     else if ((Length >= 16 && Length <= 19) && Regex.IsMatch(CardNumber, @"^(6304|6706|6771|6709)\d*$"))
                     {
@@ -520,7 +520,7 @@ namespace Zalneza.Common.Utils
 
         public static string BooleanFilter(string Input)
         {
-            return Regex.Replace(Input, @"(True|False)(.?)", "$1");
+            return Regex.Replace(Input, @"(True|False)?(.?)", "$1");
         }
         #endregion
 
@@ -835,7 +835,7 @@ namespace Zalneza.Common.Utils
                 return AUrl;
             }
             var request = new HttpPostAdapter(string.Format(
-                "https://api-ssl.bitly.com/v3/shorten?access_token={0}&longUrl={1}&format=txt",
+                ConfigurationManager.AppSettings["bit.ly.url"],
                 ConfigurationManager.AppSettings["bit.ly.token"],
                 HttpUtility.UrlEncode(AUrl)));
             var response = request.Post();

@@ -77,8 +77,8 @@ namespace Zalneza.Common.Utils
 
 				// reconstruct the URI without the non-repeatable params
 				return ( NewURL.GetLeftPart( UriPartial.Path )
-				+ NewURL.Fragment
-				+ ( KeepParams.Count > 0 ? "?" + string.Join( "&", ( string[ ] ) KeepParams.ToArray( typeof( string ) ) ) : string.Empty ) );
+				+ ( KeepParams.Count > 0 ? "?" + string.Join( "&", ( string[ ] ) KeepParams.ToArray( typeof( string ) ) ) : string.Empty )
+				+ NewURL.Fragment );
 			}
 			else
 				return URL;

@@ -58,7 +58,7 @@ namespace Zalneza.Common.WebAppFramework
                 throw new ArgumentException(
                       string.Format(
                             "{0} could not locate an interface based on the type ({1}) specified.",
-                            GetType().Name),
+                            GetType().Name, Type),
                         Type);
 
             return AnActionJournal;

@@ -33,7 +33,7 @@ namespace Zalneza.Common.WebAppFramework
             }
             if (ISecurityHandler == null || ISecurityHandler == null)
             {
-                throw new ArgumentException(string.Format(@"{0} could not locate an interface based on the type ({1}) specified.", this.GetType().Name), Type);
+                throw new ArgumentException(string.Format(@"{0} could not locate an interface based on the type ({1}) specified.", this.GetType().Name, Type), Type);
             }
             return ISecurityHandler;
         }

@@ -45,7 +45,7 @@ namespace Zalneza.Common.WebAppFramework.Collection
             }
             else
             {
-                for (decimal lcValue = MaxInclusiveValue; lcValue <= MinInclusiveValue; lcValue += Step)
+                for (decimal lcValue = MaxInclusiveValue; lcValue >= MinInclusiveValue; lcValue += Step)
                 {
                     csHours = (lcValue == 1) ? "hour" : "hours";
                     AppendItem(

@@ -38,7 +38,7 @@ namespace Zalneza.Common.WebAppFramework.Collection
             }
             else
             {
-                for (decimal lcValue = MaxInclusiveValue; lcValue <= MinInclusiveValue; lcValue += Step)
+                for (decimal lcValue = MaxInclusiveValue; lcValue >= MinInclusiveValue; lcValue += Step)
                 {
                     AppendItem(lcValue.ToString(), lcValue.ToString());
                 }

@@ -44,7 +44,7 @@ namespace Zalneza.Common.WebAppFramework.Collection
         #region Methods
         protected override void QueryDataCollection()
         {            
-            if (Request.Form != null && Request.Form.HasKeys())
+            if (Request != null && Request.Form != null && Request.Form.HasKeys())
             {                
                 string PostRequestPrefix = string.Format("{0}:", CollectionId);
                 foreach (string key in Request.Form.Keys)

@@ -43,7 +43,7 @@ namespace Zalneza.Common.WebAppFramework.Mail
 
 			if (mailAdapter == null || mailAdapter == null)
 				{
-				throw new ArgumentException(string.Format("{0} could not locate an interface based on the type ({1}) specified.", this.GetType().Name), Type);
+				throw new ArgumentException(string.Format("{0} could not locate an interface based on the type ({1}) specified.", this.GetType().Name, Type), Type);
 				}
 
 			return(mailAdapter);

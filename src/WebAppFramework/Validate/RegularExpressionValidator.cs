@@ -40,7 +40,7 @@ namespace Zalneza.Common.WebAppFramework.Validate
             DefaultExpressions.Add("VRE_EMAIL", @"^([a-zA-Z0-9_\-\.]+)@((\[[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([a-zA-Z0-9\-]+\.)+))([a-zA-Z]{2,4}|[0-9]{1,3})(\]?)$");
             DefaultExpressions.Add("VRE_EMAIL_LIST", @"^((([a-zA-Z0-9_\-\.]+)@((\[[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([a-zA-Z0-9\-]+\.)+))([a-zA-Z]{2,4}|[0-9]{1,3})(\]?))(\s*\,\s*)*)+$");
             DefaultExpressions.Add("VRE_TEXT_IDENTITY", @"^[\w\-\:]+$");
-            DefaultExpressions.Add("VRE_HTML_HEX_COLOR", @"^#([0-9A-Fa-f]{3})|([0-9A-Fa-f]{6})$");
+            DefaultExpressions.Add("VRE_HTML_HEX_COLOR", @"^#(([0-9A-Fa-f]{3})|([0-9A-Fa-f]{6}))$");
             DefaultExpressions.Add("VRE_PHONE", @"^\(?\d{3}\)?[- \.]?\d{3}[- \.]?\d{4}$");
             DefaultExpressions.Add("VRE_PHONE_LIST", @"^((\d{3}[- \.]?\d{3}[- \.]?\d{4})(\s*\,\s*)*)+$");
             DefaultExpressions.Add("VRE_IP_V4_ADDRESS", @"^[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}$");
