@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using Xunit;
 using Zalneza.Common.Database;
 using Zalneza.Common.Persistence;
@@ -65,7 +67,7 @@ namespace Tests
         public void AnIniFileReadsAndWritesSectionsAndKeys()
         {
             var FileName = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".ini");
-            File.WriteAllText(FileName, "# settings\n[db]\nhost=localhost\nport=3306\n[mail]\nsender=a@b.c\n");
+            File.WriteAllText(FileName, "# settings\n[db]\nhost=localhost\nport=3306\n[mail]\nsender=a@b.c\n[web]\nusername=u\nname=n\nurl=x?a=b\n");
             try
             {
                 var Store = ParameterStoreFactory.DefaultInstance().GetStore(FileName);
@@ -77,9 +79,13 @@ namespace Tests
                 Store.WriteString("db", "host", "db.local");
                 Store.WriteString("db", "user", "web");
                 Store.WriteString("new", "k", "v");
+                // a value holding "=", and a key that ends another key's name
+                Assert.Equal("x?a=b", Store.ReadString("web", "url", ""));
+                Store.WriteString("web", "name", "m");
                 var Again = ParameterStoreFactory.DefaultInstance().GetStore(FileName);
                 Assert.Equal("db.local|web|3306|a@b.c|v", string.Join("|", Again.ReadString("db", "host", ""), Again.ReadString("db", "user", ""),
                     Again.ReadInteger("db", "port", 0), Again.ReadString("mail", "sender", ""), Again.ReadString("new", "k", "")));
+                Assert.Equal("u|m", Again.ReadString("web", "username", "") + "|" + Again.ReadString("web", "name", ""));
                 // not our kind of file, or a folder that doesn't exist
                 File.WriteAllText(FileName, "just text\n");
                 Assert.Null(ParameterStoreFactory.DefaultInstance().GetStore(FileName));
@@ -106,6 +112,34 @@ namespace Tests
             Assert.False(Cache.HasExpired(Name, CachePeriods.SHORT_CACHE_PERIOD));
             Cache.Discard(Name);
             Assert.Null(Cache.Read(Name));
+            // a cache file that holds a type the cache never writes is not read back
+            using (var Stream = File.Create(Path.GetTempPath() + Name))
+                new BinaryFormatter().Serialize(Stream, new System.Collections.Hashtable { { "a", "b" } });
+            Assert.Throws<SerializationException>(() => Cache.Read(Name));
+            Cache.Discard(Name);
+        }
+
+        [Fact]
+        public void NoConnectionStringGivesNoConnection()
+        {
+            var Config = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".config");
+            File.WriteAllText(Config, "<?xml version=\"1.0\"?><configuration />");
+            var Domain = AppDomain.CreateDomain("no-settings", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = Config });
+            try
+            {
+                Domain.DoCallBack(AcquireWithoutSettings);
+                Assert.Equal(true, Domain.GetData("no-connection"));
+            }
+            finally
+            {
+                AppDomain.Unload(Domain);
+                File.Delete(Config);
+            }
+        }
+
+        private static void AcquireWithoutSettings()
+        {
+            AppDomain.CurrentDomain.SetData("no-connection", DbConnectionFactory.DefaultInstance().AcquireDbConnection() == null);
         }
 
         [Fact]

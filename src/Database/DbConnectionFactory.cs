@@ -100,6 +100,8 @@ namespace Zalneza.Common.Database
 			{
 				Utilities.DispatchDistressSignal( string.Format( "DbConnectionFactory->AcquireDbConnection:"
 					+ " DataView is null or ConnectionString missing on {0}!", Environment.MachineName ) );
+
+				AnIDbConnection = null;
 			}
 
 			return AnIDbConnection;

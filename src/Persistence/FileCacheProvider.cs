@@ -1,6 +1,8 @@
 using System;
 using System.Configuration;
+using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace Zalneza.Common.Persistence
@@ -64,8 +66,9 @@ namespace Zalneza.Common.Persistence
 			{
 				CachedData = File.Open(CachePath + Name, FileMode.Open);
 
-				// Get the contents of the stored object
+				// Get the contents of the stored object; only the types the cache writes are read back
 				BinaryFormatter Serializer = new BinaryFormatter();
+				Serializer.Binder = new CachedTypesBinder();
 				CachedContents = Serializer.Deserialize(CachedData);
 			}
 
@@ -102,6 +105,37 @@ namespace Zalneza.Common.Persistence
 			}
 
 			return ReturnVal;
+		}
+
+		/// <summary>
+		/// Binds only what the library writes to the cache: strings, primitives, lists and arrays of
+		/// them, and the library's own serializable types. Any other type in a cache file is refused.
+		/// </summary>
+		private sealed class CachedTypesBinder : SerializationBinder
+		{
+			public override Type BindToType(string AssemblyName, string TypeName)
+			{
+				Type CachedType = Type.GetType(TypeName + ", " + AssemblyName);
+
+				if (!IsCachedType(CachedType))
+					throw new SerializationException("The cache file holds a type the cache does not write: " + TypeName);
+
+				return CachedType;
+			}
+
+			private static bool IsCachedType(Type AType)
+			{
+				if (AType == null)
+					return false;
+
+				if (AType.IsArray)
+					return IsCachedType(AType.GetElementType());
+
+				if (AType.IsGenericType && AType.GetGenericTypeDefinition() == typeof(List<>))
+					return IsCachedType(AType.GetGenericArguments()[0]);
+
+				return AType.IsPrimitive || AType == typeof(string) || AType.Assembly == typeof(FileCacheProvider).Assembly;
+			}
 		}
 	}
 }

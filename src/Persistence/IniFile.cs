@@ -112,7 +112,7 @@ namespace Zalneza.Common.Persistence
 
 		private void ParseNameValue(string Line, string Section)
 		{
-			string[] Tokens = Line.Split('=');
+			string[] Tokens = Line.Split(new char[] { '=' }, 2);
 
 			if (Tokens.Length == 2)
 			{
@@ -132,8 +132,10 @@ namespace Zalneza.Common.Persistence
 
 				int KeyPos;
 
-				if ((KeyPos = NewBuffer.IndexOf(Key + "=", SectionPos, NextSectionPos - SectionPos + 1)) > 0)
+				// The key is matched at the start of its line, so a longer key ending in it is not hit.
+				if ((KeyPos = NewBuffer.IndexOf("\n" + Key + "=", SectionPos, NextSectionPos - SectionPos + 1)) > 0)
 				{
+					KeyPos += 1;
 					int LineEndPos = NewBuffer.IndexOf(Environment.NewLine, KeyPos);
 					NewBuffer = NewBuffer.Remove(KeyPos, (LineEndPos >= 0 ? LineEndPos : NewBuffer.Length) - KeyPos);
 					NewBuffer = NewBuffer.Insert(KeyPos, Key + "=" + Value);
