@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Mail;
 using Xunit;
 using Zalneza.Common.Utils;
@@ -78,9 +79,13 @@ namespace Tests
             var Adapter = new HttpPostAdapter(Shortener + "v3/shorten");
             Adapter.AppendPostParameter("longUrl", Long);
             Adapter.AppendPostParameter("format", "txt");
+            Assert.Equal(Long, Adapter.AcquirePostParameter("longUrl"));
             var Response = Adapter.Post();
             Assert.Equal(string.Empty, Adapter.AccquireLastError());
             Assert.Equal(Utilities.ShortenUrl(Long), Response.Trim());
+            // an adapter that ignores certificate errors leaves other requests' checks alone
+            Assert.Contains("<h1>Sign in</h1>", new HttpPostAdapter(Site.Root + "default.aspx", true).Post());
+            Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
         }
 
         [Fact]

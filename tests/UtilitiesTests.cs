@@ -1,4 +1,8 @@
 using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.Globalization;
+using System.Threading;
 using Xunit;
 using Zalneza.Common.Utils;
 
@@ -49,6 +53,7 @@ namespace Tests
             Assert.Equal("A1YVB1xZHFwLB1c%3d", Utilities.SimpleEncode("hello world", "k3y"));
             Assert.Equal("hello world", Utilities.SimpleDecode("A1YVB1xZHFwLB1c%3d", "k3y"));
             Assert.Equal("a+b/c=d?", Utilities.SimpleDecode(Utilities.SimpleEncode("a+b/c=d?")));
+            Assert.Equal("café crème", Utilities.SimpleDecode(Utilities.SimpleEncode("café crème", "k3y"), "k3y"));
             Assert.Equal(new byte[] { 0x0A, 0x09, 0x08 }, Utilities.XOR("abc", "k"));
         }
 
@@ -133,6 +138,22 @@ namespace Tests
             Assert.Equal("0000005035066", Utilities.GenerateReceiptCode(new DateTime(2024, 3, 15, 10, 20, 30), 123.45m, 987654321UL));
             // no seconds: the digit sum 5 as "5.0"
             Assert.Equal("5000000000050", Utilities.GenerateReceiptCode(new DateTime(2024, 3, 15, 10, 20, 0), 0m, 5UL));
+        }
+
+        [Fact]
+        public void ADateTimeParameterIsAttachedAndKeptInRangeUnderADayFirstCulture()
+        {
+            var Culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-GB");
+            try
+            {
+                Assert.Equal(new DateTime(2024, 3, 15), new SqlCommand().AttachParam("When", new DateTime(2024, 3, 15), DbType.DateTime).Value);
+                Assert.Equal(new DateTime(1753, 1, 1), new SqlCommand().AttachParam("@When", new DateTime(1700, 1, 1), DbType.DateTime).Value);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = Culture;
+            }
         }
 
         [Fact]

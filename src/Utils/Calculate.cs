@@ -76,7 +76,7 @@ namespace Zalneza.Common.Utils
 				{
 					// Found a function
                     //evaluate right to left with each function call
-					Expression = Expression.Substring(Start, Pos - 1) + Evaluate(Expression.Substring(Pos + 1));
+					Expression = Expression.Substring(0, Pos) + Evaluate(Expression.Substring(Pos + 1));
                 }
 
 				Start = Pos + 1;

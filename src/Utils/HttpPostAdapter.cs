@@ -59,7 +59,7 @@ namespace Zalneza.Common.Utils
             if (Parameters == null)
                 Parameters = new NameValueCollection(); 
 
-            return (string.IsNullOrEmpty(Name)) ? null : Parameters[Name];
+            return (string.IsNullOrEmpty(Name)) ? null : HttpUtility.UrlDecode(Parameters[HttpUtility.UrlEncode(Name)]);
         }
 
         public void AppendHttpHeader(string Name, string Value)
@@ -108,13 +108,12 @@ namespace Zalneza.Common.Utils
 
             if (RecipientUri != null && string.IsNullOrEmpty(LastError))
             {
-                if (IgnoreCertificateErrors)
-                    InitiateSSLTrust();
-
                 //******************************************
                 //STEP 1:  Create request object
                 //******************************************
                 WebRequest ARequest = WebRequest.Create(RecipientUri.ToString());
+                if (IgnoreCertificateErrors)
+                    InitiateSSLTrust(ARequest as HttpWebRequest);
                 ARequest.Method = (Method == null) ? "GET" : Method;
                 AppendRequestHeaders(ARequest);
                 
@@ -178,6 +177,8 @@ namespace Zalneza.Common.Utils
                                 SubResponse);
                         else
                             LastError = string.Format("HttpPostAdapter->Post->GetResponse(): {0}", exc.Message);
+                        if (exc.Response != null)
+                            exc.Response.Close();
                     }
                     catch (Exception exc)
                     {
@@ -248,13 +249,13 @@ namespace Zalneza.Common.Utils
             }
         }
 
-        public void InitiateSSLTrust()
+        public void InitiateSSLTrust(HttpWebRequest ARequest)
         {
             try
             {
-                //Accept certificate errors only for the recipient host
+                //Accept certificate errors only for this request to the recipient host
                 string TrustedHost = (RecipientUri != null) ? RecipientUri.Host : null;
-                System.Net.ServicePointManager.ServerCertificateValidationCallback =
+                ARequest.ServerCertificateValidationCallback =
                     new System.Net.Security.RemoteCertificateValidationCallback(
                     delegate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                     {

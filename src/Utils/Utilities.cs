@@ -184,7 +184,13 @@ namespace Zalneza.Common.Utils
 
         public static String SimpleDecode(String Data, String Key)
         {
-            return Encoding.UTF8.GetString(XOR(Encoding.UTF8.GetString(Convert.FromBase64String(HttpUtility.UrlDecode(Data))), Key));
+            byte[] DataBuffer = Convert.FromBase64String(HttpUtility.UrlDecode(Data));
+            byte[] KeyBuffer = Encoding.UTF8.GetBytes(Key);
+            for (int i = 0; (i < DataBuffer.Length); i++)
+            {
+                DataBuffer[i] = (byte)(DataBuffer[i] ^ KeyBuffer[i % KeyBuffer.Length]);
+            }
+            return Encoding.UTF8.GetString(DataBuffer);
         }
 
         public static byte[] XOR(string Data)
@@ -647,8 +653,8 @@ namespace Zalneza.Common.Utils
                     }
                     if ((Type == DbType.DateTime) && (Value != null))
                     {
-                        DateTime LowVal = DateTime.Parse("01/01/1753 00:00:00");
-                        DateTime HighVal = DateTime.Parse("12/31/9999 23:59:59");
+                        DateTime LowVal = new DateTime(1753, 1, 1, 0, 0, 0);
+                        DateTime HighVal = new DateTime(9999, 12, 31, 23, 59, 59);
                         try
                         {
                             var Temp = Convert.ToDateTime(Value);
@@ -714,7 +720,7 @@ namespace Zalneza.Common.Utils
         {
             if ((AMessage != null) && (AMessage.Body != null) && (AMessage.Body.Length > 0))
             {
-                var SmtpClient = new SmtpClient(
+                using (var SmtpClient = new SmtpClient(
                     ConfigurationManager.AppSettings["smtp.host.name"],
                     int.Parse(ConfigurationManager.AppSettings["smtp.port"]))
                 {
@@ -724,8 +730,10 @@ namespace Zalneza.Common.Utils
                     Credentials = new NetworkCredential(
                         ConfigurationManager.AppSettings["smtp.user.name"],
                         ConfigurationManager.AppSettings["smtp.user.password"])
-                };
-                SmtpClient.Send(AMessage);
+                })
+                {
+                    SmtpClient.Send(AMessage);
+                }
             }
         }
 
@@ -814,7 +822,10 @@ namespace Zalneza.Common.Utils
                 memoryStream.Position = 0;
                 using (var gZipStream = new GZipStream(memoryStream, CompressionMode.Decompress))
                 {
-                    gZipStream.Read(buffer, 0, buffer.Length);
+                    for (int Offset = 0, Count = 1; (Offset < buffer.Length) && (Count > 0); Offset += Count)
+                    {
+                        Count = gZipStream.Read(buffer, Offset, buffer.Length - Offset);
+                    }
                 }
                 return Encoding.UTF8.GetString(buffer);
             }

@@ -128,14 +128,16 @@ namespace Zalneza.Common.Utils
 				AnHttpWebRequest.Timeout = 6000;
 
 				// Let's get some content
-				HttpWebResponse aRemoteResponse = (HttpWebResponse)AnHttpWebRequest.GetResponse();
-				Stream aRemoteContent = aRemoteResponse.GetResponseStream();
-				String ContentEncoding = aRemoteResponse.ContentEncoding.Trim();
+				using (HttpWebResponse aRemoteResponse = (HttpWebResponse)AnHttpWebRequest.GetResponse())
+				{
+					Stream aRemoteContent = aRemoteResponse.GetResponseStream();
+					String ContentEncoding = (aRemoteResponse.CharacterSet ?? string.Empty).Trim();
 
-				if (ContentEncoding.Length == 0)
-					ContentEncoding = "us-ascii";
+					if (ContentEncoding.Length == 0)
+						ContentEncoding = "us-ascii";
 
-				return ( new StreamReader( aRemoteContent, Encoding.GetEncoding( ContentEncoding ) ).ReadToEnd() );
+					return ( new StreamReader( aRemoteContent, Encoding.GetEncoding( ContentEncoding ) ).ReadToEnd() );
+				}
 			}
 
 			catch
