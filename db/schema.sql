@@ -474,8 +474,9 @@ BEGIN
 		user_recent.accessed = NOW();
 END//
 
--- Every user's recents of the item (the code sends no user).
+-- The user's own recents of the item.
 CREATE PROCEDURE SP_Discard_Recent(
+	UserId BIGINT,
 	Namespace VARCHAR(64),
 	DataType VARCHAR(64),
 	Identity VARCHAR(64),
@@ -484,7 +485,8 @@ CREATE PROCEDURE SP_Discard_Recent(
 	FourthIdentity VARCHAR(64))
 BEGIN
 	DELETE FROM user_recent
-	WHERE user_recent.namespace = Namespace AND user_recent.data_type = DataType
+	WHERE user_recent.user_id = UserId
+		AND user_recent.namespace = Namespace AND user_recent.data_type = DataType
 		AND user_recent.identity = COALESCE(Identity, '')
 		AND user_recent.second_identity = COALESCE(SecondIdentity, '')
 		AND user_recent.third_identity = COALESCE(ThirdIdentity, '')

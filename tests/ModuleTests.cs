@@ -102,5 +102,16 @@ namespace Tests
             Assert.DoesNotContain(Prefix + " Gone", List());
             Assert.Contains("CALL SP_Restore_Discarded_Module", Undo("CONFIG:DISCARDED_MODULE", Prefix + " Gone"));
         }
+
+        [Fact]
+        public void DiscardingAModuleLeavesAnotherUsersRecentOfIt()
+        {
+            Add(Prefix + " Shared", Prefix);
+            string Recents = "FROM user_recent WHERE narrative LIKE @P0 AND user_id = ";
+            Site.Scalar("INSERT INTO user_recent (user_id, namespace, data_type, identity, narrative) SELECT 999, namespace, data_type, identity, narrative " + Recents + "1", "%" + Prefix + " Shared%");
+            Browser.Get(Site.Link(Regex.Match(List(), "<tr class=\"row\">.*?" + Prefix + " Shared.*?</tr>").Value, "Discard"));
+            Assert.Equal(0L, Convert.ToInt64(Site.Scalar("SELECT COUNT(*) " + Recents + "1", "%" + Prefix + " Shared%")));
+            Assert.Equal(1L, Convert.ToInt64(Site.Scalar("SELECT COUNT(*) " + Recents + "999", "%" + Prefix + " Shared%")));
+        }
     }
 }

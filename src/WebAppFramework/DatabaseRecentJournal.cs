@@ -162,9 +162,9 @@ namespace Zalneza.Common.WebAppFramework
                 Command.CommandType = CommandType.StoredProcedure;
                 Command.CommandText = "SP_Discard_Recent";
 
-                // No UserId parameter is sent, so the procedure matches entries by namespace, data
-                // type and identities alone, even though a signed-in user is still required to get
-                // here.
+                // Only the signed-in user's own entries are matched, by namespace, data type and
+                // identities.
+                Command.AttachParam("UserId", UserId, DbType.UInt64);
                 Command.AttachParam("Namespace", Namespace, DbType.String);
                 Command.AttachParam("DataType", DataType, DbType.String);
                 if (Identities.Length > 0)

@@ -167,12 +167,18 @@ namespace Zalneza.Common.WebAppFramework {
                         // AppendNamespace returns null for an empty namespace, so rows with a
                         // blank namespace are dropped.
                         if (TempNamespaceNode != null) {
+                            // A missing or unreadable update time is kept as DateTime.MinValue.
+                            DateTime LastUpdate;
+                            DateTime.TryParse(DataReader["updated"].ToString(), out LastUpdate);
                             AppendPreference(ref TempNamespaceNode,
-                                DataReader["key"].ToString(), DataReader["value"], DateTime.Parse(DataReader["updated"].ToString()));
+                                DataReader["key"].ToString(), DataReader["value"], LastUpdate);
                         }
                     }
                 }
-                catch (Exception) { }
+                catch (Exception) {
+                    // A failed load keeps none of its rows, so no partial document is cached.
+                    InitializeDocument();
+                }
                 finally {
                     if (DataReader != null) {
                         DataReader.Close();
@@ -242,6 +248,13 @@ namespace Zalneza.Common.WebAppFramework {
             }
             return null;
         }
+
+        /// <summary>
+        /// Quotes a value as an XPath string literal; a value holding an apostrophe is joined with concat().
+        /// </summary>
+        private static String XPathLiteral(String Value) {
+            return Value.IndexOf('\'') < 0 ? "'" + Value + "'" : "concat('" + Value.Replace("'", "', \"'\", '") + "')";
+        }
         #endregion
 
         #region Public Methods
@@ -295,9 +308,8 @@ namespace Zalneza.Common.WebAppFramework {
                 // both stores in step.
                 if (Success && XmlPreferencesDoc != null) {
                     XmlNode TempRootNode = XmlPreferencesDoc.SelectSingleNode("/preferences");
-                    // Namespace and key are placed inside single-quoted XPath literals, so a value
-                    // containing an apostrophe makes SelectSingleNode throw.
-                    XmlNode TempNamespaceNode = TempRootNode != null ? TempRootNode.SelectSingleNode(String.Format("namespace[@id = '{0}']", Namespace)) : null;
+                    // Namespace and key are quoted by XPathLiteral, so an apostrophe in them is kept.
+                    XmlNode TempNamespaceNode = TempRootNode != null ? TempRootNode.SelectSingleNode(String.Format("namespace[@id = {0}]", XPathLiteral(Namespace))) : null;
 
                     if (TempNamespaceNode == null) {
                         TempNamespaceNode = AppendNamespace(ref TempRootNode, Namespace);
@@ -305,7 +317,7 @@ namespace Zalneza.Common.WebAppFramework {
 
                     // The old node is removed and a new one appended, which moves a replaced
                     // preference to the end of its namespace.
-                    XmlNode TempPreferenceNode = TempNamespaceNode.SelectSingleNode(String.Format("preference[@key = '{0}']", Key));
+                    XmlNode TempPreferenceNode = TempNamespaceNode.SelectSingleNode(String.Format("preference[@key = {0}]", XPathLiteral(Key)));
                     if (TempPreferenceNode != null) {
                         TempNamespaceNode.RemoveChild(TempPreferenceNode);
                     }
@@ -333,7 +345,7 @@ namespace Zalneza.Common.WebAppFramework {
                 if (XmlPreferencesDoc != null) {
                     // Returns the XmlNode, not its text; callers read InnerText for the value and
                     // the "updated" attribute for the time.
-                    return XmlPreferencesDoc.SelectSingleNode(String.Format("/preferences/namespace[@id = '{0}']/preference[@key = '{1}']", Namespace, Key));
+                    return XmlPreferencesDoc.SelectSingleNode(String.Format("/preferences/namespace[@id = {0}]/preference[@key = {1}]", XPathLiteral(Namespace), XPathLiteral(Key)));
                 }
             }
             return null;
@@ -377,10 +389,10 @@ namespace Zalneza.Common.WebAppFramework {
                 }
 
                 if (Success && XmlPreferencesDoc != null) {
-                    XmlNode TempNamespaceNode = XmlPreferencesDoc.SelectSingleNode(String.Format("/preferences/namespace[@id = '{0}']", Namespace));
+                    XmlNode TempNamespaceNode = XmlPreferencesDoc.SelectSingleNode(String.Format("/preferences/namespace[@id = {0}]", XPathLiteral(Namespace)));
 
                     if (TempNamespaceNode != null) {
-                        XmlNode TempPreferenceNode = TempNamespaceNode.SelectSingleNode(String.Format("preference[@key = '{0}']", Key));
+                        XmlNode TempPreferenceNode = TempNamespaceNode.SelectSingleNode(String.Format("preference[@key = {0}]", XPathLiteral(Key)));
                         if (TempPreferenceNode != null) {
                             TempNamespaceNode.RemoveChild(TempPreferenceNode);
                         }
@@ -449,7 +461,7 @@ namespace Zalneza.Common.WebAppFramework {
             if (Success && XmlPreferencesDoc != null) {
                 if (!String.IsNullOrEmpty(Namespace)) {
                     XmlNode TempRootNode = XmlPreferencesDoc.SelectSingleNode("/preferences");
-                    XmlNode TempNamespaceNode = TempRootNode != null ? TempRootNode.SelectSingleNode(String.Format("namespace[@id = '{0}']", Namespace)) : null;
+                    XmlNode TempNamespaceNode = TempRootNode != null ? TempRootNode.SelectSingleNode(String.Format("namespace[@id = {0}]", XPathLiteral(Namespace))) : null;
 
                     if (TempNamespaceNode != null) {
                         TempRootNode.RemoveChild(TempNamespaceNode);

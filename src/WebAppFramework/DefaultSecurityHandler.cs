@@ -444,6 +444,11 @@ namespace Zalneza.Common.WebAppFramework
                             ACommand.Parameters.Remove(ANamespaceParam);
                         }
                     }
+
+                    if (ACommand != null)
+                    {
+                        ACommand.Dispose();
+                    }
                 }
             }
         }
@@ -470,10 +475,11 @@ namespace Zalneza.Common.WebAppFramework
 
                 StringBuilder URLBuilder = new StringBuilder();
 
-                // The URL starts with the page and the type parameter only when data_type is
-                // present; without it the identity pairs begin with "&" and there is no "?".
+                // The URL always starts with the page and "?"; the type parameter follows only when
+                // data_type is present.
+                URLBuilder.AppendFormat("{0}?", AReader["page"]);
                 if (AReader["data_type"] != null && AReader["data_type"] != DBNull.Value && !string.IsNullOrEmpty(AReader["data_type"].ToString())) 
-                    URLBuilder.AppendFormat("{0}?{1}={2}", AReader["page"], RequestParamsType, Common.Utils.Utilities.Encode(AReader["data_type"].ToString()));
+                    URLBuilder.AppendFormat("{0}={1}", RequestParamsType, Common.Utils.Utilities.Encode(AReader["data_type"].ToString()));
 
                 // Each identity is added only when present and non-empty, using the parameter
                 // names read from configuration, for example page?type=X&id=Y.
