@@ -106,6 +106,16 @@ namespace Tests
         }
 
         [Fact]
+        public void AnActionTheDatabaseRefusesToDiscardIsListedAndNotJournaledAsDiscarded()
+        {
+            AddAction(Prefix + ":KEPT", Prefix + " Kept");
+            var Row = Regex.Match(List(), "<tr class=\"row\">.*?" + Prefix + ":KEPT.*?</tr>").Value;
+            ModuleTests.Refusing("action", "UPDATE", () => Browser.Get(Site.Link(Row, "Discard")));
+            Assert.Contains(">" + Prefix + ":KEPT</a>", List());
+            Assert.Equal("", Undo("CONFIG:DISCARDED_ACTION", Prefix + ":KEPT"));
+        }
+
+        [Fact]
         public void ACategoryAndANotificationInItAreReopenedFromTheRecentItemsEditedAndDiscarded()
         {
             var Index = Browser.Get("index.aspx");

@@ -86,6 +86,13 @@ namespace Tests
         }
 
         [Fact]
+        public void AnActionUnpacksOnlyWhenItsRowExists()
+        {
+            Assert.Equal("True", Browser.Get("caller-unpack.aspx?key=CONFIG:MODIFIED_ACTION").Trim());
+            Assert.Equal("False", Browser.Get("caller-unpack.aspx?key=" + Prefix + ":NONE").Trim());
+        }
+
+        [Fact]
         public void TheCurrentUrlComesBackWithoutItsSortPageAndListviewParameters()
         {
             Assert.Equal(Site.Root + "caller-url.aspx?type=x&id=5", Browser.Get("caller-url.aspx?type=x&sort=2&page=3&id=5&listview=1").Trim());

@@ -39,6 +39,14 @@ namespace Tests
             return Convert.ToString(Site.Scalar("SELECT undo_actions FROM user_action WHERE action_id = @P0 AND narrative LIKE @P1", ActionId, "%" + Title + "%"));
         }
 
+        /// <summary>Runs Body while a trigger refuses each Event (UPDATE, DELETE) on Table, as a constraint would.</summary>
+        internal static void Refusing(string Table, string Event, Action Body)
+        {
+            Site.Scalar("CREATE TRIGGER refusing BEFORE " + Event + " ON " + Table + " FOR EACH ROW SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = 'Refused'");
+            try { Body(); }
+            finally { Site.Scalar("DROP TRIGGER refusing"); }
+        }
+
         [Fact]
         public void AddingTwoModulesShowsBothInTheList()
         {
@@ -101,6 +109,16 @@ namespace Tests
             Browser.Get(Site.Link(Row, "Discard"));
             Assert.DoesNotContain(Prefix + " Gone", List());
             Assert.Contains("CALL SP_Restore_Discarded_Module", Undo("CONFIG:DISCARDED_MODULE", Prefix + " Gone"));
+        }
+
+        [Fact]
+        public void AModuleTheDatabaseRefusesToDiscardIsListedAndNotJournaledAsDiscarded()
+        {
+            Add(Prefix + " Kept", Prefix);
+            var Row = Regex.Match(List(), "<tr class=\"row\">.*?</tr>").Value;
+            Refusing("module", "UPDATE", () => Browser.Get(Site.Link(Row, "Discard")));
+            Assert.Contains(">" + Prefix + " Kept</a>", List());
+            Assert.Equal("", Undo("CONFIG:DISCARDED_MODULE", Prefix + " Kept"));
         }
     }
 }

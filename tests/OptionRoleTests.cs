@@ -130,6 +130,34 @@ namespace Tests
         }
 
         [Fact]
+        public void AnOptionOrARoleTheDatabaseRefusesToDiscardIsNotJournaledAsDiscarded()
+        {
+            AddOption(Prefix + "_KEPT", 1);
+            SaveRole(Site.Link(Browser.Get(RolesUrl), "Add"), 0);
+            ModuleTests.Refusing("[option]", "DELETE", () => Browser.Get(Site.Link(Regex.Match(Browser.Post(OptionsUrl, "filter-name", Prefix), "<tr class=\"row\">.*?</tr>").Value, "Discard")));
+            ModuleTests.Refusing("option_group", "UPDATE", () => Browser.Get(Site.Link(Regex.Match(Browser.Post(RolesUrl, "filter-name", Prefix), "<tr class=\"row\">.*?</tr>").Value, "Discard")));
+            Assert.Equal("", Journal("action_id", "CONFIG:DISCARDED_OPTION", Prefix + "_KEPT"));
+            Assert.Equal("", Journal("action_id", "CONFIG:DISCARDED_OPTION_GROUP", Prefix + " role"));
+        }
+
+        [Fact]
+        public void ARoleSaveThatFailsKeepsTheRolesOptions()
+        {
+            AddOption(Prefix + "_A", 1);
+            AddOption(Prefix + "_GONE", 1);
+            long A = OptionId(Prefix + "_A", 1), Gone = OptionId(Prefix + "_GONE", 1), Actions = OptionId("ACTION_VIEW", 1);
+            SaveRole(Site.Link(Browser.Get(RolesUrl), "Add"), 0, A);
+            var RoleId = Id("SELECT option_group_id FROM option_group WHERE name = @P0", Prefix + " role");
+            var EditUrl = Site.Link(Browser.Post(RolesUrl, "filter-name", Prefix), Prefix + " role");
+            ModuleTests.Refusing("option_group", "UPDATE", () => SaveRole(EditUrl, RoleId, Actions));
+            Assert.Equal(A.ToString(), Checked(Browser.Get(EditUrl)));
+            // an option discarded while the form was open fails its insert
+            Site.Scalar("DELETE FROM [option] WHERE option_id = @P0", Gone);
+            SaveRole(EditUrl, RoleId, Actions, Gone);
+            Assert.Equal(A.ToString(), Checked(Browser.Get(EditUrl)));
+        }
+
+        [Fact]
         public void AChangeToTheOptionsOfAUsersRoleShowsInTheirMenuAtTheNextSignIn()
         {
             var AddUrl = Site.Link(Browser.Get(RolesUrl), "Add");

@@ -29,14 +29,20 @@ namespace Tests
             return Convert.ToInt64(Site.Scalar("SELECT COUNT(*) FROM user_action WHERE action_id = 'USER:ACTION_UNDONE' AND narrative = @P0", Title));
         }
 
-        [Fact]
-        public void UndoingAnEditBringsTheOldTitleBackAndJournalsIt()
+        /// <summary>Renames the module to New; gives the menu's link that undoes it.</summary>
+        private string Edit(string Title)
         {
             Browser.Get(Site.Link(List(), Prefix + " Old"));
             Browser.Post(Browser.Url, "module_id", Regex.Match(Browser.Get(Browser.Url), "name=\"module_id\" value=\"(\\d+)\"").Groups[1].Value,
                 "title", Prefix + " New", "namespace", Prefix, "description", "A module", "page", "page.aspx", "priority", "5", "enabled", "True");
+            return Site.Link(Browser.Get("index.aspx"), Title);
+        }
+
+        [Fact]
+        public void UndoingAnEditBringsTheOldTitleBackAndJournalsIt()
+        {
             string Title = "Rollback modifications to the Title of the " + Prefix + " New Module.";
-            string Link = Site.Link(Browser.Get("index.aspx"), Title);
+            string Link = Edit(Title);
             Assert.Contains("undo.aspx?id=", Link);
             var Index = Browser.Get(Link);
             Assert.EndsWith("/index.aspx", Browser.Url);
@@ -45,6 +51,17 @@ namespace Tests
             var Page = List();
             Assert.Contains(">" + Prefix + " Old</a>", Page);
             Assert.DoesNotContain(Prefix + " New", Page);
+        }
+
+        [Fact]
+        public void AnUndoTheDatabaseRefusesIsOfferedAgainAndThenSucceeds()
+        {
+            string Title = "Rollback modifications to the Title of the " + Prefix + " New Module.";
+            string Link = Edit(Title);
+            ModuleTests.Refusing("module", "UPDATE", () => Browser.Get(Link));
+            Assert.Contains(Title, Browser.Get("index.aspx"));
+            Browser.Get(Link);
+            Assert.Contains(">" + Prefix + " Old</a>", List());
         }
 
         [Fact]

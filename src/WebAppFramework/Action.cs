@@ -344,6 +344,7 @@ namespace Zalneza.Common.WebAppFramework
                 catch (Exception ex)
                 {
                     PostEntry("SYSTEM:ERROR", ex.Message, Severity.Error);
+                    return false;
                 }
                 finally
                 {
@@ -353,7 +354,9 @@ namespace Zalneza.Common.WebAppFramework
 
                 // Don't want to perform this method call inside the prior try-finally because it 
                 // can effect the stored procedure in the database long after the data reader has been closed.
+                // With no row, Populate only refreshes the template; nothing is posted as recent.
                 Populate(AnInformationCollection);
+                if (AnInformationCollection == null) { return false; }
                 PostRecent();
 
                 return true;
@@ -425,6 +428,7 @@ namespace Zalneza.Common.WebAppFramework
                 catch (Exception ex)
                 {
                     PostEntry("SYSTEM:ERROR", ex.Message, Severity.Error);
+                    return false;
                 }
                 finally
                 {
@@ -440,7 +444,7 @@ namespace Zalneza.Common.WebAppFramework
                 UndoInstructions.Add(String.Format("CALL SP_Restore_Discarded_Action('{0}')", (ActionId ?? string.Empty).Replace("'", "''")));
                 AssignUndoable(UndoTitle, UndoInstructions);
 
-                // Posted even when the discard procedure fails, and the method still returns true.
+                // Posted only when the discard procedure succeeded.
                 PostEntry("CONFIG:DISCARDED_ACTION", Transform(new HTMLNameValueTableTransformer()));
 
                 DiscardCollection();

@@ -282,6 +282,7 @@ namespace Zalneza.Common.WebAppFramework
 				catch(Exception exception)
 				{
 					PostEntry("SYSTEM:ERROR", exception.Message, Severity.Error);
+					return false;
 					
 				}
 				finally
@@ -301,8 +302,9 @@ namespace Zalneza.Common.WebAppFramework
 				}
 
 				// With no row, shard is null and Populate only refreshes the template with the
-				// current field values.
+				// current field values; nothing is posted as recent.
 				this.Populate(shard);
+				if(shard == null) return false;
 				this.PostRecent();
 				
 				return true;
@@ -362,6 +364,7 @@ namespace Zalneza.Common.WebAppFramework
 				catch(Exception exception)
 				{
 					PostEntry("SYSTEM:ERROR", exception.Message, Severity.Error);
+					return false;
 					
 				}
 				finally

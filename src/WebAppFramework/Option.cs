@@ -282,6 +282,7 @@ namespace Zalneza.Common.WebAppFramework
 				catch(Exception exception)
 				{
 					PostEntry("SYSTEM:ERROR", exception.Message, Severity.Error);
+					return false;
 					
 				}
 				finally
@@ -300,8 +301,10 @@ namespace Zalneza.Common.WebAppFramework
 					}
 				}
 
-				// With no row found, shard is null and the fields keep their current values.
+				// With no row found, shard is null and the fields keep their current values;
+				// nothing is posted as recent.
 				this.Populate(shard);
+				if(shard == null) return false;
 				this.PostRecent();
 				
 				return true;
@@ -356,6 +359,7 @@ namespace Zalneza.Common.WebAppFramework
 				catch(Exception exception)
 				{
 					PostEntry("SYSTEM:ERROR", exception.Message, Severity.Error);
+					return false;
 					
 				}
 				finally

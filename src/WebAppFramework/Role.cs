@@ -219,7 +219,10 @@ namespace Zalneza.Common.WebAppFramework
                     ADBCommand = null;
                 }
 
-                this.PackRoleOptions();
+                if (Valid)
+                {
+                    this.PackRoleOptions();
+                }
 
                 this.DiscardCollection();
             }
@@ -234,6 +237,8 @@ namespace Zalneza.Common.WebAppFramework
                 IDbCommand ADBCommand = ADataView.CreateCommand();
                 ADBCommand.CommandType = CommandType.StoredProcedure;
                 ADBCommand.CommandText = "SP_Clear_Role_Options";
+                // The clear shares the inserts' transaction, so a failed insert restores the old options.
+                IDbTransaction ATransaction = ADBCommand.Transaction = ADataView.BeginTransaction();
 
                 Utilities.AttachParam(ADBCommand, "OptionGroupId", Identity, DbType.UInt16);
 
@@ -261,7 +266,7 @@ namespace Zalneza.Common.WebAppFramework
                     ADBCommand.CommandText = "SP_Insert_Role_Option";
 
                     bool DBTransactionSuccessful = true;
-                    ADBCommand.Transaction = ADataView.BeginTransaction();
+                    ADBCommand.Transaction = ATransaction;
                     foreach (string Option in Options)
                     {
                         Utilities.AttachParam(ADBCommand, "OptionGroupId", Identity, DbType.UInt16);
@@ -294,6 +299,10 @@ namespace Zalneza.Common.WebAppFramework
                         ADBCommand = null;
                     }
                 }
+                else
+                {
+                    ATransaction.Commit();
+                }
             }
         }
 
@@ -317,6 +326,7 @@ namespace Zalneza.Common.WebAppFramework
                 catch (Exception Ex)
                 {
                     PostEntry("SYSTEM:ERROR", Ex.Message, Severity.Error);
+                    return false;
                 }
                 finally
                 {
@@ -334,6 +344,10 @@ namespace Zalneza.Common.WebAppFramework
                 }
 
                 Populate(AResultItem);
+                if (AResultItem == null)
+                {
+                    return false;
+                }
 
                 this.PostRecent();
 
@@ -384,6 +398,7 @@ namespace Zalneza.Common.WebAppFramework
                 catch (Exception Ex)
                 {
                     PostEntry("SYSTEM:ERROR", Ex.Message, Severity.Error);
+                    return false;
                 }
                 finally
                 {

@@ -43,12 +43,12 @@ namespace Zalneza.Common.WebAppFramework
                 throw new HttpException("Problem initializing the AccessAdapter class. Unable to access the http request and/or session object from the current http context.");
             }
 
+            UserId = (ulong)(Session[System.Configuration.ConfigurationManager.AppSettings["session.userid.store"]] != null ? ((ulong)Session[System.Configuration.ConfigurationManager.AppSettings["session.userid.store"]]) : default(long));
+            UserActionId = (ulong)(Request[System.Configuration.ConfigurationManager.AppSettings["request.params.identity"]] != null ? ulong.Parse(Utilities.Decode(Request[System.Configuration.ConfigurationManager.AppSettings["request.params.identity"]])) : default(ulong));
+
             OpenDataView();
 
             AnActionJournal = ActionJournalFactory.DefaultInstance().AcquireActionJournal(null, (IDbConnection)this.ADataView);
-
-            UserId = (ulong)(Session[System.Configuration.ConfigurationManager.AppSettings["session.userid.store"]] != null ? ((ulong)Session[System.Configuration.ConfigurationManager.AppSettings["session.userid.store"]]) : default(long));
-            UserActionId = (ulong)(Request[System.Configuration.ConfigurationManager.AppSettings["request.params.identity"]] != null ? ulong.Parse(Utilities.Decode(Request[System.Configuration.ConfigurationManager.AppSettings["request.params.identity"]])) : default(ulong));
         }
 
         private void OpenDataView()
@@ -93,8 +93,7 @@ namespace Zalneza.Common.WebAppFramework
         public bool Undo()
         {
             QueryUndoActions();
-            bool Successful =  AttemptUndo();
-            MarkActionUndone();
+            bool Successful =  AttemptUndo() && MarkActionUndone();
             if (Successful)
             {
                 PostEntry();
@@ -183,7 +182,7 @@ namespace Zalneza.Common.WebAppFramework
             return DBTransactionSuccessful;
         }
 
-        private void MarkActionUndone()
+        private bool MarkActionUndone()
         {
             if (ADataView != null)
             {
@@ -199,6 +198,7 @@ namespace Zalneza.Common.WebAppFramework
                     try
                     {
                         AdbCommand.ExecuteNonQuery();
+                        return true;
                     }
                     catch (Exception)
                     {
@@ -213,6 +213,7 @@ namespace Zalneza.Common.WebAppFramework
                     }
                 }
             }
+            return false;
         }
 
     }
