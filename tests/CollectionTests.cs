@@ -87,5 +87,18 @@ namespace Tests
                 Assert.StartsWith("color: #", First.GetAttribute("style"));
             }
         }
+
+        [Fact]
+        public void AFailedQueryThrowsAndCachesNothing()
+        {
+            var Closed = DbConnectionFactory.DefaultInstance().AcquireDbConnection();
+            Closed.Close();
+            foreach (var Handler in new ICollectionHandler[] { new ModuleCollectionHandler(Closed), new OptionCollectionHandler(Closed), new RoleCollectionHandler(Closed),
+                new UserRoleCollectionHandler(Closed, 1), new RoleOptionsCollectionHandler(Closed, 1), new ActionCollectionHandler(Closed) })
+                Assert.ThrowsAny<InvalidOperationException>(() => Items(Handler));
+            Closed.Dispose();
+            using (var Connection = DbConnectionFactory.DefaultInstance().AcquireDbConnection())
+                Assert.Contains("1=Configuration", string.Join(";", new ModuleCollectionHandler(Connection).Acquire().SelectNodes("/collection/item").Cast<XmlElement>().Select(i => i.GetAttribute("value") + "=" + i.InnerText)));
+        }
     }
 }

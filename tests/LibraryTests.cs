@@ -23,6 +23,11 @@ namespace Tests
         [InlineData("expression", "VRE_HTML_HEX_COLOR", "#a0B0c0", true)]
         [InlineData("expression", "VRE_HTML_HEX_COLOR", "#abcxyz", false)]
         [InlineData("expression", "VRE_HTML_HEX_COLOR", "zz123456", false)]
+        [InlineData("expression", "VRE_INTEGER", "-12,345,6789,", true)]
+        [InlineData("expression", "VRE_INTEGER", "1,,2", false)]
+        [InlineData("expression", "VRE_UNSIGNED_FLOAT", "1,234.5", true)]
+        [InlineData("expression", "VRE_ALPHA_NUMERIC_OR_LIST", "ab||c|", true)]
+        [InlineData("expression", "VRE_ALPHA_NUMERIC_OR_LIST", "|ab", false)]
         [InlineData("expression", "^a+$", "aa", true)]
         [InlineData("expression", "^a+$", "ab", false)]
         [InlineData("required", "1", "a", true)]
@@ -52,6 +57,18 @@ namespace Tests
         public void EachValidatorPassesAndFails(string Type, string Datum, string Value, bool Expected)
         {
             Assert.Equal(Expected, ValidatorFactory.DefaultInstance().AcquireValidator(Type).IsValid(Datum, Value));
+        }
+
+        [Fact]
+        public void ALongNumberOrListWithABadEndIsRefusedAtOnce()
+        {
+            var Validator = ValidatorFactory.DefaultInstance().AcquireValidator("expression");
+            foreach (var Case in new[] { "VRE_INTEGER:" + new string('1', 28) + "x", "VRE_FLOAT:" + new string('1', 26) + "x", "VRE_ALPHA_NUMERIC_OR_LIST:" + new string('a', 24) + "!" })
+            {
+                var Check = System.Threading.Tasks.Task.Run(() => Validator.IsValid(Case.Split(':')[0], Case.Split(':')[1]));
+                Assert.True(Check.Wait(2000), Case);
+                Assert.False(Check.Result);
+            }
         }
 
         [Fact]

@@ -40,7 +40,11 @@ namespace Tests
         public void EachStylesheetTransformerRendersTheTemplate(Type Transformer, string Expected)
         {
             using (var ATransformer = (ITransform)Activator.CreateInstance(Transformer))
+            {
                 Assert.Contains(Expected, ATransformer.Transform(Template()));
+                // the same instance renders again
+                Assert.Contains(Expected, ATransformer.Transform(Template()));
+            }
         }
 
         [Fact]

@@ -32,6 +32,7 @@ namespace Zalneza.Common.WebAppFramework.Collection {
                   AppendItem(Reader["narrative"].ToString(), Reader["value"].ToString(), Reader["style"].ToString());
                }
             } catch (Exception) {
+               throw;
             } finally {
                if(Reader!=null) {
                   Reader.Close();

@@ -62,7 +62,7 @@ namespace Zalneza.Common.WebAppFramework.Collection
                             , ADataReader["value"].ToString());
                     }
                 }
-                catch (Exception ) { }
+                catch (Exception ) { throw; }
                 finally
                 {
                     if (ADataReader != null)

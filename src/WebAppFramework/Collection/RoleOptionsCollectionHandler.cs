@@ -74,7 +74,7 @@ namespace Zalneza.Common.WebAppFramework.Collection
                         AppendItem(CultureInfo.CurrentCulture.TextInfo.ToTitleCase(ADataReader["narrative"].ToString()), ADataReader["value"].ToString());                            
                     }
                 }
-                catch (Exception ) { }
+                catch (Exception ) { throw; }
                 finally
                 {
                     if (ADataReader != null)

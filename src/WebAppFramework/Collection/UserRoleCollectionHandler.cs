@@ -40,7 +40,7 @@ namespace Zalneza.Common.WebAppFramework.Collection
                     while (ADataReader.Read())
                         AppendItem(ADataReader["narrative"].ToString(), ADataReader["value"].ToString());
                 }
-                catch (Exception ) { }
+                catch (Exception ) { throw; }
                 finally
                 {
                     if (ADataReader != null)

@@ -222,6 +222,7 @@ namespace Zalneza.Common.WebAppFramework.Mail {
                Command.ExecuteNonQuery();
             } catch (Exception e) {
                this.PostEntry("SYSTEM:ERROR", e.Message, Severity.Error);
+               return false;
             } finally {
                if (Command != null) {
                   Command.Dispose();
@@ -233,8 +234,7 @@ namespace Zalneza.Common.WebAppFramework.Mail {
             // The restore call takes the quoted id, for example CALL
             // SP_Restore_Discarded_Notification_Category('3').
             ChangeList.Add(string.Format("CALL SP_Restore_Discarded_Notification_Category('{0}')", this.NotificationCategoryId));
-            // The undo and audit entries are posted even if the discard procedure failed, and the
-            // method returns true.
+            // The undo and audit entries are posted only once the discard procedure has succeeded.
             this.AssignUndoable(Description, ChangeList);
             this.PostEntry("CONFIG:DISCARDED_NOTIFICATION_CATEGORY", Transform(new HTMLNameValueTableTransformer()));
             this.DiscardCollection();

@@ -259,6 +259,7 @@ namespace Zalneza.Common.WebAppFramework.Mail {
                Command.ExecuteNonQuery();
             } catch (Exception e) {
                this.PostEntry("SYSTEM:ERROR", e.Message, Severity.Error);
+               return false;
             } finally {
                if (Command != null) {
                   Command.Dispose();
@@ -270,8 +271,8 @@ namespace Zalneza.Common.WebAppFramework.Mail {
             // The undo entry calls the restore procedure with the id quoted, for example CALL
             // SP_Restore_Discarded_Notification('7').
             ChangeList.Add(string.Format("CALL SP_Restore_Discarded_Notification('{0}')", this.NotificationId));
-            // The undo entry and the audit entry are recorded even if the discard procedure threw,
-            // and the method still returns true.
+            // The undo entry and the audit entry are recorded only once the discard procedure has
+            // succeeded.
             this.AssignUndoable(Description, ChangeList);
             this.PostEntry("CONFIG:DISCARDED_NOTIFICATION", Transform(new HTMLNameValueTableTransformer()));
             this.DiscardCollection();

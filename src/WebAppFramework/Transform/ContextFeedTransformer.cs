@@ -105,7 +105,9 @@ namespace Zalneza.Common.WebAppFramework.Transform
 
 			if (AnXmlDomDocument != null && AFeedFactory != null)
 			{
-				// Each call replaces the list from any previous call without disposing it.
+				// Each call disposes the list from any previous call before replacing it.
+				if (Transformers != null)
+					foreach (ITransform transformer in Transformers) transformer.Dispose();
 				Transformers = AcquireFeedTransformers(AnXmlDomDocument);
 				if (Transformers != null && Transformers.Count > 0)
 				{

@@ -63,9 +63,11 @@ namespace Zalneza.Common.WebAppFramework.Transform
 			{
 			try
 				{
-				// A missing appSettings key yields null here rather than throwing. In that case
-				// the File.Exists check below fails instead.
+				// A missing appSettings key yields null here, which is reported as the configuration
+				// error below.
 				this.TemplatePath = string.IsNullOrEmpty(this.TemplatePath) ? ConfigurationManager.AppSettings["templates.path.default"] : this.TemplatePath;
+				if (this.TemplatePath == null)
+					throw new ConfigurationErrorsException();
 				}
 			catch (Exception)
 				{
@@ -108,8 +110,7 @@ namespace Zalneza.Common.WebAppFramework.Transform
 		public virtual string Transform(XmlDocument AnXmlDomDocument)
 			{
 			StringBuilder results = new StringBuilder();
-			// After the first transform the compiled template is dropped, so later calls return an
-			// empty string instead of throwing.
+			// The compiled template is kept until Dispose, so the same instance transforms again.
 			if (this.ATransform != null && this.Parameters != null)
 				{
 				if (AnXmlDomDocument != null)
@@ -123,15 +124,12 @@ namespace Zalneza.Common.WebAppFramework.Transform
 					finally
 						{
 						writer.Close();
-						// The compiled transform is released whether or not the transform
-						// succeeded.
-						this.ATransform = null;
 						}
 					}
 				else
 					{
-					// A null document throws only while the template is still loaded. After first
-					// use, null returns an empty string.
+					// A null document throws while the template is loaded. After Dispose, null returns
+					// an empty string.
 					throw new ArgumentException("Supplied XML document is null.");
 					}
 				}

@@ -26,14 +26,14 @@ namespace Zalneza.Common.WebAppFramework.Validate
         {
             DefaultExpressions = new NameValueCollection();
             DefaultExpressions.Add("VRE_BYTE", @"^[01]+$");
-            DefaultExpressions.Add("VRE_INTEGER", @"^\-?(\d{1,3},?)+$");
-            DefaultExpressions.Add("VRE_UNSIGNED_INTEGER", @"^(\d{1,3},?)+$");
-            DefaultExpressions.Add("VRE_FLOAT", @"^\-?(\d{1,3},?)*(\.\d*)?$");
-            DefaultExpressions.Add("VRE_UNSIGNED_FLOAT", @"^(\d{1,3},?)*(\.\d*)?$");
+            DefaultExpressions.Add("VRE_INTEGER", @"^\-?(?!.*,,)\d[\d,]*$");
+            DefaultExpressions.Add("VRE_UNSIGNED_INTEGER", @"^(?!.*,,)\d[\d,]*$");
+            DefaultExpressions.Add("VRE_FLOAT", @"^\-?(?!.*,,)(\d[\d,]*)?(\.\d*)?$");
+            DefaultExpressions.Add("VRE_UNSIGNED_FLOAT", @"^(?!.*,,)(\d[\d,]*)?(\.\d*)?$");
             DefaultExpressions.Add("VRE_URL", @"^[\w\d\=\.\/\?\&\%\:\-]+$");
             DefaultExpressions.Add("VRE_ALPHA", @"^[A-Za-z]+$");
             DefaultExpressions.Add("VRE_ALPHA_NUMERIC", @"^[A-Za-z\d]+$");
-            DefaultExpressions.Add("VRE_ALPHA_NUMERIC_OR_LIST", @"^([A-Za-z\d]+\|*)+$");
+            DefaultExpressions.Add("VRE_ALPHA_NUMERIC_OR_LIST", @"^[A-Za-z\d][A-Za-z\d\|]*$");
             DefaultExpressions.Add("VRE_US_POSTAL_CODE", @"^\d{5}(\-\d{4})?$");
             DefaultExpressions.Add("VRE_US_SOCIAL", @"^\d{3}[\- ]?\d{2}[\- ]?\d{4}$");
             DefaultExpressions.Add("VRE_NAME", @"^[A-Za-z \-\.\,\""\']+$");
