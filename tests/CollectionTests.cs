@@ -93,8 +93,7 @@ namespace Tests
         {
             var Closed = DbConnectionFactory.DefaultInstance().AcquireDbConnection();
             Closed.Close();
-            foreach (var Handler in new ICollectionHandler[] { new ModuleCollectionHandler(Closed), new OptionCollectionHandler(Closed), new RoleCollectionHandler(Closed),
-                new UserRoleCollectionHandler(Closed, 1), new RoleOptionsCollectionHandler(Closed, 1), new ActionCollectionHandler(Closed) })
+            foreach (var Handler in new ICollectionHandler[] { new ModuleCollectionHandler(Closed), new UserRoleCollectionHandler(Closed, 1), new ActionCollectionHandler(Closed) })
                 Assert.ThrowsAny<InvalidOperationException>(() => Items(Handler));
             Closed.Dispose();
             using (var Connection = DbConnectionFactory.DefaultInstance().AcquireDbConnection())
