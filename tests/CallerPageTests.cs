@@ -8,12 +8,13 @@ namespace Tests
 {
     /// <summary>
     /// Calls that need a signed-in request and that no page of the site makes, through a caller's page:
-    /// each test copies tests/pages/*.aspx into the started site's web/ and removes them afterwards.
+    /// each test copies tests/pages/*.aspx into the started site's web/ (and their templates, tests/pages/*.xml,
+    /// into web/templates/) and removes them afterwards.
     /// </summary>
     public class CallerPageTests : IDisposable
     {
         private static readonly string Here = Folder();
-        private readonly string[] Pages = Directory.GetFiles(Path.Combine(Here, "pages"), "*.aspx");
+        private readonly string[] Pages = Directory.GetFiles(Path.Combine(Here, "pages"), "*.*");
         private readonly Site Browser = new Site().SignIn();
         private readonly string Prefix = "T" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
@@ -34,7 +35,7 @@ namespace Tests
 
         private static string InWeb(string Page)
         {
-            return Path.Combine(Here, "..", "web", Path.GetFileName(Page));
+            return Path.Combine(Here, "..", "web", Page.EndsWith(".xml") ? "templates" : "", Path.GetFileName(Page));
         }
 
         private static string Preference(Site ABrowser, string Op, string Namespace, string Key, string Value = "")
@@ -89,6 +90,20 @@ namespace Tests
         public void TheCurrentUrlComesBackWithoutItsSortPageAndListviewParameters()
         {
             Assert.Equal(Site.Root + "caller-url.aspx?type=x&id=5", Browser.Get("caller-url.aspx?type=x&sort=2&page=3&id=5&listview=1").Trim());
+        }
+
+        [Fact]
+        public void ValidationPassesOverADatumWithoutRulesAndACommentAmongTheRules()
+        {
+            Assert.Equal("True", Browser.Post("caller-validation.aspx", "note", "A note", "code", "AB").Trim());
+            Assert.Equal("False", Browser.Post("caller-validation.aspx", "note", "A note", "code", "A").Trim());
+        }
+
+        [Fact]
+        public void AListsQueryTakesThePostedBeginDateOfAnUnderscoredDateFilter()
+        {
+            Assert.Equal("@CreatedOnBegin=2024-03-04 00:00:00 @CreatedOnEnd=2024-03-04 23:59:59",
+                Browser.Post("caller-datefilter.aspx", "filter-created_on_begin", "03/04/2024", "filter-created_on_end", "").Trim());
         }
     }
 }

@@ -41,5 +41,23 @@ namespace Tests
             Assert.Contains("name=\"login\" value=\"" + Login + "\"", Page);
             Assert.DoesNotContain("class=\"option\"", Browser.Get("index.aspx"));
         }
+
+        [Fact]
+        public void TheUserOfADeactivatedClientIsRefused()
+        {
+            Site.Scalar("UPDATE client SET deactivated = TRUE WHERE client_id = 1");
+            try
+            {
+                var Browser = new Site();
+                var Page = Browser.Post("default.aspx", "login", "admin", "gatekey", "changeme");
+                Assert.Equal(Site.Root, Browser.Url);
+                Assert.Contains("No account found matching the given credentials", Page);
+                Assert.DoesNotContain("class=\"option\"", Browser.Get("index.aspx"));
+            }
+            finally
+            {
+                Site.Scalar("UPDATE client SET deactivated = FALSE WHERE client_id = 1");
+            }
+        }
     }
 }

@@ -246,8 +246,17 @@ namespace Zalneza.Common.WebAppFramework
             // Obtain preference handler if possible...
             this.APreferenceHandler = PreferenceHandlerFactory.DefaultInstance().AcquirePreferenceHandler(null, ADataView);
 
-            // Acquire our template either from cache or from template file...
-            this.AcquireTemplate();
+            // Acquire our template either from cache or from template file; on failure no caller gets
+            // this object to dispose, so the data view opened above is closed here...
+            try
+            {
+                this.AcquireTemplate();
+            }
+            catch
+            {
+                this.CloseDataView();
+                throw;
+            }
 
             // Derive the encoded type and encoded-data-type values.
             this.DeriveEncodedType();
@@ -1101,7 +1110,7 @@ namespace Zalneza.Common.WebAppFramework
                 // Check for Security Transformer...
                 if (ATransformer.IsSecurityBased()) 
                 {
-                    return ASecurityHandler.Render(ATransformer);
+                    return ASecurityHandler != null ? ASecurityHandler.Render(ATransformer) : string.Empty;
                 } 
 
                 // Return...
@@ -1227,7 +1236,7 @@ namespace Zalneza.Common.WebAppFramework
                         string datumName = difficulty.Attributes[@"name"].Value;
                         string datumValue = difficulty.SelectSingleNode(@"meta-info/value").InnerText;
                         string datumValueBefore = difficulty.SelectSingleNode(@"meta-info/previous-value").InnerText;
-                        string displayableMod = difficulty.SelectSingleNode(string.Format(@"display/label/memo[lang('{0}')]", LanguageCode)).InnerText;
+                        string displayableMod = difficulty.SelectSingleNode(string.Format(@"display/label/memo[lang('{0}')]", LanguageCode))?.InnerText;
 
                         // Acquire human readable version of the title...
                         if (displayableMod != null)
@@ -1321,7 +1330,7 @@ namespace Zalneza.Common.WebAppFramework
                         else if ( required || (!required && !string.IsNullOrEmpty(value)) )
                         {
                             // Valid case only occurs when: (required and value is good) OR (not required but value is present)...
-                            if (validationNode.ChildNodes.Count > 0)
+                            if (validationNode != null && validationNode.ChildNodes.Count > 0)
                             {
                                 // Validate...
                                 pass &= ProcessValidators(validationNode.ChildNodes, datum, value);
@@ -1367,13 +1376,13 @@ namespace Zalneza.Common.WebAppFramework
                             result = ValidatorFactory.DefaultInstance().AcquireValidator(nextChild.Name).IsValid(
                                 nextChild.Attributes["datum"].Value, DatumValue);
                         }
+
+                        // Adth explicit pass/fail marker...
+                        nextChild.Attributes["passed"].Value = result.ToString().ToLower();
+
+                        // Update overall...
+                        pass &= result;
                     }
-
-                    // Adth explicit pass/fail marker...
-                    nextChild.Attributes["passed"].Value = result.ToString().ToLower();
-
-                    // Update overall...
-                    pass &= result;
                 }
             }
 

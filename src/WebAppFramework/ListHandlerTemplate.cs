@@ -129,8 +129,16 @@ namespace Zalneza.Common.WebAppFramework
             APaginationAdapter = new DefaultPaginationAdapter(ItemsPerPage);
             CurrentPageIndex = APaginationAdapter.AcquireCurrentPage();
 
-            // Acquire template
-            AcquireTemplate();
+            // Acquire template; on failure no caller gets this object to dispose, so close the data view here
+            try
+            {
+                AcquireTemplate();
+            }
+            catch
+            {
+                CloseDataView();
+                throw;
+            }
 
             // Template group-specific
             DeriveEncodedType();
@@ -590,7 +598,7 @@ namespace Zalneza.Common.WebAppFramework
             if (ATransformer != null && XmlTemplateDoc != null)
             {
                 if (ATransformer.IsSecurityBased())
-                    return ASecurityHandler.Render(ATransformer);
+                    return ASecurityHandler != null ? ASecurityHandler.Render(ATransformer) : string.Empty;
                 else
                     return ATransformer.Transform(XmlTemplateDoc);
             }
@@ -966,12 +974,12 @@ namespace Zalneza.Common.WebAppFramework
                             case "datetime":
                                 // Acquire first datetime
                                 DateTime BeginTimestamp = DateTime.MinValue;
-                                SearchableValue = ASearchAdapter.AcquireFilterValue(string.Format("{0}_begin", SearchableName));
+                                SearchableValue = ASearchAdapter.AcquireFilterValue(string.Format("{0}_begin", FilterableDatum.Attributes["name"].Value));
                                 bool parsedBeginTimestamp = (!string.IsNullOrEmpty(SearchableValue) ? DateTime.TryParse(SearchableValue, out BeginTimestamp) : DateTime.TryParse(XmlTemplateDoc.SelectSingleNode(string.Format("/template/data/collections/collection[@id = '{0}{1}']/item[@value = '{0}{1}_begin']/memo", FilterNamespace, FilterableDatum.Attributes["name"].Value)).InnerText, out BeginTimestamp));
 
                                 // Acquire second datetime
                                 DateTime EndTimestamp = DateTime.MinValue;
-                                SearchableValue = ASearchAdapter.AcquireFilterValue(string.Format("{0}_end", SearchableName));
+                                SearchableValue = ASearchAdapter.AcquireFilterValue(string.Format("{0}_end", FilterableDatum.Attributes["name"].Value));
                                 if (parsedBeginTimestamp & (!string.IsNullOrEmpty(SearchableValue) ? DateTime.TryParse(SearchableValue, out EndTimestamp) : DateTime.TryParse(XmlTemplateDoc.SelectSingleNode(string.Format("/template/data/collections/collection[@id = '{0}{1}']/item[@value = '{0}{1}_end']/memo", FilterNamespace, FilterableDatum.Attributes["name"].Value)).InnerText, out EndTimestamp)))
                                 {
                                     // Ensure a valid date range
