@@ -169,6 +169,7 @@ namespace Zalneza.Common.WebAppFramework.Mail {
                NextSetOfValues = this.ReaderToCollection(Reader);
             } catch (Exception e) {
                this.PostEntry("SYSTEM:ERROR", e.Message, Severity.Error);
+               return false;
             } finally {
                if (Reader != null) {
                   Reader.Close();
@@ -181,6 +182,7 @@ namespace Zalneza.Common.WebAppFramework.Mail {
                }
             }
             this.Populate(NextSetOfValues);
+            if (NextSetOfValues == null) return false;
             this.PostRecent();
             return true;
          }

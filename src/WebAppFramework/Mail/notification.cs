@@ -185,9 +185,9 @@ namespace Zalneza.Common.WebAppFramework.Mail {
       }
 
       /// <summary>
-      /// Loads the record named by Identity and repopulates the fields. It returns true whenever
-      /// Identity is set, even if the read failed or found no row. In that case Populate receives
-      /// null and the fields keep their prior values.
+      /// Loads the record named by Identity and repopulates the fields. It returns false when the
+      /// read failed or found no row; with no row, Populate receives null and the fields keep their
+      /// prior values.
       /// </summary>
       public override bool UnPack() {
          if (!string.IsNullOrEmpty(this.Identity)) {
@@ -203,6 +203,7 @@ namespace Zalneza.Common.WebAppFramework.Mail {
                NextSetOfValues = this.ReaderToCollection(Reader);
             } catch (Exception e) {
                this.PostEntry("SYSTEM:ERROR", e.Message, Severity.Error);
+               return false;
             } finally {
                if (Reader != null) {
                   Reader.Close();
@@ -215,6 +216,7 @@ namespace Zalneza.Common.WebAppFramework.Mail {
                }
             }
             this.Populate(NextSetOfValues);
+            if (NextSetOfValues == null) return false;
             this.PostRecent();
             return true;
          }
