@@ -29,7 +29,7 @@ namespace Zalneza.Common.Database
 
 			DatabaseEngine.ToUpper();
 
-			ADataView = (IDataView) new MSSQLDataView();
+			ADataView = new MSSQLDataView();
 
 			if ( ( ADataView != null ) && ( AConnectionString != null ) && ( AConnectionString.Trim().Length > 0 ) && ( !ADataView.Connect( AConnectionString ) ) )
 			{

@@ -25,12 +25,12 @@ namespace Zalneza.Common.Database
 
 		public IDbConnection AcquireDbConnection()
 		{
-			return this.AcquireDbConnection( (string) null, (string) null );
+			return this.AcquireDbConnection( null, null );
 		}
 
 		public IDbConnection AcquireDbConnection( string DatabaseEngine )
 		{
-			return AcquireDbConnection( DatabaseEngine, (string) null );
+			return AcquireDbConnection( DatabaseEngine, null );
 		}
 
 		public IDbConnection AcquireDbConnection( string DatabaseEngine, string AConnectionString )

@@ -85,12 +85,12 @@ namespace Zalneza.Common.Database
 
 		public IDbTransaction InitiateTransaction()
 		{
-			return (IDbTransaction) this.AConnection.BeginTransaction();
+			return this.AConnection.BeginTransaction();
 		}
 
 		public int Execute( string Sql )
 		{
-			return this.Execute( Sql, (IDbTransaction) null );
+			return this.Execute( Sql, null );
 		}
 
 		public int Execute( string Sql, IDbTransaction ATransaction )
@@ -142,7 +142,7 @@ namespace Zalneza.Common.Database
 
 		public IDataReader Query( string Sql )
 		{
-			return Query( Sql, (IDbTransaction) null );
+			return Query( Sql, null );
 		}
 
 		public IDataReader Query( string Sql, IDbTransaction ATransaction )
@@ -178,7 +178,7 @@ namespace Zalneza.Common.Database
 
 		public IDbCommand CreateCommand()
 		{
-			return this.CreateCommand( (IDbTransaction) null );
+			return this.CreateCommand( null );
 		}
 
 		public IDbCommand CreateCommand( IDbTransaction ATransaction )
@@ -191,7 +191,7 @@ namespace Zalneza.Common.Database
 
 		public IDbConnection ToIDbConnection()
 		{
-			return (IDbConnection) this.AConnection;
+			return this.AConnection;
 		}
 
 		public int LastInsertId()
