@@ -97,8 +97,7 @@ namespace Zalneza.Common.Database
 		{
 			int AffectedRows = 0;
 
-			SqlCommand AnSqlCommand = null;
-			AnSqlCommand = new SqlCommand( Sql, this.AConnection, (SqlTransaction) ATransaction );
+			SqlCommand AnSqlCommand = new SqlCommand( Sql, this.AConnection, (SqlTransaction) ATransaction );
 			AnSqlCommand.CommandTimeout = 3 * 60; // Three minutes
 
 			try
@@ -149,8 +148,7 @@ namespace Zalneza.Common.Database
 		{
 			SqlDataReader ADataReader = null;
 
-			SqlCommand AnSqlCommand = null;
-			AnSqlCommand = new SqlCommand( Sql, this.AConnection, (SqlTransaction) ATransaction );
+			SqlCommand AnSqlCommand = new SqlCommand( Sql, this.AConnection, (SqlTransaction) ATransaction );
 			AnSqlCommand.CommandTimeout = 3 * 60; // Three minutes
 
 			try
