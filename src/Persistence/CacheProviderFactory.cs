@@ -24,7 +24,7 @@ namespace Zalneza.Common.Persistence
 
 		public ICacheProvider AcquireCacheProvider()
 		{
-			return this.AcquireCacheProvider( (string) null );
+			return this.AcquireCacheProvider( null );
 		}
 
 		public ICacheProvider AcquireCacheProvider(string Type)
@@ -38,7 +38,7 @@ namespace Zalneza.Common.Persistence
 				case "file":
 				case "filebasedcacheprovider":
 				default:
-					_ICacheProvider = (ICacheProvider)(new FileCacheProvider());
+					_ICacheProvider = new FileCacheProvider();
 					break;
 			}
 

@@ -24,7 +24,7 @@ namespace Zalneza.Common.Persistence
 		{
 			if (IniFile.IsAnIniFile(AStore))
 			{
-				return (IParameterStore)(new IniFile(AStore.ToString()));
+				return new IniFile(AStore.ToString());
 			}
 
 			return null;
