@@ -67,11 +67,11 @@ namespace Zalneza.Common.Persistence
 		public override string ToString()
 		{
 			string Buffer = "[" + SectionName + "]" + Environment.NewLine;
-			IEnumerator ValueIterator = Keys().GetEnumerator();
+			IEnumerator KeyIterator = Keys().GetEnumerator();
 
-			while (ValueIterator.MoveNext())
+			while (KeyIterator.MoveNext())
 			{
-				Buffer = Buffer + ValueIterator.Current.ToString() + "=" + KeysAndValues[ValueIterator.Current.ToString()] + Environment.NewLine;
+				Buffer = Buffer + KeyIterator.Current.ToString() + "=" + KeysAndValues[KeyIterator.Current.ToString()] + Environment.NewLine;
 			}
 
 			return Buffer;
