@@ -764,25 +764,25 @@ namespace Zalneza.Common.Utils
             List<string> Output = new List<string>();
             if (!string.IsNullOrEmpty(ACSVLine))
             {
-                string Output2 = string.Empty;
-                string[] lines2 = ACSVLine.Split(new char[] { ',' });
+                string CurrentField = string.Empty;
+                string[] Fields = ACSVLine.Split(new char[] { ',' });
                 bool IsConcatenating = false;
-                foreach (string field in lines2)
+                foreach (string field in Fields)
                 {
                     if ((!string.IsNullOrEmpty(EscapeCharacter.ToString())) && ((field.StartsWith(EscapeCharacter.ToString())) || IsConcatenating))
                     {
                         IsConcatenating = !field.EndsWith(EscapeCharacter.ToString());
                         var delimiterReplacement = (IsConcatenating) ? "," : string.Empty;
-                        Output2 += field.Replace(EscapeCharacter.ToString(), string.Empty) + delimiterReplacement;
+                        CurrentField += field.Replace(EscapeCharacter.ToString(), string.Empty) + delimiterReplacement;
                     }
                     else
                     {
-                        Output2 = field;
+                        CurrentField = field;
                     }
                     if (!IsConcatenating)
                     {
-                        Output.Add(Output2);
-                        Output2 = string.Empty;
+                        Output.Add(CurrentField);
+                        CurrentField = string.Empty;
                     }
                 }
             }
