@@ -570,10 +570,10 @@ namespace Zalneza.Common.Utils
             if (!string.IsNullOrEmpty(CardNumber) && Regex.IsMatch(CardNumber, @"^[0-9]{12,19}$"))
             {
                 int Sum = 0;
-                int Index2 = 1;
-                for (int Index = CardNumber.Length - 2; (Index >= 0); Index2++, Index--)
+                int Position = 1;
+                for (int Index = CardNumber.Length - 2; (Index >= 0); Position++, Index--)
                 {
-                    switch (Index2 % 2)
+                    switch (Position % 2)
                     {
                         case 0:
                             Sum = (Sum + int.Parse(CardNumber[Index].ToString()));
