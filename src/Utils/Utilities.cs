@@ -582,8 +582,7 @@ namespace Zalneza.Common.Utils
                             var Doubled = (int.Parse(CardNumber[Index].ToString()) * 2).ToString();
                             for (int i = 0; i < Doubled.Length; i = (i + 1))
                             {
-                                char c = Doubled[i];
-                                Sum += int.Parse(c.ToString());
+                                Sum += int.Parse(Doubled[i].ToString());
                             }
                             break;
                     }
