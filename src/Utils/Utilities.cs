@@ -382,7 +382,7 @@ namespace Zalneza.Common.Utils
             var Builder = new StringBuilder();
             var TransactionDateLong = Int32.Parse(string.Format("{0:yyyyMMdd}", TransactionDate));
             var ReceiptIdModulus = UInt64.Parse(string.Format("{0:dd}", TransactionDate));
-            var SecCodeSqrt = decimal.Parse(string.Format("{0:ss}", TransactionDate));
+            var SecCodeDivisor = decimal.Parse(string.Format("{0:ss}", TransactionDate));
             Amount = decimal.Parse(string.Format("{0:0.00}", Math.Abs(Amount)));
             int IntegerDigits = (int)Math.Truncate(Amount);
             var FractionDigits = (int)Math.Truncate((Amount - IntegerDigits) * 100);
@@ -411,30 +411,30 @@ namespace Zalneza.Common.Utils
                 Builder.AppendFormat("{0:00}", 0);
             }
             char[] Characters = (Builder.ToString().Trim().ToCharArray());
-            int Integer = 0;
+            int Digit = 0;
             var SecCodeSum = (decimal)0;
             foreach (char Character in Characters)
             {
-                int.TryParse(Character.ToString(), out Integer);
-                SecCodeSum += Integer;
+                int.TryParse(Character.ToString(), out Digit);
+                SecCodeSum += Digit;
             }
             var SecCode = string.Format("{0:0.0}", SecCodeSum).Trim();
-            if (SecCodeSqrt > 0)
+            if (SecCodeDivisor > 0)
             {
-                SecCode = string.Format("{0}", (SecCodeSum / SecCodeSqrt)).Trim();
+                SecCode = string.Format("{0}", (SecCodeSum / SecCodeDivisor)).Trim();
             }
-            var AccentIndex = SecCode.IndexOf(".");
-            var IntFirstDigit = "0";
-            if (AccentIndex > 0)
+            var DecimalPointIndex = SecCode.IndexOf(".");
+            var IntLastDigit = "0";
+            if (DecimalPointIndex > 0)
             {
-                IntFirstDigit = SecCode.Substring(AccentIndex - 1, 1);
+                IntLastDigit = SecCode.Substring(DecimalPointIndex - 1, 1);
             }
-            var FracLastDigit = "0";
-            if (AccentIndex < SecCode.Length - 1)
+            var FracFirstDigit = "0";
+            if (DecimalPointIndex < SecCode.Length - 1)
             {
-                FracLastDigit = SecCode.Substring(AccentIndex + 1, 1);
+                FracFirstDigit = SecCode.Substring(DecimalPointIndex + 1, 1);
             }
-            return string.Format("{0}{1}{2}", IntFirstDigit, Builder, FracLastDigit);
+            return string.Format("{0}{1}{2}", IntLastDigit, Builder, FracFirstDigit);
         }
         #endregion
         #endregion
