@@ -308,7 +308,7 @@ namespace Zalneza.Common.Utils
             var Output = string.Empty;
             if (!string.IsNullOrEmpty(CardNumber))
             {
-                CardNumber = IntegerFilter(CardNumber, true).Replace('*', '0');
+                CardNumber = IntegerFilter(CardNumber, true).Replace(OBFUSCATION_CHARACTER, '0');
                 if (!string.IsNullOrEmpty(CardNumber))
                 {
                     var Length = CardNumber.Length;
