@@ -308,7 +308,7 @@ namespace Zalneza.Common.Utils
             var Output = string.Empty;
             if (!string.IsNullOrEmpty(CardNumber))
             {
-                CardNumber = IntegerFilter(CardNumber, true).Replace('*', '0');
+                CardNumber = IntegerFilter(CardNumber, true).Replace(OBFUSCATION_CHARACTER, '0');
                 if (!string.IsNullOrEmpty(CardNumber))
                 {
                     var Length = CardNumber.Length;
@@ -382,7 +382,7 @@ namespace Zalneza.Common.Utils
             var Builder = new StringBuilder();
             var TransactionDateLong = Int32.Parse(string.Format("{0:yyyyMMdd}", TransactionDate));
             var ReceiptIdModulus = UInt64.Parse(string.Format("{0:dd}", TransactionDate));
-            var SecCodeSqrt = decimal.Parse(string.Format("{0:ss}", TransactionDate));
+            var SecCodeDivisor = decimal.Parse(string.Format("{0:ss}", TransactionDate));
             Amount = decimal.Parse(string.Format("{0:0.00}", Math.Abs(Amount)));
             int IntegerDigits = (int)Math.Truncate(Amount);
             var FractionDigits = (int)Math.Truncate((Amount - IntegerDigits) * 100);
@@ -411,30 +411,30 @@ namespace Zalneza.Common.Utils
                 Builder.AppendFormat("{0:00}", 0);
             }
             char[] Characters = (Builder.ToString().Trim().ToCharArray());
-            int Integer = 0;
+            int Digit = 0;
             var SecCodeSum = (decimal)0;
             foreach (char Character in Characters)
             {
-                int.TryParse(Character.ToString(), out Integer);
-                SecCodeSum += Integer;
+                int.TryParse(Character.ToString(), out Digit);
+                SecCodeSum += Digit;
             }
             var SecCode = string.Format("{0:0.0}", SecCodeSum).Trim();
-            if (SecCodeSqrt > 0)
+            if (SecCodeDivisor > 0)
             {
-                SecCode = string.Format("{0}", (SecCodeSum / SecCodeSqrt)).Trim();
+                SecCode = string.Format("{0}", (SecCodeSum / SecCodeDivisor)).Trim();
             }
-            var AccentIndex = SecCode.IndexOf(".");
-            var IntFirstDigit = "0";
-            if (AccentIndex > 0)
+            var DecimalPointIndex = SecCode.IndexOf(".");
+            var IntLastDigit = "0";
+            if (DecimalPointIndex > 0)
             {
-                IntFirstDigit = SecCode.Substring(AccentIndex - 1, 1);
+                IntLastDigit = SecCode.Substring(DecimalPointIndex - 1, 1);
             }
-            var FracLastDigit = "0";
-            if (AccentIndex < SecCode.Length - 1)
+            var FracFirstDigit = "0";
+            if (DecimalPointIndex < SecCode.Length - 1)
             {
-                FracLastDigit = SecCode.Substring(AccentIndex + 1, 1);
+                FracFirstDigit = SecCode.Substring(DecimalPointIndex + 1, 1);
             }
-            return string.Format("{0}{1}{2}", IntFirstDigit, Builder, FracLastDigit);
+            return string.Format("{0}{1}{2}", IntLastDigit, Builder, FracFirstDigit);
         }
         #endregion
         #endregion
@@ -570,10 +570,10 @@ namespace Zalneza.Common.Utils
             if (!string.IsNullOrEmpty(CardNumber) && Regex.IsMatch(CardNumber, @"^[0-9]{12,19}$"))
             {
                 int Sum = 0;
-                int Index2 = 1;
-                for (int Index = CardNumber.Length - 2; (Index >= 0); Index2++, Index--)
+                int Position = 1;
+                for (int Index = CardNumber.Length - 2; (Index >= 0); Position++, Index--)
                 {
-                    switch (Index2 % 2)
+                    switch (Position % 2)
                     {
                         case 0:
                             Sum = (Sum + int.Parse(CardNumber[Index].ToString()));
@@ -582,8 +582,7 @@ namespace Zalneza.Common.Utils
                             var Doubled = (int.Parse(CardNumber[Index].ToString()) * 2).ToString();
                             for (int i = 0; i < Doubled.Length; i = (i + 1))
                             {
-                                char c = Doubled[i];
-                                Sum += int.Parse(c.ToString());
+                                Sum += int.Parse(Doubled[i].ToString());
                             }
                             break;
                     }
@@ -764,25 +763,25 @@ namespace Zalneza.Common.Utils
             List<string> Output = new List<string>();
             if (!string.IsNullOrEmpty(ACSVLine))
             {
-                string Output2 = string.Empty;
-                string[] lines2 = ACSVLine.Split(new char[] { ',' });
+                string CurrentField = string.Empty;
+                string[] Fields = ACSVLine.Split(new char[] { ',' });
                 bool IsConcatenating = false;
-                foreach (string field in lines2)
+                foreach (string field in Fields)
                 {
                     if ((!string.IsNullOrEmpty(EscapeCharacter.ToString())) && ((field.StartsWith(EscapeCharacter.ToString())) || IsConcatenating))
                     {
                         IsConcatenating = !field.EndsWith(EscapeCharacter.ToString());
                         var delimiterReplacement = (IsConcatenating) ? "," : string.Empty;
-                        Output2 += field.Replace(EscapeCharacter.ToString(), string.Empty) + delimiterReplacement;
+                        CurrentField += field.Replace(EscapeCharacter.ToString(), string.Empty) + delimiterReplacement;
                     }
                     else
                     {
-                        Output2 = field;
+                        CurrentField = field;
                     }
                     if (!IsConcatenating)
                     {
-                        Output.Add(Output2);
-                        Output2 = string.Empty;
+                        Output.Add(CurrentField);
+                        CurrentField = string.Empty;
                     }
                 }
             }
