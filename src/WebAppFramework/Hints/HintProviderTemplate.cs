@@ -57,7 +57,7 @@ namespace Zalneza.Common.WebAppFramework.Hints {
             }
             // The stored client id must parse as a ulong or the constructor throws. When nothing
             // is stored, the client id is zero.
-            this.ClientId = (ulong)(this.Session[ConfigurationManager.AppSettings["session.clientid.store"]] != null ? (long)ulong.Parse(this.Session[ConfigurationManager.AppSettings["session.clientid.store"]].ToString()) : 0);
+            this.ClientId = this.Session[ConfigurationManager.AppSettings["session.clientid.store"]] != null ? ulong.Parse(this.Session[ConfigurationManager.AppSettings["session.clientid.store"]].ToString()) : 0;
             // The text being searched is the filter value whose name matches the active input.
             // Without such a filter it is empty.
             this.ActiveInputText = this.Filters != null && this.Filters.HasKeys() && this.Filters[this.ActiveInput] != null ? this.Filters[this.ActiveInput] : string.Empty;
