@@ -8,9 +8,9 @@ namespace Zalneza.Common.WebAppFramework.Validate
         {
             if (!string.IsNullOrEmpty(Datum) && Value != null)
             {
-                decimal Lower, Upper, Value_;
+                decimal Lower, Upper, NumericValue;
                 string[] Limits = Datum.Split(new char[] { ',' });
-                return ((Limits != null) && (Limits.Length == 2) && decimal.TryParse(Limits[0], out Lower) && decimal.TryParse(Limits[1], out Upper) && decimal.TryParse(Value.ToString(), out Value_) && (Value_ > Lower) && (Value_ < Upper));
+                return ((Limits != null) && (Limits.Length == 2) && decimal.TryParse(Limits[0], out Lower) && decimal.TryParse(Limits[1], out Upper) && decimal.TryParse(Value.ToString(), out NumericValue) && (NumericValue > Lower) && (NumericValue < Upper));
             }
             return false;
         }
