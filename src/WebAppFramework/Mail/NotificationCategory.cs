@@ -157,15 +157,15 @@ namespace Zalneza.Common.WebAppFramework.Mail {
       /// </summary>
       public override bool UnPack() {
          if (!string.IsNullOrEmpty(this.Identity)) {
-            System.Data.IDbCommand AssemblyCommand;
-            AssemblyCommand = this.ADataView.CreateCommand();
-            AssemblyCommand.CommandType = CommandType.StoredProcedure;
-            AssemblyCommand.CommandText = "SP_Acquire_Notification_Category";
-            Utilities.AttachParam(AssemblyCommand, "NotificationCategoryId", this.Identity, DbType.UInt16);
+            System.Data.IDbCommand Command;
+            Command = this.ADataView.CreateCommand();
+            Command.CommandType = CommandType.StoredProcedure;
+            Command.CommandText = "SP_Acquire_Notification_Category";
+            Utilities.AttachParam(Command, "NotificationCategoryId", this.Identity, DbType.UInt16);
             System.Data.IDataReader Reader = null;
             NameValueCollection NextSetOfValues = null;
             try {
-               Reader = AssemblyCommand.ExecuteReader();
+               Reader = Command.ExecuteReader();
                NextSetOfValues = this.ReaderToCollection(Reader);
             } catch (Exception e) {
                this.PostEntry("SYSTEM:ERROR", e.Message, Severity.Error);
@@ -176,9 +176,9 @@ namespace Zalneza.Common.WebAppFramework.Mail {
                   Reader.Dispose();
                   Reader = null;
                }
-               if (AssemblyCommand != null) {
-                  AssemblyCommand.Dispose();
-                  AssemblyCommand = null;
+               if (Command != null) {
+                  Command.Dispose();
+                  Command = null;
                }
             }
             this.Populate(NextSetOfValues);

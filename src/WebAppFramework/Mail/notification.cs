@@ -84,8 +84,8 @@ namespace Zalneza.Common.WebAppFramework.Mail {
          bool Valid = true;
          // The key is lower-cased as "name:rule", for example "identifier:unique". Only that case
          // is listed, and it does not change Valid.
-         string InspectionSample = string.Format("{0}:{1}", DatumName.ToLower(), Datum.ToLower());
-         switch (InspectionSample) {
+         string Validation = string.Format("{0}:{1}", DatumName.ToLower(), Datum.ToLower());
+         switch (Validation) {
             case "identifier:unique":
             default:
                break;
@@ -191,15 +191,15 @@ namespace Zalneza.Common.WebAppFramework.Mail {
       /// </summary>
       public override bool UnPack() {
          if (!string.IsNullOrEmpty(this.Identity)) {
-            System.Data.IDbCommand AssemblyCommand;
-            AssemblyCommand = this.ADataView.CreateCommand();
-            AssemblyCommand.CommandType = CommandType.StoredProcedure;
-            AssemblyCommand.CommandText = "SP_Acquire_Notification";
-            Utilities.AttachParam(AssemblyCommand, "NotificationId", this.Identity, DbType.UInt16);
+            System.Data.IDbCommand Command;
+            Command = this.ADataView.CreateCommand();
+            Command.CommandType = CommandType.StoredProcedure;
+            Command.CommandText = "SP_Acquire_Notification";
+            Utilities.AttachParam(Command, "NotificationId", this.Identity, DbType.UInt16);
             System.Data.IDataReader Reader = null;
             NameValueCollection NextSetOfValues = null;
             try {
-               Reader = AssemblyCommand.ExecuteReader();
+               Reader = Command.ExecuteReader();
                NextSetOfValues = this.ReaderToCollection(Reader);
             } catch (Exception e) {
                this.PostEntry("SYSTEM:ERROR", e.Message, Severity.Error);
@@ -210,9 +210,9 @@ namespace Zalneza.Common.WebAppFramework.Mail {
                   Reader.Dispose();
                   Reader = null;
                }
-               if (AssemblyCommand != null) {
-                  AssemblyCommand.Dispose();
-                  AssemblyCommand = null;
+               if (Command != null) {
+                  Command.Dispose();
+                  Command = null;
                }
             }
             this.Populate(NextSetOfValues);
