@@ -95,8 +95,7 @@ namespace Zalneza.Common.WebAppFramework.Mail {
             Success = this.IsValid();
          } catch (Exception) { }
          if (Success) {
-            System.Data.IDbCommand Command;
-            Command = this.ADataView.CreateCommand();
+            System.Data.IDbCommand Command = this.ADataView.CreateCommand();
             Command.CommandType = CommandType.StoredProcedure;
             if (this.NotificationCategoryId <= 0) {
                Command.CommandText = "SP_Insert_Notification_Category";
@@ -157,8 +156,7 @@ namespace Zalneza.Common.WebAppFramework.Mail {
       /// </summary>
       public override bool UnPack() {
          if (!string.IsNullOrEmpty(this.Identity)) {
-            System.Data.IDbCommand Command;
-            Command = this.ADataView.CreateCommand();
+            System.Data.IDbCommand Command = this.ADataView.CreateCommand();
             Command.CommandType = CommandType.StoredProcedure;
             Command.CommandText = "SP_Acquire_Notification_Category";
             Utilities.AttachParam(Command, "NotificationCategoryId", this.Identity, DbType.UInt16);
@@ -215,8 +213,7 @@ namespace Zalneza.Common.WebAppFramework.Mail {
          if (!string.IsNullOrEmpty(this.Identity) && this.IsAuthorized("CONFIG:DISCARD_NOTIFICATION_CATEGORY")) {
             this.UnPack();
             this.AssignCurrentActivity(ConfigurationManager.AppSettings["activity.discard"]);
-            System.Data.IDbCommand Command;
-            Command = this.ADataView.CreateCommand();
+            System.Data.IDbCommand Command = this.ADataView.CreateCommand();
             Command.CommandType = CommandType.StoredProcedure;
             Command.CommandText = "SP_Discard_Notification_Category";
             Utilities.AttachParam(Command, "NotificationCategoryId", this.Identity, DbType.UInt16);

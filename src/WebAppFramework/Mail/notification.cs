@@ -122,8 +122,7 @@ namespace Zalneza.Common.WebAppFramework.Mail {
             Success = this.IsValid();
          } catch (Exception) { }
          if (Success) {
-            System.Data.IDbCommand Command;
-            Command = this.ADataView.CreateCommand();
+            System.Data.IDbCommand Command = this.ADataView.CreateCommand();
             Command.CommandType = CommandType.StoredProcedure;
             if (this.NotificationId <= 0) {
                Command.CommandText = "SP_Insert_Notification";
@@ -191,8 +190,7 @@ namespace Zalneza.Common.WebAppFramework.Mail {
       /// </summary>
       public override bool UnPack() {
          if (!string.IsNullOrEmpty(this.Identity)) {
-            System.Data.IDbCommand Command;
-            Command = this.ADataView.CreateCommand();
+            System.Data.IDbCommand Command = this.ADataView.CreateCommand();
             Command.CommandType = CommandType.StoredProcedure;
             Command.CommandText = "SP_Acquire_Notification";
             Utilities.AttachParam(Command, "NotificationId", this.Identity, DbType.UInt16);
@@ -252,8 +250,7 @@ namespace Zalneza.Common.WebAppFramework.Mail {
          if (!string.IsNullOrEmpty(this.Identity) && this.IsAuthorized("CONFIG:DISCARD_NOTIFICATION")) {
             this.UnPack();
             this.AssignCurrentActivity(ConfigurationManager.AppSettings["activity.discard"]);
-            System.Data.IDbCommand Command;
-            Command = this.ADataView.CreateCommand();
+            System.Data.IDbCommand Command = this.ADataView.CreateCommand();
             Command.CommandType = CommandType.StoredProcedure;
             Command.CommandText = "SP_Discard_Notification";
             Utilities.AttachParam(Command, "NotificationId", this.Identity, DbType.UInt16);
