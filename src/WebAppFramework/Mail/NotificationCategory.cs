@@ -151,8 +151,8 @@ namespace Zalneza.Common.WebAppFramework.Mail {
       }
 
       /// <summary>
-      /// Returns true whenever Identity is set, even when the read failed and Populate received
-      /// null.
+      /// Returns false when the read failed or found no row; with no row, Populate receives null
+      /// and the fields keep their prior values.
       /// </summary>
       public override bool UnPack() {
          if (!string.IsNullOrEmpty(this.Identity)) {
