@@ -95,8 +95,7 @@ namespace Zalneza.Common.WebAppFramework.Mail {
             Success = this.IsValid();
          } catch (Exception) { }
          if (Success) {
-            System.Data.IDbCommand Command;
-            Command = this.ADataView.CreateCommand();
+            System.Data.IDbCommand Command = this.ADataView.CreateCommand();
             Command.CommandType = CommandType.StoredProcedure;
             if (this.NotificationCategoryId <= 0) {
                Command.CommandText = "SP_Insert_Notification_Category";
@@ -152,20 +151,19 @@ namespace Zalneza.Common.WebAppFramework.Mail {
       }
 
       /// <summary>
-      /// Returns true whenever Identity is set, even when the read failed and Populate received
-      /// null.
+      /// Returns false when the read failed or found no row; with no row, Populate receives null
+      /// and the fields keep their prior values.
       /// </summary>
       public override bool UnPack() {
          if (!string.IsNullOrEmpty(this.Identity)) {
-            System.Data.IDbCommand AssemblyCommand;
-            AssemblyCommand = this.ADataView.CreateCommand();
-            AssemblyCommand.CommandType = CommandType.StoredProcedure;
-            AssemblyCommand.CommandText = "SP_Acquire_Notification_Category";
-            Utilities.AttachParam(AssemblyCommand, "NotificationCategoryId", this.Identity, DbType.UInt16);
+            System.Data.IDbCommand Command = this.ADataView.CreateCommand();
+            Command.CommandType = CommandType.StoredProcedure;
+            Command.CommandText = "SP_Acquire_Notification_Category";
+            Utilities.AttachParam(Command, "NotificationCategoryId", this.Identity, DbType.UInt16);
             System.Data.IDataReader Reader = null;
             NameValueCollection NextSetOfValues = null;
             try {
-               Reader = AssemblyCommand.ExecuteReader();
+               Reader = Command.ExecuteReader();
                NextSetOfValues = this.ReaderToCollection(Reader);
             } catch (Exception e) {
                this.PostEntry("SYSTEM:ERROR", e.Message, Severity.Error);
@@ -176,9 +174,9 @@ namespace Zalneza.Common.WebAppFramework.Mail {
                   Reader.Dispose();
                   Reader = null;
                }
-               if (AssemblyCommand != null) {
-                  AssemblyCommand.Dispose();
-                  AssemblyCommand = null;
+               if (Command != null) {
+                  Command.Dispose();
+                  Command = null;
                }
             }
             this.Populate(NextSetOfValues);
@@ -215,8 +213,7 @@ namespace Zalneza.Common.WebAppFramework.Mail {
          if (!string.IsNullOrEmpty(this.Identity) && this.IsAuthorized("CONFIG:DISCARD_NOTIFICATION_CATEGORY")) {
             this.UnPack();
             this.AssignCurrentActivity(ConfigurationManager.AppSettings["activity.discard"]);
-            System.Data.IDbCommand Command;
-            Command = this.ADataView.CreateCommand();
+            System.Data.IDbCommand Command = this.ADataView.CreateCommand();
             Command.CommandType = CommandType.StoredProcedure;
             Command.CommandText = "SP_Discard_Notification_Category";
             Utilities.AttachParam(Command, "NotificationCategoryId", this.Identity, DbType.UInt16);

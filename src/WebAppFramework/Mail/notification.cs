@@ -84,8 +84,8 @@ namespace Zalneza.Common.WebAppFramework.Mail {
          bool Valid = true;
          // The key is lower-cased as "name:rule", for example "identifier:unique". Only that case
          // is listed, and it does not change Valid.
-         string InspectionSample = string.Format("{0}:{1}", DatumName.ToLower(), Datum.ToLower());
-         switch (InspectionSample) {
+         string Validation = string.Format("{0}:{1}", DatumName.ToLower(), Datum.ToLower());
+         switch (Validation) {
             case "identifier:unique":
             default:
                break;
@@ -122,8 +122,7 @@ namespace Zalneza.Common.WebAppFramework.Mail {
             Success = this.IsValid();
          } catch (Exception) { }
          if (Success) {
-            System.Data.IDbCommand Command;
-            Command = this.ADataView.CreateCommand();
+            System.Data.IDbCommand Command = this.ADataView.CreateCommand();
             Command.CommandType = CommandType.StoredProcedure;
             if (this.NotificationId <= 0) {
                Command.CommandText = "SP_Insert_Notification";
@@ -191,15 +190,14 @@ namespace Zalneza.Common.WebAppFramework.Mail {
       /// </summary>
       public override bool UnPack() {
          if (!string.IsNullOrEmpty(this.Identity)) {
-            System.Data.IDbCommand AssemblyCommand;
-            AssemblyCommand = this.ADataView.CreateCommand();
-            AssemblyCommand.CommandType = CommandType.StoredProcedure;
-            AssemblyCommand.CommandText = "SP_Acquire_Notification";
-            Utilities.AttachParam(AssemblyCommand, "NotificationId", this.Identity, DbType.UInt16);
+            System.Data.IDbCommand Command = this.ADataView.CreateCommand();
+            Command.CommandType = CommandType.StoredProcedure;
+            Command.CommandText = "SP_Acquire_Notification";
+            Utilities.AttachParam(Command, "NotificationId", this.Identity, DbType.UInt16);
             System.Data.IDataReader Reader = null;
             NameValueCollection NextSetOfValues = null;
             try {
-               Reader = AssemblyCommand.ExecuteReader();
+               Reader = Command.ExecuteReader();
                NextSetOfValues = this.ReaderToCollection(Reader);
             } catch (Exception e) {
                this.PostEntry("SYSTEM:ERROR", e.Message, Severity.Error);
@@ -210,9 +208,9 @@ namespace Zalneza.Common.WebAppFramework.Mail {
                   Reader.Dispose();
                   Reader = null;
                }
-               if (AssemblyCommand != null) {
-                  AssemblyCommand.Dispose();
-                  AssemblyCommand = null;
+               if (Command != null) {
+                  Command.Dispose();
+                  Command = null;
                }
             }
             this.Populate(NextSetOfValues);
@@ -252,8 +250,7 @@ namespace Zalneza.Common.WebAppFramework.Mail {
          if (!string.IsNullOrEmpty(this.Identity) && this.IsAuthorized("CONFIG:DISCARD_NOTIFICATION")) {
             this.UnPack();
             this.AssignCurrentActivity(ConfigurationManager.AppSettings["activity.discard"]);
-            System.Data.IDbCommand Command;
-            Command = this.ADataView.CreateCommand();
+            System.Data.IDbCommand Command = this.ADataView.CreateCommand();
             Command.CommandType = CommandType.StoredProcedure;
             Command.CommandText = "SP_Discard_Notification";
             Utilities.AttachParam(Command, "NotificationId", this.Identity, DbType.UInt16);
