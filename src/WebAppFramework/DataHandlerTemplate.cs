@@ -511,10 +511,10 @@ namespace Zalneza.Common.WebAppFramework
 
                 if (identityNodeList != null && identityNodeList.Count > 0)
                 {
-                    foreach (XmlNode identitytNode in identityNodeList)
+                    foreach (XmlNode identityNode in identityNodeList)
                     {
                         // Apply the identity...
-                        identitytNode.Attributes[@"datum"].Value = Utilities.Encode(IdentityValue.ToString());
+                        identityNode.Attributes[@"datum"].Value = Utilities.Encode(IdentityValue.ToString());
                     }
                 }
             }
@@ -1193,7 +1193,7 @@ namespace Zalneza.Common.WebAppFramework
                 string title = XmlTemplateDoc.SelectSingleNode(@"/template/meta-info/name").InnerText;
 
                 // Table name...
-                string datatbaseTable = XmlTemplateDoc.SelectSingleNode(@"/template/data").Attributes["table-name"].Value;
+                string databaseTable = XmlTemplateDoc.SelectSingleNode(@"/template/data").Attributes["table-name"].Value;
 
                 // Series of where clauses that limits the output of the update instruction...
                 StringBuilder whereClause = new StringBuilder();
@@ -1246,7 +1246,7 @@ namespace Zalneza.Common.WebAppFramework
                         }
 
                         // Construct the undoable...
-                        recognizedModificationInstructions.Add(string.Format("UPDATE {0} SET {1} = '{3}' {4} AND {1} = '{2}'", datatbaseTable, datumName, Utilities.SQLEncode(datumValue), Utilities.SQLEncode(datumValueBefore), whereClause.ToString()));
+                        recognizedModificationInstructions.Add(string.Format("UPDATE {0} SET {1} = '{3}' {4} AND {1} = '{2}'", databaseTable, datumName, Utilities.SQLEncode(datumValue), Utilities.SQLEncode(datumValueBefore), whereClause.ToString()));
                     }
                 }
 
@@ -1425,9 +1425,9 @@ namespace Zalneza.Common.WebAppFramework
                     XmlNode memoNode = XmlTemplateDoc.CreateElement(@"memo");
 
                     // Apply the language attribute to the messages node...
-                    XmlAttribute lanugageAttribute = XmlTemplateDoc.CreateAttribute("xml:lang");
-                    memoNode.Attributes.Append(lanugageAttribute);
-                    lanugageAttribute.AppendChild(XmlTemplateDoc.CreateTextNode(LanguageCode));
+                    XmlAttribute languageAttribute = XmlTemplateDoc.CreateAttribute("xml:lang");
+                    memoNode.Attributes.Append(languageAttribute);
+                    languageAttribute.AppendChild(XmlTemplateDoc.CreateTextNode(LanguageCode));
 
                     // Append the values to the messages node...
                     memoNode.AppendChild(XmlTemplateDoc.CreateTextNode(ErrorMessage));
