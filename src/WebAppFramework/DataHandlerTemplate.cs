@@ -1226,17 +1226,17 @@ namespace Zalneza.Common.WebAppFramework
                 // Now select all datum nodes where value != previous-value...
                 List<string> displayableModList = new List<string>();
 
-                XmlNodeList difficultyList = XmlTemplateDoc.SelectNodes(@"/template/data/datum[(meta-info/value != meta-info/previous-value) and (@packed = 'true')]");
+                XmlNodeList modifiedDatumList = XmlTemplateDoc.SelectNodes(@"/template/data/datum[(meta-info/value != meta-info/previous-value) and (@packed = 'true')]");
                 
-                if (difficultyList != null && difficultyList.Count > 0)
+                if (modifiedDatumList != null && modifiedDatumList.Count > 0)
                 {
-                    foreach (XmlNode difficulty in difficultyList)
+                    foreach (XmlNode modifiedDatum in modifiedDatumList)
                     {
                         // Pull the data about data...
-                        string datumName = difficulty.Attributes[@"name"].Value;
-                        string datumValue = difficulty.SelectSingleNode(@"meta-info/value").InnerText;
-                        string datumValueBefore = difficulty.SelectSingleNode(@"meta-info/previous-value").InnerText;
-                        string displayableMod = difficulty.SelectSingleNode(string.Format(@"display/label/memo[lang('{0}')]", LanguageCode))?.InnerText;
+                        string datumName = modifiedDatum.Attributes[@"name"].Value;
+                        string datumValue = modifiedDatum.SelectSingleNode(@"meta-info/value").InnerText;
+                        string datumValueBefore = modifiedDatum.SelectSingleNode(@"meta-info/previous-value").InnerText;
+                        string displayableMod = modifiedDatum.SelectSingleNode(string.Format(@"display/label/memo[lang('{0}')]", LanguageCode))?.InnerText;
 
                         // Acquire human readable version of the title...
                         if (displayableMod != null)
