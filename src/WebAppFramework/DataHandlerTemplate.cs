@@ -1201,7 +1201,7 @@ namespace Zalneza.Common.WebAppFramework
                 // Select the primary-index datum(s) and construct the where clause from it. The where clause will be used to limit
                 // the reach of the undo operation if/when required...
                 XmlNodeList primaryIndexList = XmlTemplateDoc.SelectNodes(@"/template/data/datum[(@primary-index = 'true') or ((@pseudo_index = 'true') and (@packed = 'true'))]");
-                bool isFirst = false;
+                bool isNotFirst = false;
                
                 if (primaryIndexList != null && primaryIndexList.Count > 0)
                 {
@@ -1210,7 +1210,7 @@ namespace Zalneza.Common.WebAppFramework
                     foreach (XmlNode primaryIndexNode in primaryIndexList)
                     {
                         // Append and And if this is not the first iteration...
-                        if (isFirst)
+                        if (isNotFirst)
                         {
                             whereClause.Append(@" AND ");
                         }
@@ -1219,7 +1219,7 @@ namespace Zalneza.Common.WebAppFramework
                         whereClause.AppendFormat("{0} = '{1}'", primaryIndexNode.Attributes[@"name"].Value, Utilities.SQLEncode(primaryIndexNode.SelectSingleNode(@"meta-info/value").InnerText));
 
                         // No longer the first iteration...
-                        isFirst = true;
+                        isNotFirst = true;
                     } 
                 }
 
