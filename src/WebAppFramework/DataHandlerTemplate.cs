@@ -511,10 +511,10 @@ namespace Zalneza.Common.WebAppFramework
 
                 if (identityNodeList != null && identityNodeList.Count > 0)
                 {
-                    foreach (XmlNode identitytNode in identityNodeList)
+                    foreach (XmlNode identityNode in identityNodeList)
                     {
                         // Apply the identity...
-                        identitytNode.Attributes[@"datum"].Value = Utilities.Encode(IdentityValue.ToString());
+                        identityNode.Attributes[@"datum"].Value = Utilities.Encode(IdentityValue.ToString());
                     }
                 }
             }
@@ -1193,7 +1193,7 @@ namespace Zalneza.Common.WebAppFramework
                 string title = XmlTemplateDoc.SelectSingleNode(@"/template/meta-info/name").InnerText;
 
                 // Table name...
-                string datatbaseTable = XmlTemplateDoc.SelectSingleNode(@"/template/data").Attributes["table-name"].Value;
+                string databaseTable = XmlTemplateDoc.SelectSingleNode(@"/template/data").Attributes["table-name"].Value;
 
                 // Series of where clauses that limits the output of the update instruction...
                 StringBuilder whereClause = new StringBuilder();
@@ -1201,7 +1201,7 @@ namespace Zalneza.Common.WebAppFramework
                 // Select the primary-index datum(s) and construct the where clause from it. The where clause will be used to limit
                 // the reach of the undo operation if/when required...
                 XmlNodeList primaryIndexList = XmlTemplateDoc.SelectNodes(@"/template/data/datum[(@primary-index = 'true') or ((@pseudo_index = 'true') and (@packed = 'true'))]");
-                bool isFirst = false;
+                bool isNotFirst = false;
                
                 if (primaryIndexList != null && primaryIndexList.Count > 0)
                 {
@@ -1210,7 +1210,7 @@ namespace Zalneza.Common.WebAppFramework
                     foreach (XmlNode primaryIndexNode in primaryIndexList)
                     {
                         // Append and And if this is not the first iteration...
-                        if (isFirst)
+                        if (isNotFirst)
                         {
                             whereClause.Append(@" AND ");
                         }
@@ -1219,24 +1219,24 @@ namespace Zalneza.Common.WebAppFramework
                         whereClause.AppendFormat("{0} = '{1}'", primaryIndexNode.Attributes[@"name"].Value, Utilities.SQLEncode(primaryIndexNode.SelectSingleNode(@"meta-info/value").InnerText));
 
                         // No longer the first iteration...
-                        isFirst = true;
+                        isNotFirst = true;
                     } 
                 }
 
                 // Now select all datum nodes where value != previous-value...
                 List<string> displayableModList = new List<string>();
 
-                XmlNodeList difficultyList = XmlTemplateDoc.SelectNodes(@"/template/data/datum[(meta-info/value != meta-info/previous-value) and (@packed = 'true')]");
+                XmlNodeList modifiedDatumList = XmlTemplateDoc.SelectNodes(@"/template/data/datum[(meta-info/value != meta-info/previous-value) and (@packed = 'true')]");
                 
-                if (difficultyList != null && difficultyList.Count > 0)
+                if (modifiedDatumList != null && modifiedDatumList.Count > 0)
                 {
-                    foreach (XmlNode difficulty in difficultyList)
+                    foreach (XmlNode modifiedDatum in modifiedDatumList)
                     {
                         // Pull the data about data...
-                        string datumName = difficulty.Attributes[@"name"].Value;
-                        string datumValue = difficulty.SelectSingleNode(@"meta-info/value").InnerText;
-                        string datumValueBefore = difficulty.SelectSingleNode(@"meta-info/previous-value").InnerText;
-                        string displayableMod = difficulty.SelectSingleNode(string.Format(@"display/label/memo[lang('{0}')]", LanguageCode))?.InnerText;
+                        string datumName = modifiedDatum.Attributes[@"name"].Value;
+                        string datumValue = modifiedDatum.SelectSingleNode(@"meta-info/value").InnerText;
+                        string datumValueBefore = modifiedDatum.SelectSingleNode(@"meta-info/previous-value").InnerText;
+                        string displayableMod = modifiedDatum.SelectSingleNode(string.Format(@"display/label/memo[lang('{0}')]", LanguageCode))?.InnerText;
 
                         // Acquire human readable version of the title...
                         if (displayableMod != null)
@@ -1246,7 +1246,7 @@ namespace Zalneza.Common.WebAppFramework
                         }
 
                         // Construct the undoable...
-                        recognizedModificationInstructions.Add(string.Format("UPDATE {0} SET {1} = '{3}' {4} AND {1} = '{2}'", datatbaseTable, datumName, Utilities.SQLEncode(datumValue), Utilities.SQLEncode(datumValueBefore), whereClause.ToString()));
+                        recognizedModificationInstructions.Add(string.Format("UPDATE {0} SET {1} = '{3}' {4} AND {1} = '{2}'", databaseTable, datumName, Utilities.SQLEncode(datumValue), Utilities.SQLEncode(datumValueBefore), whereClause.ToString()));
                     }
                 }
 
@@ -1425,9 +1425,9 @@ namespace Zalneza.Common.WebAppFramework
                     XmlNode memoNode = XmlTemplateDoc.CreateElement(@"memo");
 
                     // Apply the language attribute to the messages node...
-                    XmlAttribute lanugageAttribute = XmlTemplateDoc.CreateAttribute("xml:lang");
-                    memoNode.Attributes.Append(lanugageAttribute);
-                    lanugageAttribute.AppendChild(XmlTemplateDoc.CreateTextNode(LanguageCode));
+                    XmlAttribute languageAttribute = XmlTemplateDoc.CreateAttribute("xml:lang");
+                    memoNode.Attributes.Append(languageAttribute);
+                    languageAttribute.AppendChild(XmlTemplateDoc.CreateTextNode(LanguageCode));
 
                     // Append the values to the messages node...
                     memoNode.AppendChild(XmlTemplateDoc.CreateTextNode(ErrorMessage));
