@@ -73,9 +73,9 @@ namespace Zalneza.Common.WebAppFramework
 		{
             if (ADataView != null)
 			{
-				NameValueCollection ItemData = new NameValueCollection();
-				NameValueCollection LinkMap = new NameValueCollection();
-				NameValueCollection StyleMap = new NameValueCollection();
+				NameValueCollection EncodedIdentities = new NameValueCollection();
+				NameValueCollection EmbeddedLinks = new NameValueCollection();
+				NameValueCollection InlineStyles = new NameValueCollection();
 
 				IDbCommand ACommand = ADataView.CreateCommand();
 				ACommand.CommandType = CommandType.StoredProcedure;
@@ -97,18 +97,18 @@ namespace Zalneza.Common.WebAppFramework
 					{
 						// The id shown in the list is encoded, while the link receives the raw
 						// value.
-						ItemData.Add("action_id", Utilities.Encode(AReader["action_id"].ToString()));
-                        LinkMap.Add("action_id", ManufactureModifyUrl(Type, AReader["action_id"]));
+						EncodedIdentities.Add("action_id", Utilities.Encode(AReader["action_id"].ToString()));
+                        EmbeddedLinks.Add("action_id", ManufactureModifyUrl(Type, AReader["action_id"]));
 
-						StyleMap.Add("title", string.Format("color: {0};", AReader["display_color"].ToString()));
+						InlineStyles.Add("title", string.Format("color: {0};", AReader["display_color"].ToString()));
 
-						AppendItem(AReader, ItemData, LinkMap, StyleMap);
+						AppendItem(AReader, EncodedIdentities, EmbeddedLinks, InlineStyles);
 
 						// The maps are reused for every row, so they are cleared after AppendItem
 						// has used them.
-						ItemData.Clear();
-						LinkMap.Clear();
-						StyleMap.Clear();
+						EncodedIdentities.Clear();
+						EmbeddedLinks.Clear();
+						InlineStyles.Clear();
 					}
 
 					// Moves to the procedure's second result before the record count is read for

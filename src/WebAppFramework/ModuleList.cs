@@ -46,9 +46,9 @@ namespace Zalneza.Common.WebAppFramework
 		{
 			if(this.ADataView != null)
 			{
-				NameValueCollection	pairShed		= new NameValueCollection();
-				NameValueCollection	metaShed		= new NameValueCollection();
-				NameValueCollection	extraShed		= new NameValueCollection();
+				NameValueCollection	encodedIdentities	= new NameValueCollection();
+				NameValueCollection	embeddedLinks	= new NameValueCollection();
+				NameValueCollection	inlineStyles	= new NameValueCollection();
 				
 				IDbCommand			command			= ADataView.CreateCommand();
 				command.CommandType = CommandType.StoredProcedure;
@@ -67,15 +67,15 @@ namespace Zalneza.Common.WebAppFramework
 
 					while(reader.Read())
 					{
-						pairShed.Add("module_id", Utilities.Encode(reader["module_id"].ToString()) );
-						metaShed.Add("title", ManufactureModifyUrl(this.Type, reader["module_id"]));
-						AppendItem(reader, pairShed, metaShed, extraShed);
+						encodedIdentities.Add("module_id", Utilities.Encode(reader["module_id"].ToString()) );
+						embeddedLinks.Add("title", ManufactureModifyUrl(this.Type, reader["module_id"]));
+						AppendItem(reader, encodedIdentities, embeddedLinks, inlineStyles);
 						
 						// The shared collections are cleared per row so values from one row never
 						// reach the next.
-						pairShed.Clear();
-						metaShed.Clear();
-						extraShed.Clear();
+						encodedIdentities.Clear();
+						embeddedLinks.Clear();
+						inlineStyles.Clear();
 					} 
 					// The reader must move past the rows before the count can be read.
 					reader.NextResult();					

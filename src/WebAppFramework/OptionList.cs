@@ -105,9 +105,9 @@ namespace Zalneza.Common.WebAppFramework
 		{
 			if(this.ADataView != null)
 			{
-				NameValueCollection	pairShed		= new NameValueCollection();
-				NameValueCollection	metaShed		= new NameValueCollection();
-				NameValueCollection	extraShed		= new NameValueCollection();
+				NameValueCollection	encodedIdentities	= new NameValueCollection();
+				NameValueCollection	embeddedLinks	= new NameValueCollection();
+				NameValueCollection	inlineStyles	= new NameValueCollection();
 				
 				IDbCommand			command			= ADataView.CreateCommand();
 				command.CommandType = CommandType.StoredProcedure;
@@ -129,13 +129,13 @@ namespace Zalneza.Common.WebAppFramework
 
 					while(reader.Read())
 					{
-						pairShed.Add("option_id", Utilities.Encode(reader["option_id"].ToString()) );
-						metaShed.Add("name", ManufactureModifyUrl(this.Type, reader["option_id"]));
-						AppendItem(reader, pairShed, metaShed, extraShed);
+						encodedIdentities.Add("option_id", Utilities.Encode(reader["option_id"].ToString()) );
+						embeddedLinks.Add("name", ManufactureModifyUrl(this.Type, reader["option_id"]));
+						AppendItem(reader, encodedIdentities, embeddedLinks, inlineStyles);
 						
-						pairShed.Clear();
-						metaShed.Clear();
-						extraShed.Clear();
+						encodedIdentities.Clear();
+						embeddedLinks.Clear();
+						inlineStyles.Clear();
 					} 
 					// The rows come first, then a second result set; the count is read after
 					// moving past them.

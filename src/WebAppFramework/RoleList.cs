@@ -48,9 +48,9 @@ namespace Zalneza.Common.WebAppFramework
         {
             if (ADataView != null)
             {
-                NameValueCollection ListItemIdentity = new NameValueCollection();
-                NameValueCollection ListItemUrl = new NameValueCollection();
-                NameValueCollection ListItemRange = new NameValueCollection();
+                NameValueCollection EncodedIdentities = new NameValueCollection();
+                NameValueCollection EmbeddedLinks = new NameValueCollection();
+                NameValueCollection InlineStyles = new NameValueCollection();
 
                 IDbCommand ADBCommand = ADataView.CreateCommand();
                 ADBCommand.CommandType = CommandType.StoredProcedure;
@@ -67,14 +67,14 @@ namespace Zalneza.Common.WebAppFramework
                     AReader = ADBCommand.ExecuteReader();
                     while (AReader.Read())
                     {
-                        ListItemIdentity.Add("option_group_id", Utilities.Encode(AReader["option_group_id"].ToString()));
-                        ListItemUrl.Add("name", ManufactureModifyUrl(Type, new object[] { AReader["option_group_id"] }));
+                        EncodedIdentities.Add("option_group_id", Utilities.Encode(AReader["option_group_id"].ToString()));
+                        EmbeddedLinks.Add("name", ManufactureModifyUrl(Type, new object[] { AReader["option_group_id"] }));
 
-                        AppendItem(AReader, ListItemIdentity, ListItemUrl, ListItemRange);
+                        AppendItem(AReader, EncodedIdentities, EmbeddedLinks, InlineStyles);
 
-                        ListItemIdentity.Clear();
-                        ListItemUrl.Clear();
-                        ListItemRange.Clear();
+                        EncodedIdentities.Clear();
+                        EmbeddedLinks.Clear();
+                        InlineStyles.Clear();
                     }
                     AReader.NextResult();
                     this.AppendRecordCount(ADBCommand);
