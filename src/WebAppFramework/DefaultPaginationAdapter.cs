@@ -124,7 +124,7 @@ namespace Zalneza.Common.WebAppFramework {
 
             // works out the actual requested page to use. A change in the state of the filters or a post back resets to the first page,
             // otherwise the explicitly requested page is used. Without an explicit requested page, we revert back to the cache-ed page
-            RequestedPage = (UInt64)(HasFilters || IsPostBack ? 1 : PageParameter > 0 ? PageParameter : CachedPage > 0 ? CachedPage : 1);
+            RequestedPage = HasFilters || IsPostBack ? 1 : PageParameter > 0 ? PageParameter : CachedPage > 0 ? CachedPage : 1;
         }
         #endregion
 

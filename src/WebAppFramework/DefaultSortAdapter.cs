@@ -61,7 +61,7 @@ namespace Zalneza.Common.WebAppFramework
         /// Default Constructor. This constructor will presume that preferences
         /// will be disabled for sorting.
         /// </summary>
-        public DefaultSortAdapter() : this((List<string>)null, null)
+        public DefaultSortAdapter() : this(null, null)
         { }
 
         /// <summary>
@@ -89,8 +89,8 @@ namespace Zalneza.Common.WebAppFramework
             //Attempt to get the HttpRequest and HttpSession objects from the current context.
             try
             {
-                Request = (HttpRequest)HttpContext.Current.ApplicationInstance.Request;
-                Session = (HttpSessionState)HttpContext.Current.ApplicationInstance.Session;
+                Request = HttpContext.Current.ApplicationInstance.Request;
+                Session = HttpContext.Current.ApplicationInstance.Session;
             }
             catch (HttpException)
             {
