@@ -21,21 +21,21 @@ namespace Zalneza.Common.WebAppFramework
 
         public ISecurityHandler AcquireSecurityHandler(string Type, IDbConnection AnIDBConnection)
         {
-            ISecurityHandler ISecurityHandler = null;
+            ISecurityHandler ASecurityHandler = null;
             Type = !String.IsNullOrEmpty(Type) ? Type : string.Empty;
             switch (Type.ToLower())
             {
                 default:
                     {
-                        ISecurityHandler = new DefaultSecurityHandler(AnIDBConnection);
+                        ASecurityHandler = new DefaultSecurityHandler(AnIDBConnection);
                         break;
                     }
             }
-            if (ISecurityHandler == null || ISecurityHandler == null)
+            if (ASecurityHandler == null || ASecurityHandler == null)
             {
                 throw new ArgumentException(string.Format(@"{0} could not locate an interface based on the type ({1}) specified.", this.GetType().Name, Type), Type);
             }
-            return ISecurityHandler;
+            return ASecurityHandler;
         }
     }
 }
