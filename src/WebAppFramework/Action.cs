@@ -381,10 +381,10 @@ namespace Zalneza.Common.WebAppFramework
                 string FieldName = string.Empty;
                 object FieldValue = null;
 
-                for (int compteur = 0; compteur < AReader.FieldCount; compteur++)
+                for (int FieldIndex = 0; FieldIndex < AReader.FieldCount; FieldIndex++)
                 {
-                    FieldName = AReader.GetName(compteur);
-                    FieldValue = AReader.GetValue(compteur);
+                    FieldName = AReader.GetName(FieldIndex);
+                    FieldValue = AReader.GetValue(FieldIndex);
 
                     if (string.IsNullOrEmpty(FieldName) == false && 
                         FieldValue != null && FieldValue != DBNull.Value)
