@@ -265,7 +265,7 @@ namespace Zalneza.Common.WebAppFramework
 			{
 				IDbCommand	command			= ADataView.CreateCommand();
 				IDataReader	reader			= null;
-				NameValueCollection	shard	= null;
+				NameValueCollection	record	= null;
 				
 				command.CommandType = CommandType.StoredProcedure;
 				command.CommandText = "SP_Acquire_Module";
@@ -277,7 +277,7 @@ namespace Zalneza.Common.WebAppFramework
 				try
 				{
 					reader = command.ExecuteReader();
-					shard = ReaderToCollection(reader);
+					record = ReaderToCollection(reader);
 				}
 				catch(Exception exception)
 				{
@@ -301,10 +301,10 @@ namespace Zalneza.Common.WebAppFramework
 					}
 				}
 
-				// With no row, shard is null and Populate only refreshes the template with the
+				// With no row, record is null and Populate only refreshes the template with the
 				// current field values; nothing is posted as recent.
-				this.Populate(shard);
-				if(shard == null) return false;
+				this.Populate(record);
+				if(record == null) return false;
 				this.PostRecent();
 				
 				return true;
