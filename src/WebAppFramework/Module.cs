@@ -397,9 +397,9 @@ namespace Zalneza.Common.WebAppFramework
 		
 		private void DiscardCollection()
 		{
-			Collection.ModuleCollectionHandler		iterator = new Collection.ModuleCollectionHandler(this.ADataView);
-				iterator.Discard();
-				iterator.Dispose();
+			Collection.ModuleCollectionHandler		moduleCollection = new Collection.ModuleCollectionHandler(this.ADataView);
+				moduleCollection.Discard();
+				moduleCollection.Dispose();
 		}
 		
 		public override string ToString()

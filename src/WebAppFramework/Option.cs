@@ -385,12 +385,12 @@ namespace Zalneza.Common.WebAppFramework
 		private void DiscardCollection()
 		{
 			// "options" is the id (and cache name) under which Role keeps the option list.
-			Zalneza.Common.WebAppFramework.Collection.OptionCollectionHandler		iterator0 = new Zalneza.Common.WebAppFramework.Collection.OptionCollectionHandler(this.ADataView, true, "options");
-				iterator0.Discard();
-				iterator0.Dispose();
-			Zalneza.Common.WebAppFramework.Collection.RoleOptionsCollectionHandler		iterator2 = new Zalneza.Common.WebAppFramework.Collection.RoleOptionsCollectionHandler(this.ADataView);
-				iterator2.Discard();
-				iterator2.Dispose();
+			Zalneza.Common.WebAppFramework.Collection.OptionCollectionHandler		optionCollection = new Zalneza.Common.WebAppFramework.Collection.OptionCollectionHandler(this.ADataView, true, "options");
+				optionCollection.Discard();
+				optionCollection.Dispose();
+			Zalneza.Common.WebAppFramework.Collection.RoleOptionsCollectionHandler		roleOptionsCollection = new Zalneza.Common.WebAppFramework.Collection.RoleOptionsCollectionHandler(this.ADataView);
+				roleOptionsCollection.Discard();
+				roleOptionsCollection.Dispose();
 		}		
 		
 		public override string ToString()
