@@ -466,7 +466,7 @@ namespace Zalneza.Common.WebAppFramework
             // object.
             using (ActionCollectionHandler AnActionCollection = new ActionCollectionHandler(ADataView))
             {
-                ((ICollectionHandler)AnActionCollection).Discard();
+                AnActionCollection.Discard();
             }
         }
 

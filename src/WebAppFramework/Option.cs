@@ -325,7 +325,7 @@ namespace Zalneza.Common.WebAppFramework
 					name	= AReader.GetName(i);
 					value	= AReader.GetValue(i);
 
-					if(string.IsNullOrEmpty(name) == false && value != null && value != (object)System.DBNull.Value)
+					if(string.IsNullOrEmpty(name) == false && value != null && value != System.DBNull.Value)
 					{
 						result.Add(name, value.ToString());
 					}

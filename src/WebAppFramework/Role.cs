@@ -425,12 +425,12 @@ namespace Zalneza.Common.WebAppFramework
         private void DiscardCollection()
         {
             Collection.RoleCollectionHandler RoleCollectionHandler = new Collection.RoleCollectionHandler(this.ADataView);
-            ((Collection.ICollectionHandler)RoleCollectionHandler).Discard();
-            ((IDisposable)RoleCollectionHandler).Dispose();
+            RoleCollectionHandler.Discard();
+            RoleCollectionHandler.Dispose();
 
             Collection.UserRoleCollectionHandler UserRoleCollectionHandler = new Zalneza.Common.WebAppFramework.Collection.UserRoleCollectionHandler(this.ADataView, 0);
-            ((Collection.ICollectionHandler)UserRoleCollectionHandler).Discard();
-            ((IDisposable)UserRoleCollectionHandler).Dispose();
+            UserRoleCollectionHandler.Discard();
+            UserRoleCollectionHandler.Dispose();
 
             // The users' permission documents (DefaultSecurityHandler, options-{UserId}.xml.cache)
             // hold the roles' options, so they are built afresh at the next request.

@@ -43,12 +43,12 @@ namespace Zalneza.Common.WebAppFramework
                 throw new HttpException("Problem initializing the AccessAdapter class. Unable to access the http request and/or session object from the current http context.");
             }
 
-            UserId = (ulong)(Session[System.Configuration.ConfigurationManager.AppSettings["session.userid.store"]] != null ? ((ulong)Session[System.Configuration.ConfigurationManager.AppSettings["session.userid.store"]]) : default(long));
-            UserActionId = (ulong)(Request[System.Configuration.ConfigurationManager.AppSettings["request.params.identity"]] != null ? ulong.Parse(Utilities.Decode(Request[System.Configuration.ConfigurationManager.AppSettings["request.params.identity"]])) : default(ulong));
+            UserId = Session[System.Configuration.ConfigurationManager.AppSettings["session.userid.store"]] != null ? ((ulong)Session[System.Configuration.ConfigurationManager.AppSettings["session.userid.store"]]) : default(long);
+            UserActionId = Request[System.Configuration.ConfigurationManager.AppSettings["request.params.identity"]] != null ? ulong.Parse(Utilities.Decode(Request[System.Configuration.ConfigurationManager.AppSettings["request.params.identity"]])) : default(ulong);
 
             OpenDataView();
 
-            AnActionJournal = ActionJournalFactory.DefaultInstance().AcquireActionJournal(null, (IDbConnection)this.ADataView);
+            AnActionJournal = ActionJournalFactory.DefaultInstance().AcquireActionJournal(null, this.ADataView);
         }
 
         private void OpenDataView()
