@@ -110,9 +110,8 @@ namespace Zalneza.Common.WebAppFramework
 		private bool IsNamespaceUnique()
 		{
 			bool		result		= false;
-			IDbCommand	command		= null;
+			IDbCommand	command		= ADataView.CreateCommand();
 
-			command = ADataView.CreateCommand();
 			command.CommandType = CommandType.Text;
 			// ModuleId is passed so the function can leave out the module's own row when an
 			// existing module is edited.

@@ -114,9 +114,8 @@ namespace Zalneza.Common.WebAppFramework
 		private bool IsOptionNameUnique()
 		{
 			bool		result		= false;
-			IDbCommand	command		= null;
+			IDbCommand	command		= ADataView.CreateCommand();
 
-			command = ADataView.CreateCommand();
 			command.CommandType = CommandType.Text;
 			// OptionId lets the check skip the option's own row; names only have to be unique
 			// within ModuleId.
