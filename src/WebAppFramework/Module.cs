@@ -110,9 +110,8 @@ namespace Zalneza.Common.WebAppFramework
 		private bool IsNamespaceUnique()
 		{
 			bool		result		= false;
-			IDbCommand	command		= null;
+			IDbCommand	command		= ADataView.CreateCommand();
 
-			command = ADataView.CreateCommand();
 			command.CommandType = CommandType.Text;
 			// ModuleId is passed so the function can leave out the module's own row when an
 			// existing module is edited.
@@ -265,7 +264,7 @@ namespace Zalneza.Common.WebAppFramework
 			{
 				IDbCommand	command			= ADataView.CreateCommand();
 				IDataReader	reader			= null;
-				NameValueCollection	shard	= null;
+				NameValueCollection	record	= null;
 				
 				command.CommandType = CommandType.StoredProcedure;
 				command.CommandText = "SP_Acquire_Module";
@@ -277,7 +276,7 @@ namespace Zalneza.Common.WebAppFramework
 				try
 				{
 					reader = command.ExecuteReader();
-					shard = ReaderToCollection(reader);
+					record = ReaderToCollection(reader);
 				}
 				catch(Exception exception)
 				{
@@ -301,10 +300,10 @@ namespace Zalneza.Common.WebAppFramework
 					}
 				}
 
-				// With no row, shard is null and Populate only refreshes the template with the
+				// With no row, record is null and Populate only refreshes the template with the
 				// current field values; nothing is posted as recent.
-				this.Populate(shard);
-				if(shard == null) return false;
+				this.Populate(record);
+				if(record == null) return false;
 				this.PostRecent();
 				
 				return true;
@@ -327,7 +326,7 @@ namespace Zalneza.Common.WebAppFramework
 					name	= AReader.GetName(i);
 					value	= AReader.GetValue(i);
 
-					if(string.IsNullOrEmpty(name) == false && value != null && value != (object)System.DBNull.Value)
+					if(string.IsNullOrEmpty(name) == false && value != null && value != System.DBNull.Value)
 					{
 						result.Add(name, value.ToString());
 					}
@@ -397,9 +396,9 @@ namespace Zalneza.Common.WebAppFramework
 		
 		private void DiscardCollection()
 		{
-			Collection.ModuleCollectionHandler		iterator = new Collection.ModuleCollectionHandler(this.ADataView);
-				iterator.Discard();
-				iterator.Dispose();
+			Collection.ModuleCollectionHandler		moduleCollection = new Collection.ModuleCollectionHandler(this.ADataView);
+				moduleCollection.Discard();
+				moduleCollection.Dispose();
 		}
 		
 		public override string ToString()

@@ -114,9 +114,8 @@ namespace Zalneza.Common.WebAppFramework
 		private bool IsOptionNameUnique()
 		{
 			bool		result		= false;
-			IDbCommand	command		= null;
+			IDbCommand	command		= ADataView.CreateCommand();
 
-			command = ADataView.CreateCommand();
 			command.CommandType = CommandType.Text;
 			// OptionId lets the check skip the option's own row; names only have to be unique
 			// within ModuleId.
@@ -267,7 +266,7 @@ namespace Zalneza.Common.WebAppFramework
 			{
 				IDbCommand	command			= ADataView.CreateCommand();
 				IDataReader	reader			= null;
-				NameValueCollection	shard	= null;
+				NameValueCollection	record	= null;
 				
 				command.CommandType = CommandType.StoredProcedure;
 				command.CommandText = "SP_Acquire_Option";
@@ -277,7 +276,7 @@ namespace Zalneza.Common.WebAppFramework
 				try
 				{
 					reader = command.ExecuteReader();
-					shard = ReaderToCollection(reader);
+					record = ReaderToCollection(reader);
 				}
 				catch(Exception exception)
 				{
@@ -301,10 +300,10 @@ namespace Zalneza.Common.WebAppFramework
 					}
 				}
 
-				// With no row found, shard is null and the fields keep their current values;
+				// With no row found, record is null and the fields keep their current values;
 				// nothing is posted as recent.
-				this.Populate(shard);
-				if(shard == null) return false;
+				this.Populate(record);
+				if(record == null) return false;
 				this.PostRecent();
 				
 				return true;
@@ -325,7 +324,7 @@ namespace Zalneza.Common.WebAppFramework
 					name	= AReader.GetName(i);
 					value	= AReader.GetValue(i);
 
-					if(string.IsNullOrEmpty(name) == false && value != null && value != (object)System.DBNull.Value)
+					if(string.IsNullOrEmpty(name) == false && value != null && value != System.DBNull.Value)
 					{
 						result.Add(name, value.ToString());
 					}
@@ -385,12 +384,12 @@ namespace Zalneza.Common.WebAppFramework
 		private void DiscardCollection()
 		{
 			// "options" is the id (and cache name) under which Role keeps the option list.
-			Zalneza.Common.WebAppFramework.Collection.OptionCollectionHandler		iterator0 = new Zalneza.Common.WebAppFramework.Collection.OptionCollectionHandler(this.ADataView, true, "options");
-				iterator0.Discard();
-				iterator0.Dispose();
-			Zalneza.Common.WebAppFramework.Collection.RoleOptionsCollectionHandler		iterator2 = new Zalneza.Common.WebAppFramework.Collection.RoleOptionsCollectionHandler(this.ADataView);
-				iterator2.Discard();
-				iterator2.Dispose();
+			Zalneza.Common.WebAppFramework.Collection.OptionCollectionHandler		optionCollection = new Zalneza.Common.WebAppFramework.Collection.OptionCollectionHandler(this.ADataView, true, "options");
+				optionCollection.Discard();
+				optionCollection.Dispose();
+			Zalneza.Common.WebAppFramework.Collection.RoleOptionsCollectionHandler		roleOptionsCollection = new Zalneza.Common.WebAppFramework.Collection.RoleOptionsCollectionHandler(this.ADataView);
+				roleOptionsCollection.Discard();
+				roleOptionsCollection.Dispose();
 		}		
 		
 		public override string ToString()
