@@ -40,7 +40,7 @@ namespace Zalneza.Common.WebAppFramework
         /// Affected items become extra procedure parameters and are cleared by Reset after every
         /// post.
         /// </summary>
-        private List<AffectedItem> Affectedtems = null;
+        private List<AffectedItem> AffectedItems = null;
         
         private string UndoNarrative = null;
         private List<String> UndoInstructions = null;
@@ -69,7 +69,7 @@ namespace Zalneza.Common.WebAppFramework
         /// </summary>
         private void Initialize()
         {
-            Affectedtems = new List<AffectedItem>();
+            AffectedItems = new List<AffectedItem>();
 
             // With no HTTP context, Request stays null and the remote IP and user agent are left
             // out.
@@ -279,9 +279,9 @@ namespace Zalneza.Common.WebAppFramework
         /// <param name="ACommand">The command that is to be used to perform the dynamic item packing.</param>
         private void AssembleAffectedItemParams(IDbCommand ACommand)
         {
-            if (ACommand != null && Affectedtems != null && Affectedtems.Count > 0)
+            if (ACommand != null && AffectedItems != null && AffectedItems.Count > 0)
             {
-                foreach (AffectedItem AnItem in Affectedtems)
+                foreach (AffectedItem AnItem in AffectedItems)
                 {
                     Utilities.AttachParam(ACommand, AnItem.FieldName, AnItem.Value, AnItem.Type);
                 }
@@ -325,7 +325,7 @@ namespace Zalneza.Common.WebAppFramework
                 AnItem.Value = Value;
                 AnItem.Type = Type;
 
-                Affectedtems.Add(AnItem);
+                AffectedItems.Add(AnItem);
 
                 // An item named ModuleId also sets the module, so no namespace lookup is needed;
                 // Value must not be null here.
@@ -345,7 +345,7 @@ namespace Zalneza.Common.WebAppFramework
             if (string.IsNullOrEmpty(FieldName))
                 return false;
 
-            foreach (AffectedItem AnItem in Affectedtems)
+            foreach (AffectedItem AnItem in AffectedItems)
             {
                 if (AnItem.FieldName.Equals(FieldName))
                     return true;
@@ -372,7 +372,7 @@ namespace Zalneza.Common.WebAppFramework
         /// vliad session has been posted.
         /// </summary>
         public void Reset() {
-            if (Affectedtems != null) { Affectedtems.Clear(); }
+            if (AffectedItems != null) { AffectedItems.Clear(); }
             UndoNarrative = string.Empty;
             if (UndoInstructions != null){ UndoInstructions.Clear(); }
             ActionId = string.Empty;
