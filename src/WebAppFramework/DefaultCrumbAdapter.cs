@@ -204,11 +204,11 @@ namespace Zalneza.Common.WebAppFramework
 				
 				// Clear the query path from the current crumb url and the referring crumb url
 				Uri lastCrumbUri = new Uri(Crumbs[Crumbs.Count-1].Url);
-				Uri curCrumbUri = new Uri(referringCrumb.Url);
+				Uri referringCrumbUri = new Uri(referringCrumb.Url);
 				
 				// Query strings are ignored here: only scheme, host and path are compared, so a
 				// referrer that differs from the last crumb in query alone keeps that crumb.
-				if(lastCrumbUri.GetLeftPart(UriPartial.Path) != curCrumbUri.GetLeftPart(UriPartial.Path))
+				if(lastCrumbUri.GetLeftPart(UriPartial.Path) != referringCrumbUri.GetLeftPart(UriPartial.Path))
 				{
 					// The last crumb is dropped when the referrer's path differs from it, so a
 					// page reached from elsewhere does not leave the previous crumb behind as a
@@ -283,14 +283,14 @@ namespace Zalneza.Common.WebAppFramework
 				XmlNode rootNode = doc.AppendChild(doc.CreateElement("crumbs"));
 				foreach(BreadCrumb crumb in Crumbs)
 				{
-					XmlNode cNode = doc.CreateElement("crumb");
-					XmlAttribute cNodeURLAttribute = doc.CreateAttribute("url");
-					cNodeURLAttribute.AppendChild(doc.CreateTextNode(crumb.Url));
-					cNode.Attributes.Append(cNodeURLAttribute);
+					XmlNode crumbNode = doc.CreateElement("crumb");
+					XmlAttribute crumbUrlAttribute = doc.CreateAttribute("url");
+					crumbUrlAttribute.AppendChild(doc.CreateTextNode(crumb.Url));
+					crumbNode.Attributes.Append(crumbUrlAttribute);
 					// The narrative becomes the element text and the URL an attribute, e.g. <crumb
 					// url="...">Home</crumb>.
-					cNode.AppendChild(doc.CreateTextNode(crumb.Narrative));
-					rootNode.AppendChild(cNode);
+					crumbNode.AppendChild(doc.CreateTextNode(crumb.Narrative));
+					rootNode.AppendChild(crumbNode);
 				}
 			}
 			
