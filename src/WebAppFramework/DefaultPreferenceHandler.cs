@@ -209,8 +209,8 @@ namespace Zalneza.Common.WebAppFramework {
             // Adds a namespace element with an "id" attribute; no check for an existing element
             // with the same id is made here.
             if (XmlPreferencesDoc != null && ParentNode != null && !String.IsNullOrEmpty(Namespace)) {
-                XmlNode TempNamespaceNode = (XmlNode)XmlPreferencesDoc.CreateElement("namespace");
-                XmlAttribute TempIdAttribute = (XmlAttribute)XmlPreferencesDoc.CreateAttribute("id");
+                XmlNode TempNamespaceNode = XmlPreferencesDoc.CreateElement("namespace");
+                XmlAttribute TempIdAttribute = XmlPreferencesDoc.CreateAttribute("id");
 
                 TempNamespaceNode.Attributes.Append(TempIdAttribute);
                 TempIdAttribute.AppendChild(XmlPreferencesDoc.CreateTextNode(Namespace));

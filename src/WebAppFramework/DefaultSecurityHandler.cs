@@ -66,9 +66,9 @@ namespace Zalneza.Common.WebAppFramework
             //Attempt to get the HttpRequest and HttpSession objects from the current context.
             try
             {
-                Request = (HttpRequest)HttpContext.Current.ApplicationInstance.Request;
-                Response = (HttpResponse)HttpContext.Current.ApplicationInstance.Response;
-                Session = (System.Web.SessionState.HttpSessionState)HttpContext.Current.ApplicationInstance.Session;
+                Request = HttpContext.Current.ApplicationInstance.Request;
+                Response = HttpContext.Current.ApplicationInstance.Response;
+                Session = HttpContext.Current.ApplicationInstance.Session;
             }
             catch (HttpException)
             {
