@@ -29,7 +29,7 @@ namespace Zalneza.Common.Persistence
 
 		public ICacheProvider AcquireCacheProvider(string Type)
 		{
-			ICacheProvider _ICacheProvider = null;
+			ICacheProvider ACacheProvider = null;
 
 			Type = ( !string.IsNullOrEmpty( Type ) ? Type : string.Empty );
 
@@ -38,17 +38,17 @@ namespace Zalneza.Common.Persistence
 				case "file":
 				case "filebasedcacheprovider":
 				default:
-					_ICacheProvider = new FileCacheProvider();
+					ACacheProvider = new FileCacheProvider();
 					break;
 			}
 
-			if ((_ICacheProvider == null) || (_ICacheProvider == null))
+			if ((ACacheProvider == null) || (ACacheProvider == null))
 			{
 				throw new ArgumentException(String.Format("{0} could not locate an interface based on the type ({1}) specified.", GetType().Name, Type), Type);
 			}
 
 			else
-				return _ICacheProvider;
+				return ACacheProvider;
 		}
 	}
 }

@@ -23,7 +23,7 @@ namespace Zalneza.Common.WebAppFramework.Validate
 
         public IValidate AcquireValidator(string Type)
         {
-            IValidate IValidate = null;
+            IValidate AValidator = null;
             Type = !String.IsNullOrEmpty(Type) ? Type : string.Empty;
             switch (Type.ToLower())
             {
@@ -33,74 +33,74 @@ namespace Zalneza.Common.WebAppFramework.Validate
                         {
                             CachedRegularExpressionValidator = new RegularExpressionValidator();
                         }
-                        IValidate = CachedRegularExpressionValidator;
+                        AValidator = CachedRegularExpressionValidator;
                         break;
                     }
                 case "required":
                 case "min-length":
                     {
-                        IValidate = new MinLengthValidator();
+                        AValidator = new MinLengthValidator();
                         break;
                     }
                 case "max-length":
                     {
-                        IValidate = new MaxLengthValidator();
+                        AValidator = new MaxLengthValidator();
                         break;
                     }
                 case "min-value":
                 case "min-value-inclusive":
                     {
-                        IValidate = new MinValueInclusiveValidator();
+                        AValidator = new MinValueInclusiveValidator();
                         break;
                     }
                 case "min-value-exclusive":
                     {
-                        IValidate = new MinValueExclusiveValidator();
+                        AValidator = new MinValueExclusiveValidator();
                         break;
                     }
                 case "max-value":
                 case "max-value-inclusive":
                     {
-                        IValidate = new MaxValueInclusiveValidator();
+                        AValidator = new MaxValueInclusiveValidator();
                         break;
                     }
                 case "max-value-exclusive":
                     {
-                        IValidate = new MaxValueExclusiveValidator();
+                        AValidator = new MaxValueExclusiveValidator();
                         break;
                     }
                 case "ranged-length":
                 case "ranged-length-inclusive":
                     {
-                        IValidate = new RangedLengthInclusiveValidator();
+                        AValidator = new RangedLengthInclusiveValidator();
                         break;
                     }
                 case "ranged-length-exclusive":
                     {
-                        IValidate = new RangedLengthExclusiveValidator();
+                        AValidator = new RangedLengthExclusiveValidator();
                         break;
                     }
                 case "ranged-value":
                 case "ranged-value-inclusive":
                     {
-                        IValidate = new RangedValueInclusiveValidator();
+                        AValidator = new RangedValueInclusiveValidator();
                         break;
                     }
                 case "ranged-value-exclusive":
                     {
-                        IValidate = new RangedValueExclusiveValidator();
+                        AValidator = new RangedValueExclusiveValidator();
                         break;
                     }
                 case "date":
                 case "datetime":
                     {
-                        IValidate = new DateValidator();
+                        AValidator = new DateValidator();
                         break;
                     }
                 case "bool":
                 case "boolean":
                     {
-                        IValidate = new BooleanValidator();
+                        AValidator = new BooleanValidator();
                         break;
                     }
 
@@ -110,11 +110,11 @@ namespace Zalneza.Common.WebAppFramework.Validate
                         break;
                     }
             }
-            if (IValidate == null || IValidate == null)
+            if (AValidator == null || AValidator == null)
             {
                 throw new ArgumentException(string.Format(@"{0} could not locate an interface based on the type ({1}) specified.", this.GetType().Name, Type), Type);
             }
-            return IValidate;
+            return AValidator;
         }
     }
 }
