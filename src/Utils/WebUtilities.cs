@@ -140,8 +140,11 @@ namespace Zalneza.Common.Utils
 				}
 			}
 
-			catch
+			catch (Exception exc)
 			{
+				WebException AWebException = exc as WebException;
+				if ((AWebException != null) && (AWebException.Response != null))
+					AWebException.Response.Close();
 				return "No zalneza events found for display.";
 			}
 		}
