@@ -105,6 +105,8 @@ namespace Zalneza.Common.Utils
         public string Post()
         {
             string PostData = GeneratePostData();
+            if (RecipientUri != null)
+                LastError = null;
 
             if (RecipientUri != null && string.IsNullOrEmpty(LastError))
             {
