@@ -146,5 +146,15 @@ namespace Tests
             Assert.Contains("CALL SP_Restore_Discarded_Notification(", Undo("CONFIG:DISCARDED_NOTIFICATION", Prefix + ".renamed"));
             Assert.Contains("CALL SP_Restore_Discarded_Notification_Category('" + CategoryId + "')", Undo("CONFIG:DISCARDED_NOTIFICATION_CATEGORY", Prefix + " Renamed"));
         }
+
+        [Fact]
+        public void ACategoryTheDatabaseRefusesToDiscardIsNotJournaledAsDiscarded()
+        {
+            Submit(Browser.Get(Site.Link(Browser.Get("index.aspx"), "Notification categories")), "title", Prefix + " Kept", "administrative", "False", "description", "Kept");
+            var Category = Recent(Prefix + " Kept");
+            ModuleTests.Refusing("notification_category", "UPDATE", () => Browser.Get(Site.Link(Category, "Discard notification category")));
+            Assert.Equal(1, Count("notification_category WHERE deleted = 'False' AND title = @P0", Prefix + " Kept"));
+            Assert.Equal("", Undo("CONFIG:DISCARDED_NOTIFICATION_CATEGORY", Prefix + " Kept"));
+        }
     }
 }
