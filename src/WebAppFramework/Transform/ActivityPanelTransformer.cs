@@ -7,8 +7,8 @@ namespace Zalneza.Common.WebAppFramework.Transform
 {
 	/// <summary>
 	/// Renders the activity panel from the "activitypanel" template plus the configured template
-	/// suffix. The parameters are added in the constructor, so they apply to the first and only
-	/// transform this instance performs.
+	/// suffix. The parameters are added in the constructor, so they apply to every transform this
+	/// instance performs.
 	/// </summary>
 	public class ActivityPanelTransformer : XSLTransformerTemplate
 	{
