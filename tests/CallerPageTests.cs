@@ -102,8 +102,9 @@ namespace Tests
         [Fact]
         public void ValidationPassesOverADatumWithoutRulesAndACommentAmongTheRules()
         {
-            Assert.Equal("True", Browser.Post("caller-validation.aspx", "note", "A note", "code", "AB").Trim());
-            Assert.Equal("False", Browser.Post("caller-validation.aspx", "note", "A note", "code", "A").Trim());
+            Assert.Equal("True", Browser.Post("caller-validation.aspx", "note", "A note", "code", "AB", "label", "L").Trim());
+            Assert.Equal("False", Browser.Post("caller-validation.aspx", "note", "A note", "code", "A", "label", "L").Trim());
+            Assert.Equal("False", Browser.Post("caller-validation.aspx", "note", "A note", "code", "AB").Trim());
         }
 
         [Fact]

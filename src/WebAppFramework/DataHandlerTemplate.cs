@@ -1322,7 +1322,7 @@ namespace Zalneza.Common.WebAppFramework
                         required = validationNode != null && bool.Parse(validationNode.Attributes["required"].Value);
                        
                         // Test (required and empty) OR (not required and (NOT empty OR ELEMENT NODES ARE PRESENT))...
-                        if ( required && string.IsNullOrEmpty(value) && validationNode.ChildNodes.Count <= 0 )
+                        if ( required && string.IsNullOrEmpty(value) && validationNode.SelectNodes("*").Count <= 0 )
                         {
                             // If value is required and empty, value is absent thus invalid.
                             pass = false;

@@ -1,13 +1,13 @@
 <%@ Page Language="C#" %>
 <%@ Import Namespace="System.Collections.Specialized" %>
 <%@ Import Namespace="Zalneza.Common.WebAppFramework" %>
-<%-- A caller's page (CallerPageTests): whether the posted note and code pass gadget.xml's validation. --%>
+<%-- A caller's page (CallerPageTests): whether the posted note, code and label pass gadget.xml's validation. --%>
 <script runat="server">
 class Gadget : DataHandlerTemplate
 {
 	protected override void Populate(NameValueCollection Data)
 	{
-		foreach (string AName in new[] { "note", "code" })
+		foreach (string AName in new[] { "note", "code", "label" })
 			if (Data[AName] != null) AssignTemplateValue(AName, Data[AName]);
 	}
 
