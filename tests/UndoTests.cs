@@ -29,12 +29,12 @@ namespace Tests
             return Convert.ToInt64(Site.Scalar("SELECT COUNT(*) FROM user_action WHERE action_id = 'USER:ACTION_UNDONE' AND narrative = @P0", Title));
         }
 
-        /// <summary>Renames the module to New; gives the menu's link that undoes it.</summary>
-        private string Edit(string Title)
+        /// <summary>Renames the module to New (or the given suffix); gives the menu's link that undoes it.</summary>
+        private string Edit(string Title, string New = " New")
         {
             Browser.Get(Site.Link(List(), Prefix + " Old"));
             Browser.Post(Browser.Url, "module_id", Regex.Match(Browser.Get(Browser.Url), "name=\"module_id\" value=\"(\\d+)\"").Groups[1].Value,
-                "title", Prefix + " New", "namespace", Prefix, "description", "A module", "page", "page.aspx", "priority", "5", "enabled", "True");
+                "title", Prefix + New, "namespace", Prefix, "description", "A module", "page", "page.aspx", "priority", "5", "enabled", "True");
             return Site.Link(Browser.Get("index.aspx"), Title);
         }
 
@@ -61,6 +61,13 @@ namespace Tests
             ModuleTests.Refusing("module", "UPDATE", () => Browser.Get(Link));
             Assert.Contains(Title, Browser.Get("index.aspx"));
             Browser.Get(Link);
+            Assert.Contains(">" + Prefix + " Old</a>", List());
+        }
+
+        [Fact]
+        public void AnEditWhoseNewTitleHoldsASemicolonIsUndone()
+        {
+            Browser.Get(Edit("Rollback modifications to the Title of the " + Prefix + " A; B Module.", " A; B"));
             Assert.Contains(">" + Prefix + " Old</a>", List());
         }
 

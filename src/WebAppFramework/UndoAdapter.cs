@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.SessionState;
 
@@ -121,7 +122,8 @@ namespace Zalneza.Common.WebAppFramework
                         if (AReader.Read())
                         {
                             Narrative = AReader["undo_title"].ToString();
-                            Instructions = AReader["undo_actions"].ToString().Split(new char[] { ';' });
+                            // Only a ';' outside quotes parts two instructions; one inside a quoted value is kept.
+                            Instructions = Regex.Split(AReader["undo_actions"].ToString(), ";(?=(?:[^']*'[^']*')*[^']*$)");
                         }
                     }
                     catch (Exception)
