@@ -190,9 +190,9 @@ namespace Zalneza.Common.Persistence
 			// parental directory exists.  If not, then it matters not wether 
 			// the requested file exists as the constructor will be come very
 			// ill if the directory doesn't exist.
-			string _Directory = Path.GetDirectoryName(StoreName);
+			string StoreDirectory = Path.GetDirectoryName(StoreName);
 
-			if (Directory.Exists(_Directory))
+			if (Directory.Exists(StoreDirectory))
 			{
 				// We need to ascertain wether the file exists.  if it does not
 				// exist, it doesn't hurt as the constructor will create it.
