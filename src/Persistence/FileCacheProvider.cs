@@ -9,9 +9,6 @@ namespace Zalneza.Common.Persistence
 {
 	public class FileCacheProvider : ICacheProvider
 	{
-		// Enable or disable caching.
-		const bool CACHE_ENABLED = true;
-
 		private string CachePath;
 
 		public FileCacheProvider() : this(ConfigurationManager.AppSettings[ "cache.path.default" ]) {}
