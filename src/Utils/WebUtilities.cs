@@ -131,12 +131,12 @@ namespace Zalneza.Common.Utils
 				using (HttpWebResponse aRemoteResponse = (HttpWebResponse)AnHttpWebRequest.GetResponse())
 				{
 					Stream aRemoteContent = aRemoteResponse.GetResponseStream();
-					String ContentEncoding = (aRemoteResponse.CharacterSet ?? string.Empty).Trim();
+					String CharacterSet = (aRemoteResponse.CharacterSet ?? string.Empty).Trim();
 
-					if (ContentEncoding.Length == 0)
-						ContentEncoding = "us-ascii";
+					if (CharacterSet.Length == 0)
+						CharacterSet = "us-ascii";
 
-					return ( new StreamReader( aRemoteContent, Encoding.GetEncoding( ContentEncoding ) ).ReadToEnd() );
+					return ( new StreamReader( aRemoteContent, Encoding.GetEncoding( CharacterSet ) ).ReadToEnd() );
 				}
 			}
 
