@@ -656,12 +656,12 @@ namespace Zalneza.Common.Utils
                         DateTime HighVal = new DateTime(9999, 12, 31, 23, 59, 59);
                         try
                         {
-                            var Temp = Convert.ToDateTime(Value);
-                            if (Temp < LowVal)
+                            var DateValue = Convert.ToDateTime(Value);
+                            if (DateValue < LowVal)
                             {
                                 Value = LowVal;
                             }
-                            else if (Temp > HighVal)
+                            else if (DateValue > HighVal)
                             {
                                 Value = HighVal;
                             }
