@@ -211,7 +211,7 @@ namespace Zalneza.Common.Utils
         }
         #endregion
 
-        #region Text Decoder
+        #region Text Encoders
         public static String SQLEncode(String Input)
         {
             if ((Input != null) && (Input.Length > 0))
