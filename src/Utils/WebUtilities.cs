@@ -72,7 +72,7 @@ namespace Zalneza.Common.Utils
 						 && ( Array.IndexOf( NonRepeatableParams, ParamName ) < 0 ) )
 					{
 						KeepParams.Add( ParamName + "=" + ParamValue );
-					} // if ( ( ParamValue.Length > 0 ) && ( Array.IndexOf( NonRepeatableParams, ParamName ) < 0 ) )
+					} // if ( ( ParamName.Length > 0 ) && ( ParamValue.Length > 0 ) && ( Array.IndexOf( NonRepeatableParams, ParamName ) < 0 ) )
 				} // foreach ( string ParamNameValue in Params )
 
 				// reconstruct the URI without the non-repeatable params
