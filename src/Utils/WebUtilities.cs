@@ -72,7 +72,7 @@ namespace Zalneza.Common.Utils
 						 && ( Array.IndexOf( NonRepeatableParams, ParamName ) < 0 ) )
 					{
 						KeepParams.Add( ParamName + "=" + ParamValue );
-					} // if ( ( ParamValue.Length > 0 ) && ( Array.IndexOf( NonRepeatableParams, ParamName ) < 0 ) )
+					} // if ( ( ParamName.Length > 0 ) && ( ParamValue.Length > 0 ) && ( Array.IndexOf( NonRepeatableParams, ParamName ) < 0 ) )
 				} // foreach ( string ParamNameValue in Params )
 
 				// reconstruct the URI without the non-repeatable params
@@ -131,12 +131,12 @@ namespace Zalneza.Common.Utils
 				using (HttpWebResponse aRemoteResponse = (HttpWebResponse)AnHttpWebRequest.GetResponse())
 				{
 					Stream aRemoteContent = aRemoteResponse.GetResponseStream();
-					String ContentEncoding = (aRemoteResponse.CharacterSet ?? string.Empty).Trim();
+					String CharacterSet = (aRemoteResponse.CharacterSet ?? string.Empty).Trim();
 
-					if (ContentEncoding.Length == 0)
-						ContentEncoding = "us-ascii";
+					if (CharacterSet.Length == 0)
+						CharacterSet = "us-ascii";
 
-					return ( new StreamReader( aRemoteContent, Encoding.GetEncoding( ContentEncoding ) ).ReadToEnd() );
+					return ( new StreamReader( aRemoteContent, Encoding.GetEncoding( CharacterSet ) ).ReadToEnd() );
 				}
 			}
 
