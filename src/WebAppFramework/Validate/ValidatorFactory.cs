@@ -110,7 +110,7 @@ namespace Zalneza.Common.WebAppFramework.Validate
                         break;
                     }
             }
-            if (AValidator == null || AValidator == null)
+            if (AValidator == null)
             {
                 throw new ArgumentException(string.Format(@"{0} could not locate an interface based on the type ({1}) specified.", this.GetType().Name, Type), Type);
             }
