@@ -7,7 +7,7 @@ namespace Zalneza.Common.WebAppFramework.Validate
         public bool IsValid(string Datum, object Value)
         {
             UInt32 MaxLength;
-            return !string.IsNullOrEmpty(Datum) && Value != null && UInt32.TryParse(Datum, out MaxLength) && ((UInt32)Value.ToString().Length) <= MaxLength;
+            return !string.IsNullOrEmpty(Datum) && Value != null && UInt32.TryParse(Datum, out MaxLength) && Value.ToString().Length <= MaxLength;
         }
     }
 }

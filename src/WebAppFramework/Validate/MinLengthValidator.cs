@@ -7,7 +7,7 @@ namespace Zalneza.Common.WebAppFramework.Validate
         public bool IsValid(string Datum, object Value)
         {
             UInt32 MinLength;
-            return !string.IsNullOrEmpty(Datum) && Value != null && UInt32.TryParse(Datum, out MinLength) && ((UInt32)Value.ToString().Length) >= MinLength;
+            return !string.IsNullOrEmpty(Datum) && Value != null && UInt32.TryParse(Datum, out MinLength) && Value.ToString().Length >= MinLength;
         }
     }
 }

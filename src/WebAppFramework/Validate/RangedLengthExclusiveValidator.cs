@@ -10,7 +10,7 @@ namespace Zalneza.Common.WebAppFramework.Validate
             {
                 decimal Lower, Upper;
                 string[] Limits = Datum.Split(new char[] { ',' });
-                return ((Limits != null) && (Limits.Length == 2) && decimal.TryParse(Limits[0], out Lower) && decimal.TryParse(Limits[1], out Upper) && (((decimal)Value.ToString().Length) > Lower) && (((decimal)Value.ToString().Length) < Upper));
+                return ((Limits != null) && (Limits.Length == 2) && decimal.TryParse(Limits[0], out Lower) && decimal.TryParse(Limits[1], out Upper) && (Value.ToString().Length > Lower) && (Value.ToString().Length < Upper));
             }
             return false;
         }
