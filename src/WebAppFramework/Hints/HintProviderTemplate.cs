@@ -90,8 +90,8 @@ namespace Zalneza.Common.WebAppFramework.Hints {
       }
 
       /// <summary>
-      /// This appends the root element each time it is called, so a second call on the same
-      /// instance would add a second root, which XmlDocument rejects.
+      /// Appends the root element to the document and returns the document's XML. A second call
+      /// on the same instance moves the same root back into place, so it adds no second root.
       /// </summary>
       public virtual string AcquireHints() {
          this.XmlResponseDoc.AppendChild(this.ParentNode);
@@ -129,9 +129,10 @@ namespace Zalneza.Common.WebAppFramework.Hints {
          return ManufactureUrl(ConfigurationManager.AppSettings["page.data.modify"], Type, Identities);
       }
       /// <summary>
-      /// Builds a URL such as "&lt;secure url&gt;&lt;page&gt;?type=Mail&amp;id=5&amp;id2=9". Up to
-      /// four identities are used, and null or empty identities are skipped without shifting the
-      /// later ones into their slots.
+      /// Builds a URL such as "&lt;secure url&gt;&lt;page&gt;?type=T&amp;id=I&amp;id2=J", where T, I and J
+      /// are the type and identities passed through Utilities.Encode. Up to four identities are
+      /// used, and null or empty identities are skipped without shifting the later ones into their
+      /// slots.
       /// </summary>
       protected string ManufactureUrl(string Page, string Type, params object[] Identities) {
          Page = string.IsNullOrEmpty(Page) ? ConfigurationManager.AppSettings["page.data.modify"] : Page;
