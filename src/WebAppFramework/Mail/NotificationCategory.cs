@@ -192,17 +192,17 @@ namespace Zalneza.Common.WebAppFramework.Mail {
       /// </summary>
       private NameValueCollection ReaderToCollection(System.Data.IDataReader AReader) {
          if (AReader != null && AReader.Read()) {
-            NameValueCollection V = new NameValueCollection();
+            NameValueCollection Row = new NameValueCollection();
             string Key = string.Empty;
             object Value = null;
             for (int FieldIndex = 0; FieldIndex < AReader.FieldCount; FieldIndex++) {
                Key = AReader.GetName(FieldIndex);
                Value = AReader.GetValue(FieldIndex);
                if (!string.IsNullOrEmpty(Key) && Value != null && Value != DBNull.Value) {
-                  V.Add(Key, Value.ToString());
+                  Row.Add(Key, Value.ToString());
                }
             }
-            return V;
+            return Row;
          }
          return null;
       }
