@@ -6,8 +6,8 @@ using Zalneza.Common.Database;
 namespace Zalneza.Common.WebAppFramework.Transform
 {
 	/// <summary>
-	/// Renders admin content from the "admincontent" template. It is the only transformer shown
-	/// that reports itself as security based.
+	/// Renders admin content from the "admincontent" template. It is the only transformer that
+	/// reports itself as security based.
 	/// </summary>
 	public class AdminContentTransformer : XSLTransformerTemplate
 	{
