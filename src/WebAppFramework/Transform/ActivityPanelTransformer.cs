@@ -15,8 +15,8 @@ namespace Zalneza.Common.WebAppFramework.Transform
 		public ActivityPanelTransformer()
 			: base(string.Format("activitypanel{0}", ConfigurationManager.AppSettings["xsl.template.suffix"]))
 		{
-			// Every value is read from appSettings. A missing key passes null to AddParam, and the
-			// template then gets whatever the argument list does with null.
+			// Every value is read from appSettings. A missing key passes null to AddParam, which the
+			// argument list refuses with an ArgumentNullException, so construction fails.
 			this.AddParam("secure-doc-url", ConfigurationManager.AppSettings["document.url.secure"]);
 			this.AddParam("request-params-type", ConfigurationManager.AppSettings["request.params.type"]);
 			this.AddParam("request-params-identity", ConfigurationManager.AppSettings["request.params.identity"]);
