@@ -139,8 +139,8 @@ namespace Zalneza.Common.WebAppFramework.Transform
 
 		public virtual void AddParam(string ParamName, object ParamValue)
 			{
-			// An empty namespace URI means the parameter is matched by local name only in the
-			// stylesheet.
+			// An empty namespace URI matches a stylesheet parameter whose name has no namespace
+			// prefix.
 			this.AddParam(ParamName, ParamValue, string.Empty);
 			}
 
