@@ -300,9 +300,9 @@ namespace Zalneza.Common.WebAppFramework
                 if (IdentityNodes != null && IdentityNodes.Count > 0)
                 {
                     // Iterate over identities and replace values
-                    foreach (XmlNode Identity in IdentityNodes)
+                    foreach (XmlNode IdentityNode in IdentityNodes)
                     {
-                        Identity.Attributes["datum"].Value = Utils.Utilities.Encode(IdentityValue.ToString());
+                        IdentityNode.Attributes["datum"].Value = Utils.Utilities.Encode(IdentityValue.ToString());
                     }
                 }
             }
@@ -443,7 +443,7 @@ namespace Zalneza.Common.WebAppFramework
                 XmlNodeList FilterableDatums = XmlTemplateDoc.SelectNodes("/template/data/datum[@filterable = 'true' and display/filter/@type != 'none' and display/filter/@type != '']");
                 if (FilterableDatums != null && FilterableDatums.Count > 0)
                 {
-                    string Type, Name;
+                    string SearchableType, SearchableName;
 
                     // Setup filter namespace
                     string FilterNamespace = ConfigurationManager.AppSettings["request.filter.namespace"];
@@ -451,18 +451,18 @@ namespace Zalneza.Common.WebAppFramework
                     // Iterate over datums and compose appropriate request params
                     foreach (XmlNode FilterableDatum in FilterableDatums)
                     {
-                        Type = FilterableDatum.SelectSingleNode("meta-info/type").InnerText;
-                        Name = FilterableDatum.Attributes["name"].Value;
+                        SearchableType = FilterableDatum.SelectSingleNode("meta-info/type").InnerText;
+                        SearchableName = FilterableDatum.Attributes["name"].Value;
 
-                        switch (Type.ToLower())
+                        switch (SearchableType.ToLower())
                         {
                             case "date":
                             case "datetime":
-                                Searchables.Add(string.Format("{1}{0}_begin", Name, FilterNamespace));
-                                Searchables.Add(string.Format("{1}{0}_end", Name, FilterNamespace));
+                                Searchables.Add(string.Format("{1}{0}_begin", SearchableName, FilterNamespace));
+                                Searchables.Add(string.Format("{1}{0}_end", SearchableName, FilterNamespace));
                                 break;
                             default:
-                                Searchables.Add(string.Format("{1}{0}", Name, FilterNamespace));
+                                Searchables.Add(string.Format("{1}{0}", SearchableName, FilterNamespace));
                                 break;
                         }
                     }
