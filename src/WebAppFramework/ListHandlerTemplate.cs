@@ -909,7 +909,7 @@ namespace Zalneza.Common.WebAppFramework
                 XmlNodeList FilterableDatums = XmlTemplateDoc.SelectNodes("/template/data/datum[@filterable = 'true' and display/filter/@type != '' and display/filter/@type != 'none' and (meta-info/value != '' or display/filter/@type = 'date' or display/filter/@type = 'datetime')]");
                 if (FilterableDatums != null && FilterableDatums.Count > 0)
                 {
-                    string SearchableType, SearchableValue, SearchableName;
+                    string SearchableType, SearchableValue, SearchableParamName;
 
                     // Setup filter namespace
                     string FilterNamespace = ConfigurationManager.AppSettings["request.filter.namespace"];
@@ -919,7 +919,7 @@ namespace Zalneza.Common.WebAppFramework
                     {
                         SearchableType = FilterableDatum.SelectSingleNode("meta-info/type").InnerText.ToLower();
                         SearchableValue = FilterableDatum.SelectSingleNode("meta-info/value").InnerText;
-                        SearchableName = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(FilterableDatum.Attributes["name"].Value.Replace("_", " ")).Replace(" ", string.Empty);
+                        SearchableParamName = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(FilterableDatum.Attributes["name"].Value.Replace("_", " ")).Replace(" ", string.Empty);
 
                         switch (SearchableType)
                         {
@@ -928,7 +928,7 @@ namespace Zalneza.Common.WebAppFramework
                                 bool BParsedValue;
                                 if (bool.TryParse(SearchableValue, out BParsedValue))
                                 {
-                                    Utils.Utilities.AttachParam(ACommand, SearchableName, BParsedValue, DbType.Boolean);
+                                    Utils.Utilities.AttachParam(ACommand, SearchableParamName, BParsedValue, DbType.Boolean);
                                 }
                                 break;
 
@@ -936,7 +936,7 @@ namespace Zalneza.Common.WebAppFramework
                                 long LParsedValue;
                                 if (long.TryParse(SearchableValue, out LParsedValue))
                                 {
-                                    Utils.Utilities.AttachParam(ACommand, SearchableName, LParsedValue, DbType.Int64);
+                                    Utils.Utilities.AttachParam(ACommand, SearchableParamName, LParsedValue, DbType.Int64);
                                 }
                                 break;
                             case "int":
@@ -944,7 +944,7 @@ namespace Zalneza.Common.WebAppFramework
                                 int IParsedValue;
                                 if (int.TryParse(SearchableValue, out IParsedValue))
                                 {
-                                    Utils.Utilities.AttachParam(ACommand, SearchableName, IParsedValue, DbType.Int32);
+                                    Utils.Utilities.AttachParam(ACommand, SearchableParamName, IParsedValue, DbType.Int32);
                                 }
                                 break;
 
@@ -953,7 +953,7 @@ namespace Zalneza.Common.WebAppFramework
                                 short ShortParsedValue;
                                 if (short.TryParse(SearchableValue, out ShortParsedValue))
                                 {
-                                    Utils.Utilities.AttachParam(ACommand, SearchableName, ShortParsedValue, DbType.Int16);
+                                    Utils.Utilities.AttachParam(ACommand, SearchableParamName, ShortParsedValue, DbType.Int16);
                                 }
                                 break;
 
@@ -966,7 +966,7 @@ namespace Zalneza.Common.WebAppFramework
                                 decimal DParsedValue;
                                 if (decimal.TryParse(SearchableValue, out DParsedValue))
                                 {
-                                    Utils.Utilities.AttachParam(ACommand, SearchableName, DParsedValue, DbType.Decimal);
+                                    Utils.Utilities.AttachParam(ACommand, SearchableParamName, DParsedValue, DbType.Decimal);
                                 }
                                 break;
 
@@ -987,16 +987,16 @@ namespace Zalneza.Common.WebAppFramework
 
                                     // Set begin timestamp custom time
                                     BeginTimestamp = BeginTimestamp.Date;
-                                    Utils.Utilities.AttachParam(ACommand, string.Format("{0}Begin", SearchableName), BeginTimestamp, DbType.DateTime);
+                                    Utils.Utilities.AttachParam(ACommand, string.Format("{0}Begin", SearchableParamName), BeginTimestamp, DbType.DateTime);
 
                                     // Set end timestamp custom time
                                     EndTimestamp = EndTimestamp.Date.AddHours(23).AddMinutes(59).AddSeconds(59);
-                                    Utils.Utilities.AttachParam(ACommand, string.Format("{0}End", SearchableName), EndTimestamp, DbType.DateTime);
+                                    Utils.Utilities.AttachParam(ACommand, string.Format("{0}End", SearchableParamName), EndTimestamp, DbType.DateTime);
                                 }
                                 break;
 
                             default:
-                                Utils.Utilities.AttachParam(ACommand, SearchableName, string.Format("%{0}%", SearchableValue), DbType.String);
+                                Utils.Utilities.AttachParam(ACommand, SearchableParamName, string.Format("%{0}%", SearchableValue), DbType.String);
                                 break;
                         }
                     }
