@@ -63,9 +63,6 @@ namespace Zalneza.Common.WebAppFramework
         private XmlDocument XmlTemplateDoc;
         private XmlNode ItemsParentNode;
 
-        // Private values
-        private string LimitClause = string.Empty;
-
         public ListHandlerTemplate()
         {
             Initialize();
@@ -478,8 +475,6 @@ namespace Zalneza.Common.WebAppFramework
                 XmlNodeList FilterableDatums = XmlTemplateDoc.SelectNodes("/template/data/datum[@filterable = 'true' and display/filter/@type != 'none' and display/filter/@type != '']");
                 if (FilterableDatums != null && FilterableDatums.Count > 0)
                 {
-                    string FilterNamespace = ConfigurationManager.AppSettings["request.filter.namespace"];
-
                     // Search Parameter fields
                     string SearchableType, SearchableName;
                     object SearchableValue = null;
@@ -750,7 +745,7 @@ namespace Zalneza.Common.WebAppFramework
                 if (InlineStyles == null) InlineStyles = new NameValueCollection();
 
                 // Iterate over item fields and build sub-structure
-                string DatumName, DatumValue, DatumUrl, DatumIdentity, DatumInlineStyle;
+                string DatumName, DatumUrl, DatumIdentity, DatumInlineStyle;
                 for (int FieldNdx = 0; FieldNdx < AReader.FieldCount; FieldNdx++)
                 {
                     // Manufacture datum values
