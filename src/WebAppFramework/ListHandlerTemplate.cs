@@ -182,7 +182,7 @@ namespace Zalneza.Common.WebAppFramework
             // Instantiate XML document
             XmlTemplateDoc = new XmlDocument();
 
-            // Check data view cache state
+            // Use the cached template when form data is posted and the cache is still fresh
             if (PostExists && ACacheProvider != null && !ACacheProvider.HasExpired(CacheName, CachePeriods.LONG_CACHE_PERIOD))
             {
                 try
