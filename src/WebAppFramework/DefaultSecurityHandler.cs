@@ -209,7 +209,7 @@ namespace Zalneza.Common.WebAppFramework
                         ACacheProvider.Write(CacheName, XmlPermissionsDoc.InnerXml);
                     }
                 }
-                catch (Exception Ex)
+                catch (Exception)
                 {
                     //Not much we can do.
                 }
@@ -392,7 +392,7 @@ namespace Zalneza.Common.WebAppFramework
                 {
                     ANodeList = XmlPermissionsDoc.SelectNodes("/permissions/module");
                 }
-                catch (Exception Ex)
+                catch (Exception)
                 {
                     //Empty permissions list, nothing to do.
                 }
@@ -428,7 +428,7 @@ namespace Zalneza.Common.WebAppFramework
                                     AppendRecent(ARecentsNode, AReader);
                                 }
                             }
-                            catch (Exception Ex)
+                            catch (Exception)
                             {
                                 //do nothing
                             }
@@ -538,7 +538,7 @@ namespace Zalneza.Common.WebAppFramework
                             AppendOption(AOptionsNode, AReader);
                         }
                     }
-                    catch (Exception Ex)
+                    catch (Exception)
                     {
                         //Not much we can do.
                     }
