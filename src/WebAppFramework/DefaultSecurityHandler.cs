@@ -58,8 +58,8 @@ namespace Zalneza.Common.WebAppFramework
 
         /// <summary>
         /// Initialize the necessary variables required for this class to be functional.
-        /// This method will NOT query the database for the appropriate permissions, but
-        /// rather this method will attempt to acquire the user data from cache.
+        /// The permissions are read from cache while a fresh copy is there and queried from
+        /// the database otherwise; the recents and undoables are queried each time.
         /// </summary>
         private void Initialize()
         {
@@ -152,9 +152,9 @@ namespace Zalneza.Common.WebAppFramework
         }
 
         /// <summary>
-        /// Queries the Permissions, Options, and Recents associated with the
+        /// Queries the Permissions and Options associated with the
         /// user that shows up in the current Session. This method will write the
-        /// permissions to cache after the documented is built.
+        /// permissions to cache after the document is built.
         /// </summary>
         private void QueryUserOptions()
         {
