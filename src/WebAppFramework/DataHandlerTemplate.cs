@@ -172,8 +172,8 @@ namespace Zalneza.Common.WebAppFramework
         /// <summary>
         /// Initialize all required processing members. This methods loads the xml template either
         /// from a serialized format found in the session cache or a pre-defined directory path defined
-        /// in the application's web.config. Populate() is only called if there is POST data available
-        /// and at that time the Page method is NOT called.
+        /// in the application's web.config. Populate() is called when there is POST data available
+        /// or no identity is given; otherwise the cached template is discarded.
         /// </summary>
         private void Initialize()
         {
@@ -267,7 +267,7 @@ namespace Zalneza.Common.WebAppFramework
             // Resolve which actions are required to identify the unit...
             this.ApplyActivityMetaData();
 
-            // If POST data exists (or no identity is given), then Populate. Populate can NOT be called if the Page method is called.
+            // If POST data exists (or no identity is given), then Populate.
             if (this.PostExists || string.IsNullOrEmpty(Identity))
             {
                 this.Populate(Request.Form);
