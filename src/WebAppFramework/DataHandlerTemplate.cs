@@ -1666,11 +1666,10 @@ namespace Zalneza.Common.WebAppFramework
         }
 
         /// <summary>
-        /// Reset all preferences for the currently authenticated user...
+        /// Reset preferences for the currently authenticated user...
         /// </summary>
-        /// <param name="Namespace">The namespace (or context)  for which this reset is bound. If this particular reset does not
-        /// honor or restrict a particular namespace when resetting, then this contextual indicator can be garbage. The important
-        /// part is that this call to Reset resets all preferences belonging to the currently authenticated user...</param>
+        /// <param name="Namespace">The namespace (or context) for which this reset is bound. When it is null or empty, all
+        /// preferences belonging to the currently authenticated user are reset...</param>
         /// <returns>True on success, else false...</returns>
         protected bool ResetUserPreferences(string Namespace)
         {
