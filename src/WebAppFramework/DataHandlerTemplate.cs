@@ -172,8 +172,8 @@ namespace Zalneza.Common.WebAppFramework
         /// <summary>
         /// Initialize all required processing members. This methods loads the xml template either
         /// from a serialized format found in the session cache or a pre-defined directory path defined
-        /// in the application's web.config. Populate() is only called if there is POST data available
-        /// and at that time the Page method is NOT called.
+        /// in the application's web.config. Populate() is called when there is POST data available
+        /// or no identity is given; otherwise the cached template is discarded.
         /// </summary>
         private void Initialize()
         {
@@ -267,7 +267,7 @@ namespace Zalneza.Common.WebAppFramework
             // Resolve which actions are required to identify the unit...
             this.ApplyActivityMetaData();
 
-            // If POST data exists (or no identity is given), then Populate. Populate can NOT be called if the Page method is called.
+            // If POST data exists (or no identity is given), then Populate.
             if (this.PostExists || string.IsNullOrEmpty(Identity))
             {
                 this.Populate(Request.Form);
@@ -343,7 +343,7 @@ namespace Zalneza.Common.WebAppFramework
                 // Ensure Writable...
                 FileIOPermission filePermissionWrite = new FileIOPermission(FileIOPermissionAccess.Write, TemplatePath);
 
-                // Check either from the path or session cache...
+                // Check the template file exists and is both readable and writable...
                 if (File.Exists(TemplatePath) && SecurityManager.IsGranted(filePermissionRead) && SecurityManager.IsGranted(filePermissionWrite))
                 {
                     try
@@ -1666,11 +1666,10 @@ namespace Zalneza.Common.WebAppFramework
         }
 
         /// <summary>
-        /// Reset all preferences for the currently authenticated user...
+        /// Reset preferences for the currently authenticated user...
         /// </summary>
-        /// <param name="Namespace">The namespace (or context)  for which this reset is bound. If this particular reset does not
-        /// honor or restrict a particular namespace when resetting, then this contextual indicator can be garbage. The important
-        /// part is that this call to Reset resets all preferences belonging to the currently authenticated user...</param>
+        /// <param name="Namespace">The namespace (or context) for which this reset is bound. When it is null or empty, all
+        /// preferences belonging to the currently authenticated user are reset...</param>
         /// <returns>True on success, else false...</returns>
         protected bool ResetUserPreferences(string Namespace)
         {

@@ -58,8 +58,8 @@ namespace Zalneza.Common.WebAppFramework
 
         /// <summary>
         /// Initialize the necessary variables required for this class to be functional.
-        /// This method will NOT query the database for the appropriate permissions, but
-        /// rather this method will attempt to acquire the user data from cache.
+        /// The permissions are read from cache while a fresh copy is there and queried from
+        /// the database otherwise; the recents and undoables are queried each time.
         /// </summary>
         private void Initialize()
         {
@@ -152,9 +152,9 @@ namespace Zalneza.Common.WebAppFramework
         }
 
         /// <summary>
-        /// Queries the Permissions, Options, and Recents associated with the
+        /// Queries the Permissions and Options associated with the
         /// user that shows up in the current Session. This method will write the
-        /// permissions to cache after the documented is built.
+        /// permissions to cache after the document is built.
         /// </summary>
         private void QueryUserOptions()
         {
@@ -209,7 +209,7 @@ namespace Zalneza.Common.WebAppFramework
                         ACacheProvider.Write(CacheName, XmlPermissionsDoc.InnerXml);
                     }
                 }
-                catch (Exception Ex)
+                catch (Exception)
                 {
                     //Not much we can do.
                 }
@@ -392,7 +392,7 @@ namespace Zalneza.Common.WebAppFramework
                 {
                     ANodeList = XmlPermissionsDoc.SelectNodes("/permissions/module");
                 }
-                catch (Exception Ex)
+                catch (Exception)
                 {
                     //Empty permissions list, nothing to do.
                 }
@@ -428,7 +428,7 @@ namespace Zalneza.Common.WebAppFramework
                                     AppendRecent(ARecentsNode, AReader);
                                 }
                             }
-                            catch (Exception Ex)
+                            catch (Exception)
                             {
                                 //do nothing
                             }
@@ -538,7 +538,7 @@ namespace Zalneza.Common.WebAppFramework
                             AppendOption(AOptionsNode, AReader);
                         }
                     }
-                    catch (Exception Ex)
+                    catch (Exception)
                     {
                         //Not much we can do.
                     }

@@ -63,9 +63,6 @@ namespace Zalneza.Common.WebAppFramework
         private XmlDocument XmlTemplateDoc;
         private XmlNode ItemsParentNode;
 
-        // Private values
-        private string LimitClause = string.Empty;
-
         public ListHandlerTemplate()
         {
             Initialize();
@@ -185,7 +182,7 @@ namespace Zalneza.Common.WebAppFramework
             // Instantiate XML document
             XmlTemplateDoc = new XmlDocument();
 
-            // Check data view cache state
+            // Use the cached template when form data is posted and the cache is still fresh
             if (PostExists && ACacheProvider != null && !ACacheProvider.HasExpired(CacheName, CachePeriods.LONG_CACHE_PERIOD))
             {
                 try
@@ -300,9 +297,9 @@ namespace Zalneza.Common.WebAppFramework
                 if (IdentityNodes != null && IdentityNodes.Count > 0)
                 {
                     // Iterate over identities and replace values
-                    foreach (XmlNode Identity in IdentityNodes)
+                    foreach (XmlNode IdentityNode in IdentityNodes)
                     {
-                        Identity.Attributes["datum"].Value = Utils.Utilities.Encode(IdentityValue.ToString());
+                        IdentityNode.Attributes["datum"].Value = Utils.Utilities.Encode(IdentityValue.ToString());
                     }
                 }
             }
@@ -443,7 +440,7 @@ namespace Zalneza.Common.WebAppFramework
                 XmlNodeList FilterableDatums = XmlTemplateDoc.SelectNodes("/template/data/datum[@filterable = 'true' and display/filter/@type != 'none' and display/filter/@type != '']");
                 if (FilterableDatums != null && FilterableDatums.Count > 0)
                 {
-                    string Type, Name;
+                    string SearchableType, SearchableName;
 
                     // Setup filter namespace
                     string FilterNamespace = ConfigurationManager.AppSettings["request.filter.namespace"];
@@ -451,18 +448,18 @@ namespace Zalneza.Common.WebAppFramework
                     // Iterate over datums and compose appropriate request params
                     foreach (XmlNode FilterableDatum in FilterableDatums)
                     {
-                        Type = FilterableDatum.SelectSingleNode("meta-info/type").InnerText;
-                        Name = FilterableDatum.Attributes["name"].Value;
+                        SearchableType = FilterableDatum.SelectSingleNode("meta-info/type").InnerText;
+                        SearchableName = FilterableDatum.Attributes["name"].Value;
 
-                        switch (Type.ToLower())
+                        switch (SearchableType.ToLower())
                         {
                             case "date":
                             case "datetime":
-                                Searchables.Add(string.Format("{1}{0}_begin", Name, FilterNamespace));
-                                Searchables.Add(string.Format("{1}{0}_end", Name, FilterNamespace));
+                                Searchables.Add(string.Format("{1}{0}_begin", SearchableName, FilterNamespace));
+                                Searchables.Add(string.Format("{1}{0}_end", SearchableName, FilterNamespace));
                                 break;
                             default:
-                                Searchables.Add(string.Format("{1}{0}", Name, FilterNamespace));
+                                Searchables.Add(string.Format("{1}{0}", SearchableName, FilterNamespace));
                                 break;
                         }
                     }
@@ -478,8 +475,6 @@ namespace Zalneza.Common.WebAppFramework
                 XmlNodeList FilterableDatums = XmlTemplateDoc.SelectNodes("/template/data/datum[@filterable = 'true' and display/filter/@type != 'none' and display/filter/@type != '']");
                 if (FilterableDatums != null && FilterableDatums.Count > 0)
                 {
-                    string FilterNamespace = ConfigurationManager.AppSettings["request.filter.namespace"];
-
                     // Search Parameter fields
                     string SearchableType, SearchableName;
                     object SearchableValue = null;
@@ -750,7 +745,7 @@ namespace Zalneza.Common.WebAppFramework
                 if (InlineStyles == null) InlineStyles = new NameValueCollection();
 
                 // Iterate over item fields and build sub-structure
-                string DatumName, DatumValue, DatumUrl, DatumIdentity, DatumInlineStyle;
+                string DatumName, DatumUrl, DatumIdentity, DatumInlineStyle;
                 for (int FieldNdx = 0; FieldNdx < AReader.FieldCount; FieldNdx++)
                 {
                     // Manufacture datum values
@@ -909,7 +904,7 @@ namespace Zalneza.Common.WebAppFramework
                 XmlNodeList FilterableDatums = XmlTemplateDoc.SelectNodes("/template/data/datum[@filterable = 'true' and display/filter/@type != '' and display/filter/@type != 'none' and (meta-info/value != '' or display/filter/@type = 'date' or display/filter/@type = 'datetime')]");
                 if (FilterableDatums != null && FilterableDatums.Count > 0)
                 {
-                    string SearchableType, SearchableValue, SearchableName;
+                    string SearchableType, SearchableValue, SearchableParamName;
 
                     // Setup filter namespace
                     string FilterNamespace = ConfigurationManager.AppSettings["request.filter.namespace"];
@@ -919,7 +914,7 @@ namespace Zalneza.Common.WebAppFramework
                     {
                         SearchableType = FilterableDatum.SelectSingleNode("meta-info/type").InnerText.ToLower();
                         SearchableValue = FilterableDatum.SelectSingleNode("meta-info/value").InnerText;
-                        SearchableName = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(FilterableDatum.Attributes["name"].Value.Replace("_", " ")).Replace(" ", string.Empty);
+                        SearchableParamName = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(FilterableDatum.Attributes["name"].Value.Replace("_", " ")).Replace(" ", string.Empty);
 
                         switch (SearchableType)
                         {
@@ -928,7 +923,7 @@ namespace Zalneza.Common.WebAppFramework
                                 bool BParsedValue;
                                 if (bool.TryParse(SearchableValue, out BParsedValue))
                                 {
-                                    Utils.Utilities.AttachParam(ACommand, SearchableName, BParsedValue, DbType.Boolean);
+                                    Utils.Utilities.AttachParam(ACommand, SearchableParamName, BParsedValue, DbType.Boolean);
                                 }
                                 break;
 
@@ -936,7 +931,7 @@ namespace Zalneza.Common.WebAppFramework
                                 long LParsedValue;
                                 if (long.TryParse(SearchableValue, out LParsedValue))
                                 {
-                                    Utils.Utilities.AttachParam(ACommand, SearchableName, LParsedValue, DbType.Int64);
+                                    Utils.Utilities.AttachParam(ACommand, SearchableParamName, LParsedValue, DbType.Int64);
                                 }
                                 break;
                             case "int":
@@ -944,7 +939,7 @@ namespace Zalneza.Common.WebAppFramework
                                 int IParsedValue;
                                 if (int.TryParse(SearchableValue, out IParsedValue))
                                 {
-                                    Utils.Utilities.AttachParam(ACommand, SearchableName, IParsedValue, DbType.Int32);
+                                    Utils.Utilities.AttachParam(ACommand, SearchableParamName, IParsedValue, DbType.Int32);
                                 }
                                 break;
 
@@ -953,7 +948,7 @@ namespace Zalneza.Common.WebAppFramework
                                 short ShortParsedValue;
                                 if (short.TryParse(SearchableValue, out ShortParsedValue))
                                 {
-                                    Utils.Utilities.AttachParam(ACommand, SearchableName, ShortParsedValue, DbType.Int16);
+                                    Utils.Utilities.AttachParam(ACommand, SearchableParamName, ShortParsedValue, DbType.Int16);
                                 }
                                 break;
 
@@ -966,7 +961,7 @@ namespace Zalneza.Common.WebAppFramework
                                 decimal DParsedValue;
                                 if (decimal.TryParse(SearchableValue, out DParsedValue))
                                 {
-                                    Utils.Utilities.AttachParam(ACommand, SearchableName, DParsedValue, DbType.Decimal);
+                                    Utils.Utilities.AttachParam(ACommand, SearchableParamName, DParsedValue, DbType.Decimal);
                                 }
                                 break;
 
@@ -987,16 +982,16 @@ namespace Zalneza.Common.WebAppFramework
 
                                     // Set begin timestamp custom time
                                     BeginTimestamp = BeginTimestamp.Date;
-                                    Utils.Utilities.AttachParam(ACommand, string.Format("{0}Begin", SearchableName), BeginTimestamp, DbType.DateTime);
+                                    Utils.Utilities.AttachParam(ACommand, string.Format("{0}Begin", SearchableParamName), BeginTimestamp, DbType.DateTime);
 
                                     // Set end timestamp custom time
                                     EndTimestamp = EndTimestamp.Date.AddHours(23).AddMinutes(59).AddSeconds(59);
-                                    Utils.Utilities.AttachParam(ACommand, string.Format("{0}End", SearchableName), EndTimestamp, DbType.DateTime);
+                                    Utils.Utilities.AttachParam(ACommand, string.Format("{0}End", SearchableParamName), EndTimestamp, DbType.DateTime);
                                 }
                                 break;
 
                             default:
-                                Utils.Utilities.AttachParam(ACommand, SearchableName, string.Format("%{0}%", SearchableValue), DbType.String);
+                                Utils.Utilities.AttachParam(ACommand, SearchableParamName, string.Format("%{0}%", SearchableValue), DbType.String);
                                 break;
                         }
                     }
