@@ -44,7 +44,7 @@ namespace Zalneza.Common.WebAppFramework
                 throw new HttpException("Problem initializing the AccessAdapter class. Unable to access the http request and/or session object from the current http context.");
             }
 
-            UserId = Session[System.Configuration.ConfigurationManager.AppSettings["session.userid.store"]] != null ? ((ulong)Session[System.Configuration.ConfigurationManager.AppSettings["session.userid.store"]]) : default(long);
+            UserId = Session[System.Configuration.ConfigurationManager.AppSettings["session.userid.store"]] != null ? ((ulong)Session[System.Configuration.ConfigurationManager.AppSettings["session.userid.store"]]) : default(ulong);
             UserActionId = Request[System.Configuration.ConfigurationManager.AppSettings["request.params.identity"]] != null ? ulong.Parse(Utilities.Decode(Request[System.Configuration.ConfigurationManager.AppSettings["request.params.identity"]])) : default(ulong);
 
             OpenDataView();
