@@ -223,8 +223,6 @@ namespace Zalneza.Common.WebAppFramework
                 ACommand.CommandType = CommandType.Text;
                 ACommand.CommandText = "SELECT [dbo].FUNC_Acquire_Module_Id_From_Namespace(@ANamespace)";
 
-                IDataReader AReader = null;
-
                 Utilities.AttachParam(ACommand, "ANamespace", ModuleNamespace, DbType.String);
 
                 try
@@ -235,7 +233,6 @@ namespace Zalneza.Common.WebAppFramework
                 catch (Exception) { /* Do not care and do not want to propegate it */ }
                 finally
                 {
-                    if (AReader != null) { AReader.Close(); AReader.Dispose(); }
                     if (ACommand != null) ACommand.Dispose();
                 }
             }
