@@ -295,8 +295,8 @@ namespace Zalneza.Common.WebAppFramework
                 string.IsNullOrEmpty(UndoNarrative) == false && UndoInstructions != null && UndoInstructions.Count > 0)
             {
                 Utilities.AttachParam(ACommand, "UndoTitle", UndoNarrative, DbType.String);
-                // The instructions are joined with ";" into one string, so one instruction must
-                // not contain its own separator.
+                // The instructions are joined with ";" into one string, so a ';' of an instruction's
+                // own must stand inside a quoted value, where the undo split leaves it.
                 Utilities.AttachParam(ACommand, "UndoInstructions", String.Join(";", UndoInstructions.ToArray()), DbType.String);
             }
         }
