@@ -125,7 +125,7 @@ namespace Zalneza.Common.WebAppFramework
                     Command.ExecuteNonQuery();
                     Result = true;
                 }
-                catch (Exception E)
+                catch (Exception)
                 {
                     Result = false;
                 }
@@ -190,7 +190,7 @@ namespace Zalneza.Common.WebAppFramework
                 {
                     Command.ExecuteNonQuery();
                 }
-                catch (Exception E)
+                catch (Exception)
                 {
                 }
                 finally

@@ -132,7 +132,7 @@ namespace Zalneza.Common.WebAppFramework
                 //setting from the configuration file we will default to a 1000 0000 (bit form).
                 OrderByMostSignificantBit = System.Configuration.ConfigurationManager.AppSettings["orderby.bit.length"] != null ? (uint)(1 << (ushort.Parse(System.Configuration.ConfigurationManager.AppSettings["orderby.bit.length"])-1)) : (uint)128;
             }
-            catch (Exception Ex)
+            catch (Exception)
             {
                 // A setting that is not a number also falls back to 128.
                 OrderByMostSignificantBit = 128;
@@ -250,7 +250,7 @@ namespace Zalneza.Common.WebAppFramework
                     // sorting still works without preferences.
                     APreferenceHandler.Assign(Type, "default.sort", PreferredSort);
                 }
-                catch (Exception Ex)
+                catch (Exception)
                 {
                     //do nothing
                 }
