@@ -105,7 +105,7 @@ namespace Zalneza.Common.WebAppFramework {
             // back to page 1.
             Boolean IsPostBack = Request != null ? Request.Form.HasKeys() : false;
             // The mere presence of the sort parameter resets to page 1, whatever its value.
-            Boolean HasFilters = Request != null ? Request[ConfigurationManager.AppSettings["request.params.sort"]] != null : false;
+            Boolean HasSortParameter = Request != null ? Request[ConfigurationManager.AppSettings["request.params.sort"]] != null : false;
 
             UInt64 PageParameter = 0;
             if (Request.QueryString[ConfigurationManager.AppSettings["request.params.page"]] != null) {
@@ -122,9 +122,9 @@ namespace Zalneza.Common.WebAppFramework {
                 UInt64.TryParse(((NameValueCollection)Session[ConfigurationManager.AppSettings["session.page.store"]])[CacheKey], out CachedPage);
             }
 
-            // works out the actual requested page to use. A change in the state of the filters or a post back resets to the first page,
+            // works out the actual requested page to use. A sort request or a post back resets to the first page,
             // otherwise the explicitly requested page is used. Without an explicit requested page, we revert back to the cache-ed page
-            RequestedPage = HasFilters || IsPostBack ? 1 : PageParameter > 0 ? PageParameter : CachedPage > 0 ? CachedPage : 1;
+            RequestedPage = HasSortParameter || IsPostBack ? 1 : PageParameter > 0 ? PageParameter : CachedPage > 0 ? CachedPage : 1;
         }
         #endregion
 
