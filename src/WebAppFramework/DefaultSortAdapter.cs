@@ -272,7 +272,7 @@ namespace Zalneza.Common.WebAppFramework
 	        if (CurrentSort != null && CurrentSort.HasKeys())
 	        {
                 //Asemble the gigantic OrderBy BitFlag.
-                ushort DefaultOrderByFlag = 1;
+                ushort OrderByParamNumber = 1;
 		        uint CurrentOrderByFlag = 0;
 		        int BitPosition = -1;
 		        // Each sorted field gets its own parameter in the order of the collection keys:
@@ -286,13 +286,13 @@ namespace Zalneza.Common.WebAppFramework
 			        {
 				        //We found a field that matched a valid Sort field.
                         //FYI: The BitPosition is similar to the OrderBy bit holder in an ORDERBY sql clause. The OrderByMostSignificantBit is similar to the OrderBy direction holder in an ORDERBY sql clause where the default incoming OrderBy Bit ordering is 0 => ASC and 1 => DESC.
-                        //For equal probabilities, the intent of the DefaultOrderByFlag, CurrentOrderByFlag, BitPosition, and the OrderByMostSignificantBit are to emulate the ORDERBY MSB behavior of bits where a value of 0 at a bit position is equal to the query param ASC and a value of 1 is equal to DESC.
+                        //For equal probabilities, the intent of the OrderByParamNumber, CurrentOrderByFlag, BitPosition, and the OrderByMostSignificantBit are to emulate the ORDERBY MSB behavior of bits where a value of 0 at a bit position is equal to the query param ASC and a value of 1 is equal to DESC.
 				        CurrentOrderByFlag = CurrentSort[AField] == ASCENDING_SORT_DIRECTION ? (uint)0 : OrderByMostSignificantBit;
                         // The value is 2 raised to the field's allowed index, plus the most
                         // significant bit when descending; for example index 2 gives 4 ascending,
                         // or 68 descending when the bit is 64.
-                        Common.Utils.Utilities.AttachParam(ACommand, string.Format("OrderBy{0:0}BitFlag", DefaultOrderByFlag), CurrentOrderByFlag+System.Math.Pow(2, BitPosition), DbType.UInt32);
-				        DefaultOrderByFlag++;
+                        Common.Utils.Utilities.AttachParam(ACommand, string.Format("OrderBy{0:0}BitFlag", OrderByParamNumber), CurrentOrderByFlag+System.Math.Pow(2, BitPosition), DbType.UInt32);
+				        OrderByParamNumber++;
 			        }
 		        }
 	        }
