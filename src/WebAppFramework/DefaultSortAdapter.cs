@@ -130,7 +130,7 @@ namespace Zalneza.Common.WebAppFramework
                 //Attempt to get the OrderBy MSB from the application settings. If
                 //anything goes wrong in the attempt of getting or casting the
                 //setting from the configuration file we will default to a 1000 0000 (bit form).
-                OrderByMostSignificantBit = System.Configuration.ConfigurationManager.AppSettings["orderby.bit.length"] != null ? (uint)(1 << (ushort.Parse(System.Configuration.ConfigurationManager.AppSettings["orderby.bit.length"])-1)) : (uint)128;
+                OrderByMostSignificantBit = System.Configuration.ConfigurationManager.AppSettings["orderby.bit.length"] != null ? (uint)(1 << (ushort.Parse(System.Configuration.ConfigurationManager.AppSettings["orderby.bit.length"])-1)) : 128;
             }
             catch (Exception)
             {
@@ -287,7 +287,7 @@ namespace Zalneza.Common.WebAppFramework
 				        //We found a field that matched a valid Sort field.
                         //FYI: The BitPosition is similar to the OrderBy bit holder in an ORDERBY sql clause. The OrderByMostSignificantBit is similar to the OrderBy direction holder in an ORDERBY sql clause where the default incoming OrderBy Bit ordering is 0 => ASC and 1 => DESC.
                         //For equal probabilities, the intent of the OrderByParamNumber, CurrentOrderByFlag, BitPosition, and the OrderByMostSignificantBit are to emulate the ORDERBY MSB behavior of bits where a value of 0 at a bit position is equal to the query param ASC and a value of 1 is equal to DESC.
-				        CurrentOrderByFlag = CurrentSort[AField] == ASCENDING_SORT_DIRECTION ? (uint)0 : OrderByMostSignificantBit;
+				        CurrentOrderByFlag = CurrentSort[AField] == ASCENDING_SORT_DIRECTION ? 0 : OrderByMostSignificantBit;
                         // The value is 2 raised to the field's allowed index, plus the most
                         // significant bit when descending; for example index 2 gives 4 ascending,
                         // or 68 descending when the bit is 64.
