@@ -76,7 +76,7 @@ namespace Zalneza.Common.WebAppFramework
         }
 
         /// <summary>
-        /// Dispatch the information in a given quests local members into the template.
+        /// Dispatch the information in this action's local members into the template.
         /// </summary>
         private void DispatchDataToTemplate()
         {

@@ -10,7 +10,7 @@ namespace Zalneza.Common.WebAppFramework
 {
 	/// <summary>
 	/// A class that encapsulates the operations needed to compile and assemble a 
-	/// list of the quests and various actions in the database.
+	/// list of the actions in the database.
 	/// </summary>
 	public class ActionList : ListHandlerTemplate
 	{
@@ -67,7 +67,7 @@ namespace Zalneza.Common.WebAppFramework
 
 		/// <summary>
 		/// Queries a list of already populated actions from the view and stores the resultant
-		/// in the instance of the quest.
+		/// in this list.
 		/// </summary>
 		private void QueryListView()
 		{
