@@ -145,11 +145,11 @@ namespace Zalneza.Common.WebAppFramework
 
         /// <summary>
         /// This method will assemble the OrderByBitFlag fields for stored procedure calls.
-        /// OrderBy values allowed are 1 => whatever bits are holded in configuration DEFAULT_ORDERBY_BIT_LEN.
+        /// OrderBy values allowed are 1 => whatever bits are holded in configuration orderby.bit.length.
         /// 
-        /// Example: DEFAULT_ORDERBY_BIT_LEN = 16, therefore OrderBy range = 1 ... 65,536
-        /// Example: DEFAULT_ORDERBY_BIT_LEN = 20, therefore OrderBy range = 1 ... 1,048,576
-        /// Example: DEFAULT_ORDERBY_BIT_LEN = 8, therefore OrderBy range = 1 ... 256
+        /// Example: orderby.bit.length = 16, therefore OrderBy range = 1 ... 65,536
+        /// Example: orderby.bit.length = 20, therefore OrderBy range = 1 ... 1,048,576
+        /// Example: orderby.bit.length = 8, therefore OrderBy range = 1 ... 256
         /// 
         /// If you assign the value 1 to a field, then when you do an OrderBy on that field, the results come back and are sorted by the field named = '{FieldName} ASC'.
         /// If you assign the value 1001 to a field, then when you do an OrderBy on that field, the results come back and are sorted by the field named = '{FieldName} DESC'.
