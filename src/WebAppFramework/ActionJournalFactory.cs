@@ -11,7 +11,7 @@ namespace Zalneza.Common.WebAppFramework
     /// <![CDATA[ 
     /// // the instance of the action journal
     /// IActionJournal anActionJournal = 
-    ///    ActionJournalFactory.AcquireActionJournal(AnApplicationFactory, null);
+    ///    ActionJournalFactory.DefaultInstance().AcquireActionJournal(null, AnIDbConnection);
     ///  ]]>
 	/// </code>
     public sealed class ActionJournalFactory
