@@ -76,7 +76,7 @@ namespace Zalneza.Common.WebAppFramework
         {
             bool Result = false;
 
-            // Any missing argument, a closed-off user (UserId of zero), or no identities makes
+            // Any missing argument, no signed-in user (UserId of zero), or no identities makes
             // this return false without touching the database.
             if (ADataView != null && UserId > 0 && !string.IsNullOrEmpty(Namespace) 
                 && !string.IsNullOrEmpty(Narrative) && !string.IsNullOrEmpty(DataType) 
