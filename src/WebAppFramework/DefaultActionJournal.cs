@@ -223,8 +223,6 @@ namespace Zalneza.Common.WebAppFramework
                 ACommand.CommandType = CommandType.Text;
                 ACommand.CommandText = "SELECT [dbo].FUNC_Acquire_Module_Id_From_Namespace(@ANamespace)";
 
-                IDataReader AReader = null;
-
                 Utilities.AttachParam(ACommand, "ANamespace", ModuleNamespace, DbType.String);
 
                 try
@@ -235,7 +233,6 @@ namespace Zalneza.Common.WebAppFramework
                 catch (Exception) { /* Do not care and do not want to propegate it */ }
                 finally
                 {
-                    if (AReader != null) { AReader.Close(); AReader.Dispose(); }
                     if (ACommand != null) ACommand.Dispose();
                 }
             }
@@ -298,8 +295,8 @@ namespace Zalneza.Common.WebAppFramework
                 string.IsNullOrEmpty(UndoNarrative) == false && UndoInstructions != null && UndoInstructions.Count > 0)
             {
                 Utilities.AttachParam(ACommand, "UndoTitle", UndoNarrative, DbType.String);
-                // The instructions are joined with ";" into one string, so one instruction must
-                // not contain its own separator.
+                // The instructions are joined with ";" into one string, so a ';' of an instruction's
+                // own must stand inside a quoted value, where the undo split leaves it.
                 Utilities.AttachParam(ACommand, "UndoInstructions", String.Join(";", UndoInstructions.ToArray()), DbType.String);
             }
         }

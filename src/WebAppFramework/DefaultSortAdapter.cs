@@ -130,9 +130,9 @@ namespace Zalneza.Common.WebAppFramework
                 //Attempt to get the OrderBy MSB from the application settings. If
                 //anything goes wrong in the attempt of getting or casting the
                 //setting from the configuration file we will default to a 1000 0000 (bit form).
-                OrderByMostSignificantBit = System.Configuration.ConfigurationManager.AppSettings["orderby.bit.length"] != null ? (uint)(1 << (ushort.Parse(System.Configuration.ConfigurationManager.AppSettings["orderby.bit.length"])-1)) : (uint)128;
+                OrderByMostSignificantBit = System.Configuration.ConfigurationManager.AppSettings["orderby.bit.length"] != null ? (uint)(1 << (ushort.Parse(System.Configuration.ConfigurationManager.AppSettings["orderby.bit.length"])-1)) : 128;
             }
-            catch (Exception Ex)
+            catch (Exception)
             {
                 // A setting that is not a number also falls back to 128.
                 OrderByMostSignificantBit = 128;
@@ -145,11 +145,11 @@ namespace Zalneza.Common.WebAppFramework
 
         /// <summary>
         /// This method will assemble the OrderByBitFlag fields for stored procedure calls.
-        /// OrderBy values allowed are 1 => whatever bits are holded in configuration DEFAULT_ORDERBY_BIT_LEN.
+        /// OrderBy values allowed are 1 => whatever bits are holded in configuration orderby.bit.length.
         /// 
-        /// Example: DEFAULT_ORDERBY_BIT_LEN = 16, therefore OrderBy range = 1 ... 65,536
-        /// Example: DEFAULT_ORDERBY_BIT_LEN = 20, therefore OrderBy range = 1 ... 1,048,576
-        /// Example: DEFAULT_ORDERBY_BIT_LEN = 8, therefore OrderBy range = 1 ... 256
+        /// Example: orderby.bit.length = 16, therefore OrderBy range = 1 ... 65,536
+        /// Example: orderby.bit.length = 20, therefore OrderBy range = 1 ... 1,048,576
+        /// Example: orderby.bit.length = 8, therefore OrderBy range = 1 ... 256
         /// 
         /// If you assign the value 1 to a field, then when you do an OrderBy on that field, the results come back and are sorted by the field named = '{FieldName} ASC'.
         /// If you assign the value 1001 to a field, then when you do an OrderBy on that field, the results come back and are sorted by the field named = '{FieldName} DESC'.
@@ -250,7 +250,7 @@ namespace Zalneza.Common.WebAppFramework
                     // sorting still works without preferences.
                     APreferenceHandler.Assign(Type, "default.sort", PreferredSort);
                 }
-                catch (Exception Ex)
+                catch (Exception)
                 {
                     //do nothing
                 }
@@ -272,7 +272,7 @@ namespace Zalneza.Common.WebAppFramework
 	        if (CurrentSort != null && CurrentSort.HasKeys())
 	        {
                 //Asemble the gigantic OrderBy BitFlag.
-                ushort DefaultOrderByFlag = 1;
+                ushort OrderByParamNumber = 1;
 		        uint CurrentOrderByFlag = 0;
 		        int BitPosition = -1;
 		        // Each sorted field gets its own parameter in the order of the collection keys:
@@ -286,13 +286,13 @@ namespace Zalneza.Common.WebAppFramework
 			        {
 				        //We found a field that matched a valid Sort field.
                         //FYI: The BitPosition is similar to the OrderBy bit holder in an ORDERBY sql clause. The OrderByMostSignificantBit is similar to the OrderBy direction holder in an ORDERBY sql clause where the default incoming OrderBy Bit ordering is 0 => ASC and 1 => DESC.
-                        //For equal probabilities, the intent of the DefaultOrderByFlag, CurrentOrderByFlag, BitPosition, and the OrderByMostSignificantBit are to emulate the ORDERBY MSB behavior of bits where a value of 0 at a bit position is equal to the query param ASC and a value of 1 is equal to DESC.
-				        CurrentOrderByFlag = CurrentSort[AField] == ASCENDING_SORT_DIRECTION ? (uint)0 : OrderByMostSignificantBit;
+                        //For equal probabilities, the intent of the OrderByParamNumber, CurrentOrderByFlag, BitPosition, and the OrderByMostSignificantBit are to emulate the ORDERBY MSB behavior of bits where a value of 0 at a bit position is equal to the query param ASC and a value of 1 is equal to DESC.
+				        CurrentOrderByFlag = CurrentSort[AField] == ASCENDING_SORT_DIRECTION ? 0 : OrderByMostSignificantBit;
                         // The value is 2 raised to the field's allowed index, plus the most
                         // significant bit when descending; for example index 2 gives 4 ascending,
                         // or 68 descending when the bit is 64.
-                        Common.Utils.Utilities.AttachParam(ACommand, string.Format("OrderBy{0:0}BitFlag", DefaultOrderByFlag), CurrentOrderByFlag+System.Math.Pow(2, BitPosition), DbType.UInt32);
-				        DefaultOrderByFlag++;
+                        Common.Utils.Utilities.AttachParam(ACommand, string.Format("OrderBy{0:0}BitFlag", OrderByParamNumber), CurrentOrderByFlag+System.Math.Pow(2, BitPosition), DbType.UInt32);
+				        OrderByParamNumber++;
 			        }
 		        }
 	        }
