@@ -42,7 +42,7 @@ namespace Zalneza.Common.Persistence
 					break;
 			}
 
-			if ((ACacheProvider == null) || (ACacheProvider == null))
+			if (ACacheProvider == null)
 			{
 				throw new ArgumentException(String.Format("{0} could not locate an interface based on the type ({1}) specified.", GetType().Name, Type), Type);
 			}

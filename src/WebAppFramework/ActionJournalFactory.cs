@@ -54,7 +54,7 @@ namespace Zalneza.Common.WebAppFramework
             // The journal uses the caller's connection and does not close it.
             AnActionJournal = new DefaultActionJournal(AnIDBConnection);
 
-            if (AnActionJournal == null || AnActionJournal == null)
+            if (AnActionJournal == null)
                 throw new ArgumentException(
                       string.Format(
                             "{0} could not locate an interface based on the type ({1}) specified.",

@@ -47,7 +47,7 @@ namespace Zalneza.Common.WebAppFramework
 
             ABreadCrumbAdapter = new DefaultCrumbAdapter();
 
-            if (ABreadCrumbAdapter == null || ABreadCrumbAdapter == null)
+            if (ABreadCrumbAdapter == null)
                 throw new ArgumentException(
                     string.Format(
                         "{0} could not locate an interface based on the type ({1}) specified.",

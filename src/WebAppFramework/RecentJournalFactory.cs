@@ -38,7 +38,7 @@ namespace Zalneza.Common.WebAppFramework
 	
 			
 	
-			if( result == null || result == null)
+			if( result == null)
 			{
 				throw(new ArgumentException(string.Format("{0} could not locate an interface based on the type ({1}) specified.", this.GetType().Name, Type), Type)) ;
 			}

@@ -31,7 +31,7 @@ namespace Zalneza.Common.WebAppFramework
                         break;
                     }
             }
-            if (ASecurityHandler == null || ASecurityHandler == null)
+            if (ASecurityHandler == null)
             {
                 throw new ArgumentException(string.Format(@"{0} could not locate an interface based on the type ({1}) specified.", this.GetType().Name, Type), Type);
             }

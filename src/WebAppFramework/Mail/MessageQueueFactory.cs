@@ -41,7 +41,7 @@ namespace Zalneza.Common.WebAppFramework.Mail
 
 			mailAdapter = new MessageQueueAdapter(ADataView);
 
-			if (mailAdapter == null || mailAdapter == null)
+			if (mailAdapter == null)
 				{
 				throw new ArgumentException(string.Format("{0} could not locate an interface based on the type ({1}) specified.", this.GetType().Name, Type), Type);
 				}
